@@ -7,6 +7,6 @@ namespace Telrevio.Salon.Core.Models
     {
         Standard,
         InternalTicket,
-        Fiscal,
+        InvoiceB,
     }
 }
