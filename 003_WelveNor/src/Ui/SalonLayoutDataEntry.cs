@@ -262,17 +262,17 @@ namespace WelveNor.Ui
         /// <summary>
         /// label is uppercased directly, so a null label throws here.
         /// </summary>
-        public TelrevioFormField(string label, bool password)
+        public TelrevioFormField(string label, bool password = false, bool required = false, bool hasError = false)
         {
             BackColor = TelrevioTheme.CardBg;
             Height = 76;
             MinimumSize = new Size(200, 76);
 
-            _label = TelrevioTheme.CreateFieldLabel(label.ToUpperInvariant());
+            _label = TelrevioTheme.CreateFieldLabel(label.ToUpperInvariant() + (required ? " *" : string.Empty));
             _label.Location = new Point(0, 0);
             _label.AutoSize = true;
             _label.BackColor = TelrevioTheme.CardBg;
-            _label.ForeColor = TelrevioTheme.TextSecondary;
+            _label.ForeColor = hasError ? TelrevioTheme.Error : TelrevioTheme.TextSecondary;
 
             // The input starts at y 26 under the label; its 44-pixel frame ends at y 70, inside
             // the 76-pixel field.
@@ -316,7 +316,7 @@ namespace WelveNor.Ui
         private readonly TextBox _inner;
         private bool _focused;
 
-        public TelrevioStyledInput(bool password)
+        public TelrevioStyledInput(bool password = false)
         {
             Height = 44;
             MinimumSize = new Size(120, 44);

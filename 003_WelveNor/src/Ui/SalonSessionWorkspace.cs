@@ -963,7 +963,7 @@ namespace WelveNor.Ui
         private List<string> UnpaidItemIds()
         {
             return (_detail.Items ?? new List<TableSessionItemInfo>())
-                .Where(i => !i.IsPaid && !string.IsNullOrEmpty(i.Id))
+                .Where(i => !i.IsPaid && !SalonSessionKitchenStatus.IsCancelled(i.KitchenStatus) && !string.IsNullOrEmpty(i.Id))
                 .Select(i => i.Id)
                 .ToList();
         }

@@ -33,7 +33,10 @@ namespace WelveNor.Ui
             form.Icon = AppIcon;
         }
 
-        public static void DrawLogo(Graphics g, Rectangle bounds, bool highQuality)
+        /// <summary>
+        /// showDecorationBurst (splash) draws short amber rays around a smaller logo, inside bounds.
+        /// </summary>
+        public static void DrawLogo(Graphics g, Rectangle bounds, bool highQuality = true, bool showDecorationBurst = false)
         {
             // Graphics setup runs before the size check, so the caller's Graphics is changed even
             // when nothing is drawn.
@@ -46,6 +49,18 @@ namespace WelveNor.Ui
             // For 32 by 32 bounds: pad 2, icon 28, radius 7. The letter area is 18 by 20 with a
             // 14.4 px font, and the dot is 4 px, set 2 px in from the top right.
             int pad = Math.Max(1, bounds.Width / 16);
+            if (showDecorationBurst)
+            {
+                pad = bounds.Width / 6;
+                PointF c = new PointF(bounds.X + bounds.Width / 2f, bounds.Y + bounds.Height / 2f);
+                using (Pen ray = new Pen(Color.FromArgb(170, TelrevioTheme.BrandAmber), Math.Max(1.5f, bounds.Width / 40f)) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+                    for (int i = 0; i < 12; i++)
+                    {
+                        double a = i * Math.PI / 6 + Math.PI / 12;
+                        float r0 = bounds.Width * 0.40f, r1 = bounds.Width * (i % 2 == 0 ? 0.49f : 0.45f);
+                        g.DrawLine(ray, c.X + (float)Math.Cos(a) * r0, c.Y + (float)Math.Sin(a) * r0, c.X + (float)Math.Cos(a) * r1, c.Y + (float)Math.Sin(a) * r1);
+                    }
+            }
             Rectangle icon = Rectangle.Inflate(bounds, -pad, -pad);
 
             int radius = Math.Max(4, icon.Width / 4);

@@ -21,8 +21,8 @@ public sealed class TelrevioDialogShell
         string sectionTitle,
         string? heroTitle,
         string? heroSubtitle,
-        string? cancelText,
-        string? primaryText)
+        string? cancelText = null,
+        string? primaryText = null)
     {
         return Create(sectionTitle, heroTitle, heroSubtitle, cancelText, primaryText, TelrevioButtonVariant.Primary, false);
     }
@@ -31,16 +31,16 @@ public sealed class TelrevioDialogShell
         string sectionTitle,
         string? heroTitle,
         string? heroSubtitle,
-        string? cancelText,
+        string? secondaryText,
         string? primaryText,
         TelrevioButtonVariant primaryVariant,
-        bool cashHeroAccent)
+        bool destructiveGlyph)
     {
         var shell = new TelrevioDialogShell();
         var hasHero = !string.IsNullOrEmpty(heroTitle);
         // A footer is built if either text is given. The missing one defaults to "Cancelar" or
         // "Confirmar".
-        var hasFooter = !string.IsNullOrEmpty(cancelText) || !string.IsNullOrEmpty(primaryText);
+        var hasFooter = !string.IsNullOrEmpty(secondaryText) || !string.IsNullOrEmpty(primaryText);
 
         shell.Root = new SalonBackgroundPanel
         {
@@ -74,7 +74,7 @@ public sealed class TelrevioDialogShell
 
         if (hasFooter)
         {
-            shell.Footer = new TelrevioDialogFooter(cancelText ?? "Cancelar", primaryText ?? "Confirmar", primaryVariant);
+            shell.Footer = new TelrevioDialogFooter(secondaryText ?? "Cancelar", primaryText ?? "Confirmar", primaryVariant);
             shell.Body.Controls.Add(shell.Footer);
         }
 
@@ -86,7 +86,7 @@ public sealed class TelrevioDialogShell
 
         if (hasHero)
         {
-            shell.Hero = new TelrevioDialogHero(heroTitle!, heroSubtitle ?? string.Empty, cashHeroAccent);
+            shell.Hero = new TelrevioDialogHero(heroTitle!, heroSubtitle ?? string.Empty, destructiveGlyph);
             shell.Card.Controls.Add(shell.Hero);
         }
 
