@@ -77,7 +77,7 @@ namespace TaldeNex.Config
         public void WriteServerUrlFile(string advertisedUrl)
         {
             LocalServerPaths.EnsureDirectories();
-            var url = "http://127.0.0.1:" + HttpPort;
+            var url = advertisedUrl ?? "http://127.0.0.1:" + HttpPort;
             File.WriteAllText(LocalServerPaths.ServerUrlFile, url, Encoding.UTF8);
         }
 

@@ -44,9 +44,8 @@ namespace TaldeNex.Services
 
         public string GetSessionJson(string restaurantId, string sessionId)
         {
+            // A session missing here answers {session:null}, so the router can fall back to the cloud.
             var session = _store.GetSessionDetail(restaurantId, sessionId);
-            if (session == null)
-                throw new InvalidOperationException("Cuenta no encontrada");
             return JsonHelper.Serialize(new Dictionary<string, object> { { "session", session } });
         }
 

@@ -274,9 +274,13 @@ namespace TaldeNex.Sync
                     var closeBody = GetBody(payload);
                     var closeReq = BuildCloseRequest(closeBody);
                     // Local item ids in the close request are translated to the cloud's item ids
-                    // for the session before the close is sent.
-                    closeReq.ItemIds = CloudSessionItemMapper.ResolveCloudItemIds(
+                    // for the session before the close is sent. A partial close whose ids cannot
+                    // all be mapped fails instead of going out as a full close (null ItemIds).
+                    var cloudItemIds = CloudSessionItemMapper.ResolveCloudItemIds(
                         _store, floor, restaurantId, closeRef, closeSessionId, closeReq.ItemIds);
+                    if (closeReq.ItemIds != null && (cloudItemIds == null || cloudItemIds.Count != closeReq.ItemIds.Count))
+                        throw new InvalidOperationException("No se pudieron asociar los ítems del cierre parcial con la nube");
+                    closeReq.ItemIds = cloudItemIds;
                     floor.CloseSessionForCloudSync(closeSessionId, closeReq,
                         JsonHelper.GetString(closeBody, "clientMutationId"));
                     break;
