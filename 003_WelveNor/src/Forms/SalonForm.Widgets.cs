@@ -32,7 +32,7 @@ namespace WelveNor.Forms
         /// Rectángulo normalizado de los widgets guardados en este PC o movidos por el usuario, por
         /// Key; los demás van a la disposición por defecto del tamaño actual del área.
         /// </summary>
-        private readonly Dictionary<string, RectangleF> _widgetLayout = LoadSavedWidgetLayout();
+        private readonly Dictionary<string, RectangleF> _widgetLayout = ToWidgetLayout(SalonLayoutStore.Load());
 
         private void CreateWidgets()
         {
@@ -84,10 +84,10 @@ namespace WelveNor.Forms
             }
         }
 
-        private static Dictionary<string, RectangleF> LoadSavedWidgetLayout()
+        private static Dictionary<string, RectangleF> ToWidgetLayout(IList<SalonWidgetBounds> saved)
         {
             var layout = new Dictionary<string, RectangleF>();
-            foreach (var b in SalonLayoutStore.Load() ?? new List<SalonWidgetBounds>())
+            foreach (var b in saved ?? new List<SalonWidgetBounds>())
             {
                 if (b.Nx.HasValue && b.Ny.HasValue && b.Nw.HasValue && b.Nh.HasValue)
                     layout[b.Key] = new RectangleF((float)b.Nx.Value, (float)b.Ny.Value, (float)b.Nw.Value, (float)b.Nh.Value);
@@ -126,9 +126,14 @@ namespace WelveNor.Forms
         /// <summary>Tras mover o redimensionar un widget se guarda la disposición de todos.</summary>
         private void OnWidgetLayoutChanged(object sender, EventArgs e)
         {
+            if (_canvas.ClientSize.Width > 0 && _canvas.ClientSize.Height > 0)
+                SalonLayoutStore.Save(CurrentWidgetBounds());
+        }
+
+        /// <summary>Posición actual de cada widget, en píxeles y normalizada respecto del área.</summary>
+        private List<SalonWidgetBounds> CurrentWidgetBounds()
+        {
             Size area = _canvas.ClientSize;
-            if (area.Width <= 0 || area.Height <= 0)
-                return;
             var rows = new List<SalonWidgetBounds>();
             foreach (var w in _widgets)
             {
@@ -152,7 +157,56 @@ namespace WelveNor.Forms
                 });
             }
 
-            SalonLayoutStore.Save(rows);
+            return rows;
+        }
+
+        /// <summary>
+        /// Herramientas de disposición (barra lateral «Disposición», Ctrl+Shift+L): restaurar la
+        /// disposición por defecto, exportarla a un archivo o importarla de otro PC.
+        /// </summary>
+        private void OpenLayoutTools()
+        {
+            SalonLayoutToolAction action;
+            using (var dialog = new SalonLayoutToolsDialog())
+            {
+                dialog.ShowDialog(this);
+                action = dialog.SelectedAction;
+            }
+
+            try
+            {
+                if (action == SalonLayoutToolAction.Reset)
+                {
+                    SalonLayoutStore.Clear();
+                    _widgetLayout.Clear();
+                }
+                else if (action == SalonLayoutToolAction.Export)
+                {
+                    using (var save = new SaveFileDialog { Filter = "Layout (*.json)|*.json", FileName = "layout-salon.json" })
+                    {
+                        if (save.ShowDialog(this) == DialogResult.OK)
+                            SalonLayoutStore.ExportTo(save.FileName, CurrentWidgetBounds());
+                    }
+                }
+                else if (action == SalonLayoutToolAction.Import)
+                {
+                    using (var open = new OpenFileDialog { Filter = "Layout (*.json)|*.json" })
+                    {
+                        if (open.ShowDialog(this) != DialogResult.OK)
+                            return;
+                        var imported = SalonLayoutStore.ImportFrom(open.FileName);
+                        SalonLayoutStore.Save(imported);
+                        foreach (var entry in ToWidgetLayout(imported))
+                            _widgetLayout[entry.Key] = entry.Value;
+                    }
+                }
+
+                ApplyWidgetLayout();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, "Disposición", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
         }
     }
 }

@@ -26,7 +26,6 @@ namespace WelveNor.Forms
 
             TelrevioButton resetBtn = new TelrevioButton("Restaurar disposición por defecto", TelrevioButtonVariant.Warn)
             {
-                Dock = DockStyle.Top,
                 Height = 48,
                 Margin = new Padding(0, 12, 0, 0)
             };
@@ -48,7 +47,6 @@ namespace WelveNor.Forms
 
             TelrevioButton exportBtn = new TelrevioButton("Exportar layout…", TelrevioButtonVariant.Secondary)
             {
-                Dock = DockStyle.Top,
                 Height = 40,
                 Margin = new Padding(0, 0, 0, 0)
             };
@@ -59,7 +57,6 @@ namespace WelveNor.Forms
 
             TelrevioButton importBtn = new TelrevioButton("Importar layout…", TelrevioButtonVariant.Secondary)
             {
-                Dock = DockStyle.Top,
                 Height = 40,
                 Margin = new Padding(0, 8, 0, 0)
             };

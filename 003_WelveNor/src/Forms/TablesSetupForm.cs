@@ -99,8 +99,7 @@ namespace WelveNor.Forms
             {
                 Width = 120,
                 Height = 42,
-                Anchor = AnchorStyles.Top | AnchorStyles.Right,
-                Location = new Point(436, 10)
+                Dock = DockStyle.Right
             };
             btnDone.Click += delegate
             {
@@ -518,9 +517,8 @@ namespace WelveNor.Forms
                 {
                     _quickStatus.ForeColor = TelrevioTheme.Success;
                     _quickStatus.Text = string.Format("Listo: {0} mesa(s) creada(s).", result.Created);
-                    // Sets OK without closing, so the user can keep working. Any later close still
-                    // reports success.
-                    DialogResult = DialogResult.OK;
+                    // The dialog stays open so the user can keep working (setting DialogResult
+                    // would close it); the main window reloads the floor when it closes.
                 }
                 else if (result.Skipped > 0 && tablesNow > 0)
                 {
@@ -528,7 +526,6 @@ namespace WelveNor.Forms
                     _quickStatus.Text = string.Format(
                         "Esas mesas ya existían ({0}). Ya podés usarlas en el salón.",
                         result.Skipped);
-                    DialogResult = DialogResult.OK;
                 }
                 else if (result.Skipped > 0 && tablesNow == 0)
                 {

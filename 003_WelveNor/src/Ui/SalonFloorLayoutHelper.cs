@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Telrevio.Salon.Core.Models;
 
 namespace WelveNor.Ui
@@ -15,6 +16,7 @@ namespace WelveNor.Ui
 
         public static bool IsDegenerateLayout(IList<TableInfo> tables)
         {
+            tables = WithId(tables);
             // Zero or one table can never look degenerate, so a single table keeps its saved spot.
             if (tables == null || tables.Count <= 1)
             {
@@ -56,6 +58,7 @@ namespace WelveNor.Ui
 
         public static Dictionary<string, TableCanvasPosition> ComputeAutoLayout(IList<TableInfo> tables)
         {
+            tables = WithId(tables);
             var ordered = new Dictionary<string, TableCanvasPosition>();
             if (tables == null || tables.Count == 0)
             {
@@ -91,6 +94,7 @@ namespace WelveNor.Ui
 
         public static Dictionary<string, TableCanvasPosition> ResolveCanvasPositions(IList<TableInfo> tables)
         {
+            tables = WithId(tables);
             var resolved = new Dictionary<string, TableCanvasPosition>();
             if (tables == null)
             {
@@ -121,6 +125,12 @@ namespace WelveNor.Ui
             }
 
             return resolved;
+        }
+
+        /// <summary>Null entries and tables without id get no position (the canvas skips them too).</summary>
+        private static IList<TableInfo> WithId(IList<TableInfo> tables)
+        {
+            return tables?.Where(t => t != null && !string.IsNullOrEmpty(t.Id)).ToList();
         }
 
         public static double ClampPercent(double value)

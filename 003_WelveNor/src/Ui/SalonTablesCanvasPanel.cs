@@ -117,9 +117,10 @@ namespace WelveNor.Ui
                 }
                 else
                 {
-                    // The tile tag is replaced with the fresh table object so later clicks and
-                    // drags report current data.
+                    // The tile tag and number are replaced with the fresh table's so later clicks
+                    // and drags report current data and a renumbered table shows its new number.
                     tile.Tag = table;
+                    tile.TableNumber = table.Number;
                     ApplyTileState(tile, table, active, selectedTableId);
                 }
 
@@ -372,8 +373,8 @@ namespace WelveNor.Ui
             // bill still shows as busy with its total.
             if (active != null)
             {
-                tile.Kind = TableTileKind.Busy;
                 tile.AmountLine = MoneyFormat.Pesos(active.Total);
+                tile.Kind = TableTileKind.Busy;
                 return;
             }
 

@@ -21,7 +21,7 @@ namespace WelveNor.Ui
                 foreach (var area in areas)
                 {
                     if (area == null) continue;
-                    sb.Append(area.Id).Append('|');
+                    sb.Append(area.Id).Append(':').Append(area.Name).Append('|');
                     // Tables are sorted by Id so the same tables in a different list order give
                     // the same signature; areas keep their given order.
                     foreach (var t in (area.Tables ?? new List<TableInfo>()).OrderBy(t => t.Id))
