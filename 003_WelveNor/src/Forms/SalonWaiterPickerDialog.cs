@@ -123,15 +123,7 @@ namespace WelveNor.Forms
                 BackColor = TelrevioTheme.CardBg,
                 Padding = new Padding(0, 4, 0, 0)
             };
-            _emptyState.Controls.Add(new TelrevioBodyLabel(
-                "Todavía no hay mozos en el equipo. Agregá uno abajo o abrí la mesa con un nombre.")
-            {
-                Dock = DockStyle.Top,
-                Margin = new Padding(0, 0, 0, 8)
-            });
-
             _quickAddPanel = BuildQuickAddPanel(expanded: true);
-            _emptyState.Controls.Add(_quickAddPanel);
 
             _manualPanel = new Panel
             {
@@ -140,10 +132,6 @@ namespace WelveNor.Forms
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 Padding = new Padding(0, 10, 0, 0)
             };
-            _manualPanel.Controls.Add(new TelrevioHintLabel("O abrí la mesa con un nombre:")
-            {
-                Dock = DockStyle.Top
-            });
             _manualNameInput = new TelrevioStyledInput();
             _manualName = _manualNameInput.Inner;
             _manualNameInput.Dock = DockStyle.Top;
@@ -152,11 +140,23 @@ namespace WelveNor.Forms
             // when there is no staff.
             _manualName.Text = _fallbackWaiterName;
             _manualName.KeyDown += OnManualNameKeyDown;
-            _manualPanel.Controls.Add(_manualNameInput);
-            _manualOk = new TelrevioButton("Abrir mesa ↵", TelrevioButtonVariant.Secondary) { Width = 180, Height = 34, Margin = new Padding(0, 0, 0, 4) };
+            _manualOk = new TelrevioButton("Abrir mesa ↵", TelrevioButtonVariant.Secondary) { Dock = DockStyle.Top, Height = 34, Margin = new Padding(0, 0, 0, 4) };
             _manualOk.Click += (_, __) => ConfirmManualName();
+            // Dock=Top stacks from the last added, so these are added bottom to top.
             _manualPanel.Controls.Add(_manualOk);
+            _manualPanel.Controls.Add(_manualNameInput);
+            _manualPanel.Controls.Add(new TelrevioHintLabel("O abrí la mesa con un nombre:")
+            {
+                Dock = DockStyle.Top
+            });
             _emptyState.Controls.Add(_manualPanel);
+            _emptyState.Controls.Add(_quickAddPanel);
+            _emptyState.Controls.Add(new TelrevioBodyLabel(
+                "Todavía no hay mozos en el equipo. Agregá uno abajo o abrí la mesa con un nombre.")
+            {
+                Dock = DockStyle.Top,
+                Margin = new Padding(0, 0, 0, 8)
+            });
 
             // Docked controls are laid out in reverse order of addition: the scroll grid is added
             // last so both Fill panels share the area, and only one is visible at a time.
@@ -213,30 +213,30 @@ namespace WelveNor.Forms
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 Padding = new Padding(0, 8, 0, 0)
             };
+            var nameField = new TelrevioFormField("NOMBRE", required: true);
+            _quickName = nameField.Input;
+            nameField.Dock = DockStyle.Top;
+            nameField.Margin = new Padding(0, 6, 0, 4);
+
+            var phoneField = new TelrevioFormField("TELÉFONO (OPC.)", required: false);
+            _quickPhone = phoneField.Input;
+            phoneField.Dock = DockStyle.Top;
+            phoneField.Margin = new Padding(0, 0, 0, 6);
+
+            _quickAddBtn = new TelrevioButton("Agregar mozo", TelrevioButtonVariant.Primary);
+            _quickAddBtn.Dock = DockStyle.Top;
+            _quickAddBtn.Height = 34;
+            _quickAddBtn.Click += (_, __) => QuickAddWaiter();
+            // Dock=Top stacks from the last added, so these are added bottom to top.
+            panel.Controls.Add(_quickAddBtn);
+            panel.Controls.Add(phoneField);
+            panel.Controls.Add(nameField);
             panel.Controls.Add(new TelrevioHintLabel(expanded
                 ? "Agregar mozo al equipo (rol Mesero):"
                 : "+ Agregar otro mozo")
             {
                 Dock = DockStyle.Top
             });
-
-            var nameField = new TelrevioFormField("NOMBRE", required: true);
-            _quickName = nameField.Input;
-            nameField.Dock = DockStyle.Top;
-            nameField.Margin = new Padding(0, 6, 0, 4);
-            panel.Controls.Add(nameField);
-
-            var phoneField = new TelrevioFormField("TELÉFONO (OPC.)", required: false);
-            _quickPhone = phoneField.Input;
-            phoneField.Dock = DockStyle.Top;
-            phoneField.Margin = new Padding(0, 0, 0, 6);
-            panel.Controls.Add(phoneField);
-
-            _quickAddBtn = new TelrevioButton("Agregar mozo", TelrevioButtonVariant.Primary);
-            _quickAddBtn.Width = 160;
-            _quickAddBtn.Height = 34;
-            _quickAddBtn.Click += (_, __) => QuickAddWaiter();
-            panel.Controls.Add(_quickAddBtn);
 
             return panel;
         }
@@ -644,6 +644,9 @@ namespace WelveNor.Forms
         {
             // The buffer stops growing at six digits; further digits are ignored.
             if (_filterBuffer.Length >= 6)
+                return;
+            // A digit that no waiter's code starts with would only empty the list.
+            if (!_staff.Any(m => m.Code.ToString().StartsWith(_filterBuffer + digit)))
                 return;
             _filterBuffer += digit;
             // Focus goes back to the first tile because the filtered list changes under it.

@@ -63,6 +63,9 @@ namespace WelveNor.Forms
             // printer is preselected when there is one.
             if (!string.IsNullOrEmpty(current.PrinterName))
             {
+                // A saved printer that is not installed here stays listed, so saving keeps it.
+                if (!_printer.Items.Contains(current.PrinterName))
+                    _printer.Items.Add(current.PrinterName);
                 _printer.SelectedItem = current.PrinterName;
             }
             else if (_printer.Items.Count > 0)
@@ -104,6 +107,8 @@ namespace WelveNor.Forms
             }
             if (!string.IsNullOrEmpty(current.KitchenPrinterName))
             {
+                if (!_kitchenPrinter.Items.Contains(current.KitchenPrinterName))
+                    _kitchenPrinter.Items.Add(current.KitchenPrinterName);
                 _kitchenPrinter.SelectedItem = current.KitchenPrinterName;
             }
             else
@@ -211,7 +216,6 @@ namespace WelveNor.Forms
                 Label title = TelrevioTheme.CreateFieldLabel(group.Name + (group.Required ? " *" : string.Empty));
                 title.Dock = DockStyle.Top;
                 title.Margin = new Padding(0, 0, 0, 4);
-                section.Controls.Add(title);
 
                 CheckedListBox list = new CheckedListBox
                 {
@@ -229,12 +233,14 @@ namespace WelveNor.Forms
                     {
                         label = label + "  +" + MoneyFormat.Pesos(opt.PriceAdjustment);
                     }
-                    // The option object itself is stored, so OnConfirm can cast it back. IsDefault
-                    // decides which options start checked.
-                    list.Items.Add(opt, opt.IsDefault);
+                    // The label is shown; OnConfirm reads the option at the same index of
+                    // group.Options. IsDefault decides which options start checked.
+                    list.Items.Add(label, opt.IsDefault);
                 }
                 _groupLists.Add(list);
+                // Dock=Top stacks from the last added, so the title goes in after its list.
                 section.Controls.Add(list);
+                section.Controls.Add(title);
                 shell.Stack.AddField(section);
             }
 
@@ -264,7 +270,7 @@ namespace WelveNor.Forms
                 {
                     if (list.GetItemChecked(i))
                     {
-                        ModifierOptionInfo opt = list.Items[i] as ModifierOptionInfo;
+                        ModifierOptionInfo opt = group.Options[i];
                         if (opt != null)
                         {
                             chosen.Add(opt);
@@ -355,7 +361,7 @@ namespace WelveNor.Forms
                 BackColor = TelrevioTheme.CardBg,
                 Margin = new Padding(0, 0, 0, 10)
             };
-            _list = new TelrevioStyledListBox { Dock = DockStyle.Fill };
+            _list = new TelrevioStyledListBox { Dock = DockStyle.Fill, DisplayMember = "Name" };
             // Only active terminals are listed, so an empty list can mean every terminal is
             // inactive, not only that none exist.
             foreach (RestaurantTerminalInfo t in list)
@@ -428,6 +434,12 @@ namespace WelveNor.Forms
         {
             CreateMode = true;
             _pickPanel.Visible = false;
+            // The stack lays out hidden children too: the list leaves it so the name field moves up.
+            if (_pickPanel.Parent is TelrevioFormStack stack)
+            {
+                stack.Controls.Remove(_pickPanel);
+                stack.RelayoutChildren();
+            }
             _createPanel.Visible = true;
             _nameInput.Focus();
             _pickBtn.Text = "Registrar PC";

@@ -24,7 +24,8 @@ namespace WelveNor.Ui
 
         public SalonSessionActionBarPanel()
         {
-            Height = 88;
+            // Rows 36 + 44 + 24 plus the 4 + 6 vertical padding: the release row fits.
+            Height = 114;
             Dock = DockStyle.Bottom;
             BackColor = Color.FromArgb(255, 251, 235);
             Padding = new Padding(6, 4, 6, 6);

@@ -256,12 +256,18 @@ namespace TaldeNex.Sync
                     break;
 
                 case "SEND_KITCHEN":
-                    string kitchenSessionId = ResolveSessionId(JsonHelper.GetString(payload, "sessionId"));
+                    string kitchenRef = JsonHelper.GetString(payload, "sessionId");
+                    string kitchenSessionId = ResolveSessionId(kitchenRef);
                     if (kitchenSessionId == null)
                         throw new DeferredSyncException();
 
                     var kitchenBody = GetBody(payload);
-                    IList<string> kitchenItemIds = ParseItemIdList(kitchenBody);
+                    // Local item ids are translated to the cloud's, as for a partial close.
+                    IList<string> localKitchenIds = ParseItemIdList(kitchenBody);
+                    IList<string> kitchenItemIds = CloudSessionItemMapper.ResolveCloudItemIds(
+                        _store, floor, restaurantId, kitchenRef, kitchenSessionId, localKitchenIds);
+                    if (localKitchenIds != null && kitchenItemIds == null)
+                        throw new InvalidOperationException("No se pudieron asociar los ítems enviados a cocina con la nube");
                     floor.SendToKitchen(kitchenSessionId, kitchenItemIds, JsonHelper.GetString(kitchenBody, "clientMutationId"));
                     break;
 

@@ -1,0 +1,218 @@
+// Table service from the main window (TaldeNexFixture: TaldeNex + cloud stand-in on free ports):
+// the window's own key handling opens the real dialogs, which a timer answers (SalonRun, in
+// CashRegisterTests.cs); comandas go to a raw TCP sink standing in for the thermal printer.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Telrevio.Salon.Core.Api;
+using Telrevio.Salon.Core.Config;
+using Telrevio.Salon.Core.Models;
+using Telrevio.Salon.Core.Session;
+using WelveNor.Forms;
+using WelveNor.Ui;
+using Xunit;
+
+public class TableServiceTests : IClassFixture<TaldeNexFixture>
+{
+    private readonly TaldeNexFixture _f;
+
+    public TableServiceTests(TaldeNexFixture f)
+    {
+        _f = f;
+        // Tables and menu (d-flan is in the last category) reach TaldeNex with its first pull.
+        TaldeNexFixture.Until(() => _f.Client().Get("/api/restaurants/r-centro/floor/desktop-bootstrap"),
+            j => j.Contains("t-p22") && j.Contains("d-flan"));
+    }
+
+    [Fact]
+    public void A_typed_free_table_opens_with_guests_and_waiter_and_a_cancelled_dialog_opens_nothing()
+    {
+        SalonRun.With(_f.BaseUrl, salon =>
+        {
+            SalonRun.Answer<OpenSessionDialog>(d => ((Button)d.CancelButton).PerformClick());
+            SalonRun.Call(salon, "OpenOrSelectTableByNumber", "20");
+            Assert.False(Workspace(salon).HasSession);
+
+            var detail = Open(salon, "20").CurrentDetail;
+            Assert.Equal("20", detail.TableNumber);
+            Assert.Equal(2, detail.GuestCount);
+            Assert.Equal("Lucía Gómez", detail.WaiterName);
+            Assert.Contains(new FloorApi(_f.Client(), TaldeNexFixture.Rid).ListActiveSessions(), s => s.Id == detail.Id);
+        });
+    }
+
+    [Fact]
+    public void Menu_keys_add_the_focused_dish_and_the_modifier_choice_reaches_the_item()
+    {
+        SalonRun.With(_f.BaseUrl, salon =>
+        {
+            var ws = Open(salon, "21");
+            // "]" Entradas (Empanada, Provoleta), → Provoleta, PgUp quantity 2, "+" to the bill only.
+            Press(salon, Keys.OemCloseBrackets, Keys.Right,
+                Keys.PageUp, Keys.Add);
+            var provoleta = ws.CurrentDetail.Items.Single();
+            Assert.Equal(new object[] { "Provoleta", 2, "PENDING" }, new object[] { provoleta.Name, provoleta.Quantity, provoleta.KitchenStatus });
+
+            string shown = null;
+            SalonRun.Answer<DishModifierDialog>(d =>
+            {
+                var lists = SalonRun.Field<IList<CheckedListBox>>(d, "_groupLists");
+                shown = lists[1].GetItemText(lists[1].Items[2]);
+                lists[0].SetItemChecked(1, false); // Punto: A punto → Jugoso
+                lists[0].SetItemChecked(0, true);
+                lists[1].SetItemChecked(0, false); // Guarnición: Papas fritas → Ensalada mixta
+                lists[1].SetItemChecked(2, true);
+                ((Button)d.AcceptButton).PerformClick();
+            });
+            // "[" back to Todos, "bife" searched, PgDn quantity 1, Enter adds and sends.
+            Press(salon, Keys.OemOpenBrackets, Keys.B, Keys.I,
+                Keys.F, Keys.E, Keys.PageDown, Keys.Enter);
+
+            Assert.Equal("Ensalada mixta  +" + MoneyFormat.Pesos(800), shown);
+            var bife = ws.CurrentDetail.Items.Single(i => i.Name == "Bife de chorizo");
+            Assert.Equal(new object[] { 1, 15300m, "SENT" }, new object[] { bife.Quantity, bife.Subtotal, bife.KitchenStatus });
+            var json = _f.Client().Get("/api/restaurants/r-centro/floor/sessions/" + ws.SessionId);
+            Assert.Contains("mo-jugoso", json);
+            Assert.Contains("mo-ensalada", json);
+        });
+    }
+
+    [Fact]
+    public void F4_sends_and_prints_only_this_round_F7_reprints_and_the_selected_send_reaches_the_cloud()
+    {
+        SalonRun.With(_f.BaseUrl, salon =>
+        {
+            var ws = Open(salon, "22");
+            using (var sink = new Sink())
+            {
+                ws.ConfigurePrinting(new PrintConfig { Enabled = true, PrinterMode = "tcp", PrinterHost = "127.0.0.1", PrinterPort = sink.Port }, "Bodegón");
+                // Enter sends Agua (first of Todos) at once; → → Empanada goes to the bill with "+".
+                Press(salon, Keys.Enter, Keys.Right, Keys.Right, Keys.Add);
+                Press(salon, Keys.F4);
+                var comanda = sink.Next();
+                Assert.Contains("Mesa", comanda);
+                Assert.Contains("1x Empanada de carne", comanda);
+                Assert.DoesNotContain("Agua", comanda);
+                Assert.All(ws.CurrentDetail.Items, i => Assert.Equal("SENT", i.KitchenStatus));
+
+                Press(salon, Keys.F7);
+                var reprint = sink.Next();
+                Assert.Contains("1x Agua sin gas", reprint);
+                Assert.Contains("1x Empanada de carne", reprint);
+            }
+
+            // The send named the checked (local) item ids; TaldeNex maps them to the cloud's.
+            var cloudId = TaldeNexFixture.Until(() => TaldeNexFixture.Sql("SELECT cloud_id FROM sync_id_map WHERE local_id=@p", ws.SessionId) as string, c => c != null);
+            var cloudItems = TaldeNexFixture.Until(() =>
+            {
+                _f.Client().PostJson("/api/local/sync/push", "{}", true);
+                return new FloorApi(_f.CloudClient(), TaldeNexFixture.Rid).GetSession(cloudId).Items;
+            }, l => l.Count == 2 && l.All(i => i.KitchenStatus == "SENT"));
+            Assert.All(cloudItems, i => Assert.Equal("SENT", i.KitchenStatus));
+        });
+    }
+
+    [Fact]
+    public void F3_frees_the_table_and_the_floor_shows_it_cleaning()
+    {
+        SalonRun.With(_f.BaseUrl, salon =>
+        {
+            Open(salon, "6");
+            SalonRun.Answer<VoidSessionDialog>(d => SalonRun.Find<TelrevioButton>(d).Single(b => b.Text == "Liberar mesa").PerformClick());
+            Press(salon, Keys.F3);
+
+            Assert.False(Workspace(salon).HasSession);
+            SalonRun.Pump(() => TableStatus(salon) == "CLEANING");
+            Assert.Equal("CLEANING", TableStatus(salon));
+            Assert.False(SalonRun.Field<Dictionary<string, TableSessionInfo>>(salon, "_sessionsByTable").ContainsKey("t-s6"));
+        });
+    }
+
+    [Fact]
+    public void A_tap_on_the_account_header_shows_account_and_menu_in_the_modal_and_Esc_gives_them_back()
+    {
+        SalonRun.With(_f.BaseUrl, salon =>
+        {
+            var ws = Open(salon, "1");
+            var widget = SalonRun.Find<SalonFloatingWidget>(salon).Single(w => w.Key == "session");
+            var host = SalonRun.Field<Panel>(salon, "_sessionHost");
+            SalonRun.Call(widget, "RaiseHeaderClicked");
+            var modal = Application.OpenForms.OfType<SalonSessionModalForm>().Single(m => m.Visible);
+            Assert.Same(modal, host.FindForm());
+
+            // Keys in the modal take the window's path: "+" adds the focused dish (Agua).
+            SalonRun.Call(modal, "OnKeyDown", new KeyEventArgs(Keys.Add));
+            Assert.Equal("Agua sin gas", ws.CurrentDetail.Items.Single().Name);
+            SalonRun.Call(modal, "OnKeyDown", new KeyEventArgs(Keys.Escape));
+            Assert.False(modal.Visible);
+            Assert.Same(widget.Body, host.Parent);
+
+            // Shown again, it borrows the panels again.
+            SalonRun.Call(widget, "RaiseHeaderClicked");
+            Assert.Same(modal, host.FindForm());
+            modal.HideModal();
+        });
+    }
+
+    /// <summary>Free table N through the window: guests accepted (2), waiter by code 3.</summary>
+    private static SalonSessionWorkspace Open(SalonForm salon, string number)
+    {
+        // Shown, so the menu (and its keys) is visible.
+        salon.Show();
+        SalonRun.Answer<OpenSessionDialog>(d => ((Button)d.AcceptButton).PerformClick());
+        SalonRun.Answer<SalonWaiterPickerDialog>(d => SalonRun.Call(d, "TrySelectByCode", 3),
+            d => SalonRun.Field<IList<SalonStaffMember>>(d, "_staff").Count > 0);
+        SalonRun.Call(salon, "OpenOrSelectTableByNumber", number);
+        var ws = Workspace(salon);
+        Assert.Equal(number, ws.CurrentDetail.TableNumber);
+        return ws;
+    }
+
+    private static SalonSessionWorkspace Workspace(SalonForm salon) => SalonRun.Field<SalonSessionWorkspace>(salon, "_workspace");
+
+    private static void Press(SalonForm salon, params Keys[] keys)
+    {
+        foreach (var k in keys)
+            SalonRun.Key(salon, k);
+    }
+
+    private static string TableStatus(SalonForm salon)
+    {
+        Application.DoEvents();
+        return SalonRun.Field<DesktopBootstrapData>(salon, "_data").Areas
+            .SelectMany(a => a.Tables).Single(t => t.Id == "t-s6").Status;
+    }
+
+    /// <summary>Raw TCP printer stand-in: one string (Latin-1) per print job.</summary>
+    private sealed class Sink : IDisposable
+    {
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+
+        public Sink()
+        {
+            _listener.Start();
+        }
+
+        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+        public string Next()
+        {
+            var accept = _listener.AcceptTcpClientAsync();
+            Assert.True(accept.Wait(5000), "no print job");
+            using (var client = accept.Result)
+            using (var buffer = new MemoryStream())
+            {
+                client.GetStream().CopyTo(buffer);
+                return Encoding.GetEncoding("ISO-8859-1").GetString(buffer.ToArray());
+            }
+        }
+
+        public void Dispose() => _listener.Stop();
+    }
+}
