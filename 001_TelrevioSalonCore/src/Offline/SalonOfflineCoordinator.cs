@@ -304,15 +304,6 @@ namespace Telrevio.Salon.Core.Offline
 
         public CloseSessionResult CloseSession(string sessionId, CloseSessionRequest request)
         {
-            // This check runs before the online attempt, so these payment types are refused even
-            // while connected when the session cannot be closed offline. It prevents queuing a
-            // close that could only be settled on the server.
-            if (SalonOfflineHelpers.IsOnlineOnlyClose(request))
-            {
-                throw new InvalidOperationException(
-                    "Este tipo de cobro requiere conexión al servidor.");
-            }
-
             if (EffectiveOnline && !SalonOfflineHelpers.IsOfflineSessionId(sessionId))
             {
                 try
@@ -327,6 +318,14 @@ namespace Telrevio.Salon.Core.Offline
                 catch (Exception ex) when (SalonOfflineHelpers.IsNetworkError(ex))
                 {
                 }
+            }
+
+            // Fiscal and Mercado Pago closes can only be settled on the server, so they are never
+            // queued.
+            if (SalonOfflineHelpers.IsOnlineOnlyClose(request))
+            {
+                throw new InvalidOperationException(
+                    "Este tipo de cobro requiere conexión al servidor.");
             }
 
             QueueCloseSession(sessionId, request);

@@ -28,6 +28,7 @@ namespace WelveNor.Forms
         private ComboBox _docType;
         private TextBox _docNumber;
         private ComboBox _ivaCondition;
+        private TelrevioComboField _ivaField;
         private TelrevioButton? _padronBtn;
         private readonly TelrevioButton _confirmButton;
         private readonly TelrevioHeroAmount _heroAmount;
@@ -127,7 +128,10 @@ namespace WelveNor.Forms
             var splitButtonRow = new TelrevioButtonRow();
             var splitBtn = splitButtonRow.AddButton("Cobrar en partes iguales", TelrevioButtonVariant.Secondary, 100);
             splitBtn.Click += OnEqualSplitClick;
-            shell.AddBodyFooter(splitButtonRow);
+            // The row goes in the stack: as a second body footer it would take the place of the
+            // Cancel/Confirm footer, which would end up hidden under the stack.
+            splitButtonRow.Dock = DockStyle.None;
+            shell.Stack.AddField(splitButtonRow);
 
             _fiscalPanel = BuildFiscalPanel();
             shell.Stack.AddField(_fiscalPanel);
@@ -204,6 +208,9 @@ namespace WelveNor.Forms
 
         private void OnDialogKeyDown(object? sender, KeyEventArgs e)
         {
+            // Digits typed into the customer name or document boxes stay text.
+            if (ActiveControl is TextBoxBase)
+                return;
             // D1..D5 o keypad 1..5 → índice de medio de pago.
             if (e.KeyCode >= Keys.D1 && e.KeyCode <= Keys.D5)
             {
@@ -241,7 +248,6 @@ namespace WelveNor.Forms
             var fiscalTitle = TelrevioTheme.CreateFieldLabel("DOCUMENTO FISCAL");
             fiscalTitle.Dock = DockStyle.Top;
             fiscalTitle.Margin = new Padding(0, 0, 0, 4);
-            panel.Controls.Add(fiscalTitle);
 
             var row = new Panel
             {
@@ -298,10 +304,9 @@ namespace WelveNor.Forms
                 _padronBtn.Location = new Point(row.Width - _padronBtn.Width, 0);
                 docInput.Width = Math.Max(80, row.Width - docTypeWrap.Width - _padronBtn.Width - 12);
             };
-            panel.Controls.Add(row);
 
-            var ivaField = new TelrevioComboField("CONDICIÓN IVA DEL CLIENTE");
-            _ivaCondition = ivaField.Combo;
+            _ivaField = new TelrevioComboField("CONDICIÓN IVA DEL CLIENTE");
+            _ivaCondition = _ivaField.Combo;
             _ivaCondition.DropDownStyle = ComboBoxStyle.DropDownList;
             // The numeric ids are what SelectIvaCondition matches against CondicionIvaId from the
             // lookup, and what gets sent as CustomerIvaCondition.
@@ -311,8 +316,12 @@ namespace WelveNor.Forms
             _ivaCondition.Items.Add(new IvaOption("Monotributo", 6));
             _ivaCondition.SelectedIndex = 0;
             _ivaCondition.SelectedIndexChanged += delegate { UpdateConfirmState(); };
-            ivaField.Dock = DockStyle.Top;
-            panel.Controls.Add(ivaField);
+            _ivaField.Dock = DockStyle.Top;
+
+            // Dock Top places the last-added control highest: title, document row, IVA condition.
+            panel.Controls.Add(_ivaField);
+            panel.Controls.Add(row);
+            panel.Controls.Add(fiscalTitle);
 
             return panel;
         }
@@ -335,9 +344,8 @@ namespace WelveNor.Forms
                 return;
 
             var mostrar = SelectedBillingType() == "FACTURA_A" || IsCuitDocType();
-            // The visibility is toggled on the combo's parent, the whole labelled field, so the
-            // label hides along with it.
-            _ivaCondition.Parent.Visible = mostrar;
+            // The whole labelled field is toggled, so the label hides along with the combo.
+            _ivaField.Visible = mostrar;
         }
 
         private bool IsCuitDocType()
