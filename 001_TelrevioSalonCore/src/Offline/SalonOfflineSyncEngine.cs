@@ -62,10 +62,10 @@ namespace Telrevio.Salon.Core.Offline
                 catch (Exception ex)
                 {
                     var msg = ex.Message ?? "Error de sincronización";
-                    // A deferred error stops the run; that entry and everything after it stay
-                    // queued in their original order. Other errors mark only this entry as failed
-                    // and move on.
-                    if (SalonOfflineHelpers.IsDeferredSyncError(msg))
+                    // A deferred error or a network error stops the run; that entry and everything
+                    // after it stay queued in their original order. Other errors mark only this
+                    // entry as failed and move on.
+                    if (SalonOfflineHelpers.IsDeferredSyncError(msg) || SalonOfflineHelpers.IsNetworkError(ex))
                     {
                         deferred++;
                         lastError = msg;
@@ -113,7 +113,13 @@ namespace Telrevio.Salon.Core.Offline
                     // failed and retried on the next sync.
                     if (serverId == null)
                         throw new InvalidOperationException("Esperando sincronización de apertura de mesa");
-                    _floor.AddItemsBatch(serverId, payload.Items, entry.Id);
+                    var added = _floor.AddItemsBatch(serverId, payload.Items, entry.Id);
+                    // The batch's lines are the last ones of the returned account, in order, so
+                    // later kitchen sends and partial closes can name them by their offline ids.
+                    var lines = added != null && added.Items != null ? added.Items : new List<Models.TableSessionItemInfo>();
+                    var clientIds = payload.ClientItemIds ?? new List<string>();
+                    for (var i = 0; i < clientIds.Count && lines.Count >= clientIds.Count; i++)
+                        _store.MapOfflineId(clientIds[i], lines[lines.Count - clientIds.Count + i].Id);
                     refreshSessions = true;
                     break;
                 }
@@ -123,7 +129,7 @@ namespace Telrevio.Salon.Core.Offline
                     var serverId = ResolveSessionId(payload.SessionId, idMap);
                     if (serverId == null)
                         throw new InvalidOperationException("Esperando sincronización de apertura de mesa");
-                    _floor.SendToKitchen(serverId, payload.ItemIds, entry.Id);
+                    _floor.SendToKitchen(serverId, ResolveIds(payload.ItemIds, idMap), entry.Id);
                     refreshSessions = true;
                     break;
                 }
@@ -133,6 +139,8 @@ namespace Telrevio.Salon.Core.Offline
                     var serverId = ResolveSessionId(payload.SessionId, idMap);
                     if (serverId == null)
                         throw new InvalidOperationException("Esperando sincronización de apertura de mesa");
+                    if (payload.Request != null)
+                        payload.Request.ItemIds = ResolveIds(payload.Request.ItemIds, idMap);
                     _floor.CloseSession(serverId, payload.Request, entry.Id);
                     refreshSessions = true;
                     break;
@@ -185,6 +193,17 @@ namespace Telrevio.Salon.Core.Offline
             var resolved = _store.ResolveId(sessionId, idMap);
             if (SalonOfflineHelpers.IsOfflineSessionId(resolved) && !idMap.ContainsKey(sessionId))
                 return null;
+            return resolved;
+        }
+
+        /// <summary>Item ids created offline become the server's once their ADD_ITEMS is synced.</summary>
+        private IList<string> ResolveIds(IList<string> ids, IDictionary<string, string> idMap)
+        {
+            if (ids == null)
+                return null;
+            var resolved = new List<string>();
+            foreach (var id in ids)
+                resolved.Add(_store.ResolveId(id, idMap));
             return resolved;
         }
 

@@ -190,6 +190,7 @@ namespace WelveNor.Ui
             // cursor or raises OfflineQueueRequested.
             _connectivityClickable = clickable && !string.IsNullOrEmpty(_connectivityHint);
             RefreshFooterCursor();
+            if (_footer != null) _footer.Invalidate();
         }
 
         /// <summary>

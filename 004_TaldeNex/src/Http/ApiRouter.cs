@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using Telrevio.Salon.Core.Api;
 using Telrevio.Salon.Core.Models;
@@ -251,6 +252,29 @@ namespace TaldeNex.Http
             }
         }
 
+        /// <summary>
+        /// Las comandas de la nube nombran la cuenta por su id en la nube; una cuenta abierta en
+        /// este equipo se lista con su id local, así que se traduce para que el escritorio las junte.
+        /// </summary>
+        private void ProxyCloudOrdersGet(HttpListenerRequest request, HttpListenerResponse response, string pathWithQuery)
+        {
+            try
+            {
+                var root = JsonHelper.ParseObject(_auth.ProxyGet(pathWithQuery, HttpResponseWriter.GetBearerToken(request)));
+                foreach (var order in JsonHelper.GetList(root, "orders").OfType<Dictionary<string, object>>())
+                {
+                    var localId = _store.ResolveLocalIdFromCloudId(JsonHelper.GetString(order, "tableSessionId"));
+                    if (!string.IsNullOrEmpty(localId))
+                        order["tableSessionId"] = localId;
+                }
+                HttpResponseWriter.WriteJson(response, 200, JsonHelper.Serialize(root));
+            }
+            catch (ApiException ex)
+            {
+                HttpResponseWriter.WriteError(response, ex.StatusCode > 0 ? ex.StatusCode : 502, ex.Message);
+            }
+        }
+
         private void ProxyCloudBinaryGet(HttpListenerRequest request, HttpListenerResponse response, string pathWithQuery)
         {
             try
@@ -478,10 +502,26 @@ namespace TaldeNex.Http
                 {
                     // Terminal válido en cloud pero aún no sincronizado al SQLite local
                 }
+                // Una PC registrada acá tiene id local: la nube la conoce por el id mapeado al subir
+                // la caja, o todavía no la conoce y responde este servidor.
                 if (HasCloudApi())
                 {
-                    ProxyCloudPost(request, response, path);
-                    return true;
+                    try
+                    {
+                        var cloudId = _store.ResolveSyncId(terminalId) ?? terminalId;
+                        HttpResponseWriter.WriteJson(response, 200, _auth.ProxyPost(
+                            path.Replace("terminals/" + terminalId + "/", "terminals/" + cloudId + "/"),
+                            HttpResponseWriter.GetBearerToken(request), HttpResponseWriter.ReadBody(request)));
+                        return true;
+                    }
+                    catch (ApiException ex)
+                    {
+                        if (!_store.TerminalExists(terminalId))
+                        {
+                            HttpResponseWriter.WriteError(response, ex.StatusCode > 0 ? ex.StatusCode : 502, ex.Message);
+                            return true;
+                        }
+                    }
                 }
                 HttpResponseWriter.WriteJson(response, 200, _floor.PingTerminal(restaurantId, terminalId));
                 return true;

@@ -387,7 +387,8 @@ namespace TaldeNex.Services
                     { "openingFloat", openingFloat },
                     { "expectedCash", openingFloat },
                     { "openedAt", DateTime.UtcNow.ToString("o") },
-                    { "terminalId", terminalId }
+                    { "terminalId", terminalId },
+                    { "terminalName", _store.GetTerminalName(terminalId) }
                 };
 
                 _store.InsertCashRegister(restaurantId, row);
