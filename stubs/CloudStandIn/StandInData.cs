@@ -36,6 +36,8 @@ internal sealed class StandInData
             var seedOrders = J.L(r, "orders");
             var seedSessions = J.L(r, "sessions");
             foreach (var key in new[] { "terminals", "drivers", "deliveryZones", "modifierGroups" }) r[key] = J.L(r, key);
+            // A seeded driver with no isAvailable is free when active, as a created one is.
+            foreach (var d in Rows(r, "drivers").Where(d => !d.ContainsKey("isAvailable"))) d["isAvailable"] = J.B(d, "isActive") != false;
             foreach (var key in new[] { "orders", "sessions", "cashRegisters", "documents" }) r[key] = new List<object>();
             r["seq"] = new Dictionary<string, int>();
             // Seeded orders and sessions go through the same code as the live calls.
@@ -630,7 +632,10 @@ internal sealed class StandInData
         return new D { ["order"] = o };
     }
 
-    /// <summary>Assigns a driver (who is then busy); a salon dispatch also sends the order out (ON_THE_WAY).</summary>
+    /// <summary>
+    /// Assigns a driver (who is then busy); a salon dispatch also sends the order out (ON_THE_WAY) and, given a
+    /// payment method, records the payment collected on dispatch.
+    /// </summary>
     public D Dispatch(D r, string orderId, string driverId, string paymentMethod, bool salon)
     {
         var o = Order(r, orderId);
@@ -640,7 +645,7 @@ internal sealed class StandInData
         o["driverName"] = d["name"];
         d["isAvailable"] = false;
         if (salon) o["status"] = "ON_THE_WAY";
-        if (!string.IsNullOrEmpty(paymentMethod)) o["paymentMethod"] = Pm(paymentMethod);
+        if (!string.IsNullOrEmpty(paymentMethod)) MarkOrderPaid(r, orderId, paymentMethod);
         return new D { ["order"] = o };
     }
 

@@ -21,7 +21,6 @@ namespace WelveNor.Forms
         private ComboBox _paymentMethod;
         private readonly TelrevioButton _confirmButton;
         private readonly TelrevioMetaLine _driversHint;
-        private readonly Panel _quickAddPanel;
         private readonly TextBox _quickName;
         private readonly TextBox _quickPhone;
         private readonly TelrevioButton _quickAddBtn;
@@ -63,23 +62,17 @@ namespace WelveNor.Forms
 
             _driversHint = shell.Stack.AddMetaLine(TelrevioMetaTone.Warning);
 
-            // Quick-add panel.
-            _quickAddPanel = new Panel { AutoSize = true, Dock = DockStyle.Top, Padding = new Padding(0, 0, 0, 8) };
-            _quickAddPanel.Controls.Add(new TelrevioHintLabel("Agregar repartidor (nombre + teléfono):") { Dock = DockStyle.Top });
+            // Quick-add: the stack places each part below the previous one.
+            shell.Stack.AddField(new TelrevioHintLabel("Agregar repartidor (nombre + teléfono):"));
             TelrevioFormField qn = new TelrevioFormField("NOMBRE", required: true);
             _quickName = qn.Input;
-            qn.Dock = DockStyle.Top;
-            qn.Margin = new Padding(0, 8, 0, 4);
-            _quickAddPanel.Controls.Add(qn);
+            shell.Stack.AddField(qn);
             TelrevioFormField qp = new TelrevioFormField("TELÉFONO", required: true);
             _quickPhone = qp.Input;
-            qp.Dock = DockStyle.Top;
-            qp.Margin = new Padding(0, 0, 0, 8);
-            _quickAddPanel.Controls.Add(qp);
+            shell.Stack.AddField(qp);
             _quickAddBtn = new TelrevioButton("Agregar repartidor", TelrevioButtonVariant.Primary) { Width = 200, Height = 36 };
             _quickAddBtn.Click += (s, e) => QuickAddDriver();
-            _quickAddPanel.Controls.Add(_quickAddBtn);
-            shell.Stack.AddField(_quickAddPanel);
+            shell.Stack.AddField(_quickAddBtn);
 
             if (_requiresPayment)
             {
@@ -192,7 +185,8 @@ namespace WelveNor.Forms
         /// </summary>
         private void OnDialogKeyDown(object sender, KeyEventArgs e)
         {
-            if (!_requiresPayment || _paymentMethod == null) return;
+            // Digits typed into the quick-add name or phone stay there.
+            if (!_requiresPayment || _paymentMethod == null || _quickName.Focused || _quickPhone.Focused) return;
             if (e.KeyCode >= Keys.D1 && e.KeyCode <= Keys.D5)
             {
                 // Maps keys to list positions: D1 gives 0 and D5 gives 4. The check below keeps a

@@ -111,8 +111,8 @@ namespace WelveNor.Ui
             set
             {
                 _active = value;
-                // Invalidates children too, because the ring is painted over the whole control
-                // including the area they cover.
+                // The children fill the control, so the ring gets a 3-pixel margin to show in.
+                Padding = value ? new Padding(3) : Padding.Empty;
                 Invalidate(true);
             }
         }

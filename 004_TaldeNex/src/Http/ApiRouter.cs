@@ -132,7 +132,7 @@ namespace TaldeNex.Http
                 {
                     var ordersPath = path + (request.Url.Query ?? string.Empty);
                     if (method == "GET")
-                        ProxyCloudGet(request, response, ordersPath);
+                        ProxyCloudOrdersGet(request, response, ordersPath);
                     else if (method == "PATCH")
                         ProxyCloudPatch(request, response, ordersPath);
                     else if (method == "POST")

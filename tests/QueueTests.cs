@@ -1,0 +1,216 @@
+// Domicilio / Mostrador queues as the main window joins them (SalonForm.Queues.cs): focus mode,
+// queue contents, the queue actions' Core calls and the phone delivery order typed at the keyboard.
+// Runs against TaldeNex + the cloud stand-in (TaldeNexFixture).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Telrevio.Salon.Core.Api;
+using Telrevio.Salon.Core.Config;
+using Telrevio.Salon.Core.Models;
+using Telrevio.Salon.Core.Storage;
+using Telrevio.Salon.Print;
+using WelveNor.Forms;
+using WelveNor.Ui;
+using Xunit;
+
+public class QueueTests : IClassFixture<TaldeNexFixture>
+{
+    private const string Rid = TaldeNexFixture.Rid;
+    private readonly TaldeNexFixture _f;
+
+    public QueueTests(TaldeNexFixture f)
+    {
+        _f = f;
+        TaldeNexFixture.Until(() => _f.Client().Get("/api/restaurants/" + Rid + "/floor/desktop-bootstrap"),
+            j => j.Contains("\"tableId\":\"t-s4\""));
+    }
+
+    [Fact]
+    public void Modes_follow_and_a_table_opened_here_shows_once_in_Mostrador_and_loads_its_account()
+    {
+        // Table 2 opened at TaldeNex (local id); its kitchen order comes back from the cloud.
+        var floor = new FloorApi(_f.Client(), Rid);
+        var session = floor.OpenSession("t-s2", 2, "Diego");
+        floor.AddItems(session.Id, "d-empanada", 1, true);
+        LocalSyncStatusInfo status;
+        LocalSyncApi.TryPushNow(_f.Client(), out status);
+        TaldeNexFixture.Until(() => new OrdersApi(_f.Client(), Rid).ListOrders(120),
+            list => list.Any(o => o.TableNumber == "2"));
+
+        WithSalon(salon =>
+        {
+            var queues = Find<SalonOrdersQueuePanelControl>(salon).ToList();
+            Find<SalonOperationWidgetControl>(salon).Single().Mode = SalonOperationMode.Counter;
+            Assert.Equal(SalonOperationMode.Counter, Find<SalonKeyboardHintsBarControl>(salon).Single().Mode);
+            Assert.True(queues[1].Active);
+            Assert.False(queues[0].Active);
+
+            // Counter order 1002 and the accounts of tables 4 and 2: table 2's kitchen order is
+            // not a row of its own.
+            Assert.Equal(3, queues[1].Count);
+            Assert.True(queues[1].SelectByNumber("2"));
+            Assert.StartsWith("Mesa 2", Find<SalonFloatingWidget>(salon).Single(w => w.Key == "session").Header.Subtitle);
+        });
+    }
+
+    [Fact]
+    public void Queue_actions_change_the_order_assign_a_driver_print_the_slip_and_cancel()
+    {
+        var client = _f.Client();
+        var floor = new FloorApi(client, Rid);
+        var orders = new OrdersApi(client, Rid);
+        var delivery = new DeliveryApi(client, Rid);
+        string id = NewPhoneOrder(floor, "Alsina 100");
+
+        // F3
+        Assert.Equal("READY", orders.UpdateStatus(id, "READY").Status);
+
+        // F7: the order's slip to a TCP printer.
+        var order = orders.ListOrders(120).Single(o => o.Id == id);
+        var sink = new TcpListener(IPAddress.Loopback, 0);
+        sink.Start();
+        try
+        {
+            var config = new PrintConfig { Enabled = true, PrinterMode = "tcp", PrinterHost = "127.0.0.1", PrinterPort = ((IPEndPoint)sink.LocalEndpoint).Port };
+            PrintDispatcher.Send(config, FloorPrintTemplates.BuildComanda(FloorPrintTemplates.FromOrder(order, null), config.PaperWidth), true);
+            using (var received = sink.AcceptTcpClient())
+            {
+                var text = Encoding.GetEncoding(28591).GetString(ReadAll(received.GetStream()));
+                Assert.Contains("DOMICILIO", text);
+                Assert.Contains("Alsina 100", text);
+            }
+        }
+        finally
+        {
+            sink.Stop();
+        }
+
+        // F2: a quick-added driver takes it, the unpaid order is charged on dispatch.
+        var driver = delivery.CreateDriver("Nico Repartidor", "1140001234");
+        Assert.Equal("ON_THE_WAY", orders.DispatchDeliveryFromSalon(id, driver.Id, "cash").Status);
+        Assert.Equal("PAID", orders.ListOrders(120).Single(o => o.Id == id).PaymentStatus);
+        Assert.False(delivery.ListDrivers(true).Single(d => d.Id == driver.Id).IsAvailable);
+
+        // F11
+        string other = NewPhoneOrder(floor, "Alsina 200");
+        floor.CancelSalonDeliveryOrder(other);
+        Assert.Equal("CANCELLED", orders.ListOrders(120).Single(o => o.Id == other).Status);
+    }
+
+    [Fact]
+    public void A_phone_order_typed_in_Domicilio_is_created_with_its_zone_and_takes_dishes()
+    {
+        WithSalon(salon =>
+        {
+            var handle = typeof(SalonForm).GetMethod("HandleQueueKey", BindingFlags.Instance | BindingFlags.NonPublic);
+            Action<Keys> key = k => Assert.True((bool)handle.Invoke(salon, new object[] { k }));
+            Action<string> type = text =>
+            {
+                foreach (char c in text)
+                    key(char.IsDigit(c) ? Keys.D0 + (c - '0') : c == ' ' ? Keys.Space : c == '.' ? Keys.OemPeriod
+                        : (Keys.A + (char.ToUpperInvariant(c) - 'A')) | (char.IsUpper(c) ? Keys.Shift : Keys.None));
+            };
+            var queues = Find<SalonOrdersQueuePanelControl>(salon).ToList();
+            int before = queues[0].Count;
+            Find<SalonOperationWidgetControl>(salon).Single().Mode = SalonOperationMode.Delivery;
+
+            // * + Enter, address (zone found by the quote), phone, name, payment 3.
+            key(Keys.Enter);
+            type("Av. Belgrano 990");
+            key(Keys.Enter);
+            type("1155550404");
+            key(Keys.Enter);
+            type("Ana Test");
+            key(Keys.Enter);
+            key(Keys.D3);
+            Pump(() => queues[0].Count == before + 1);
+            Assert.Equal("Pedido domicilio salón", Find<SalonFloatingWidget>(salon).Single(w => w.Key == "session").Header.Subtitle);
+
+            // A dish tile of the menu adds the dish and sends it to the kitchen.
+            var tile = Find<TelrevioDishTile>(salon).First(t => ((MenuDishInfo)t.Tag).Name == "Agua sin gas");
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tile, new object[] { EventArgs.Empty });
+            var order = new OrdersApi(_f.Client(), Rid).ListOrders(120).Single(o => o.CustomerName == "Ana Test");
+            Assert.Equal("Av. Belgrano 990", order.DeliveryAddress);
+            Assert.Equal(1500m, order.DeliveryFee);
+            Assert.Single(order.Items);
+            Assert.Equal("PREPARING", order.Status);
+            Assert.Equal(order.Id, queues[0].SelectedOrder.Id);
+        });
+    }
+
+    private static string NewPhoneOrder(FloorApi floor, string address)
+    {
+        var root = JsonHelper.ParseObject(floor.CreateSalonDeliveryOrder("1144440000", address, "Test", "cash", null));
+        return JsonHelper.GetString(JsonHelper.GetObject(root, "order"), "id");
+    }
+
+    private static byte[] ReadAll(NetworkStream stream)
+    {
+        var buffer = new List<byte>();
+        var chunk = new byte[4096];
+        int n;
+        while ((n = stream.Read(chunk, 0, chunk.Length)) > 0)
+            buffer.AddRange(chunk.Take(n));
+        return buffer.ToArray();
+    }
+
+    /// <summary>SalonForm logged in and loaded as the startup window builds it.</summary>
+    private void WithSalon(Action<SalonForm> test)
+    {
+        var login = _f.Login;
+        var auth = new AuthSession
+        {
+            Token = login.AccessToken,
+            UserId = login.UserId,
+            UserName = login.UserName,
+            RestaurantId = login.RestaurantId,
+            RestaurantSlug = login.RestaurantSlug,
+            ServerBaseUrl = _f.BaseUrl
+        };
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try
+        {
+            using (var salon = new SalonForm(auth))
+            {
+                var completed = false;
+                salon.InitialLoadCompleted += (s, e) => completed = true;
+                salon.BeginInitialLoad();
+                Pump(() => completed);
+                Assert.True(completed);
+                test(salon);
+            }
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+    }
+
+    private static void Pump(Func<bool> done)
+    {
+        var end = DateTime.UtcNow.AddSeconds(20);
+        while (!done() && DateTime.UtcNow < end)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+    }
+
+    private static IEnumerable<T> Find<T>(Control root) where T : Control
+    {
+        foreach (Control c in root.Controls)
+        {
+            if (c is T match)
+                yield return match;
+            foreach (var inner in Find<T>(c))
+                yield return inner;
+        }
+    }
+}
