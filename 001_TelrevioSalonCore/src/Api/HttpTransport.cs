@@ -23,6 +23,10 @@ namespace Telrevio.Salon.Core.Api
                         SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls;
                     ServicePointManager.Expect100Continue = false;
                     if (ServicePointManager.DefaultConnectionLimit < 10) ServicePointManager.DefaultConnectionLimit = 10;
+                    // The local server (HttpListener under Mono) drops a kept-alive connection after
+                    // 15 s idle, the same period as the salon's refresh timers; a request sent on it
+                    // at that moment gets no response. Idle connections are let go earlier here.
+                    ServicePointManager.MaxServicePointIdleTime = 10000;
                 }
                 catch (Exception)
                 {

@@ -128,6 +128,12 @@ namespace WelveNor.Forms
             main.Controls.Add(_offlineBanner);
             Controls.Add(main);
             Controls.Add(_sidebar);
+            WireCash();
+            WireStatus();
+            WireSession();
+            WireKeyboard();
+            WireTables();
+            WireQueues();
         }
 
         /// <summary>Arranca la primera carga; termina con InitialLoadCompleted o InitialLoadFailed.</summary>
@@ -164,17 +170,19 @@ namespace WelveNor.Forms
         /// <summary>
         /// Corre en el hilo de fondo. El bootstrap del servidor local no trae pedidos: salen de la
         /// lista de pedidos, y si ésta falla (nube caída) las colas quedan vacías sin frenar el salón.
+        /// Un 401 (la nube rechaza el token) sí corta la carga: la sesión expiró.
         /// </summary>
         private DesktopBootstrapData FetchData()
         {
-            var data = _floorApi.FetchDesktopBootstrap();
+            var data = FetchBootstrapOrCache();
+            RefreshFiscalConfig();
             if (data.Orders == null || data.Orders.Count == 0)
             {
                 try
                 {
                     data.Orders = _ordersApi.ListOrders(120);
                 }
-                catch (ApiException)
+                catch (ApiException ex) when (ex.StatusCode != 401)
                 {
                 }
             }
@@ -269,16 +277,22 @@ namespace WelveNor.Forms
                 areas.Sum(a => a.Tables != null ? a.Tables.Count : 0),
                 _deliveryQueue.Count,
                 _counterQueue.Count);
-            _offline.ReplaceSnapshotFromLive(areas, data.Menu, sessions, data.CashRegister);
+            if (!_loadedFromCache)
+                _offline.ReplaceSnapshotFromLive(areas, data.Menu, sessions, data.CashRegister);
             UpdateContextBar();
         }
 
-        /// <summary>Mesa ocupada: su cuenta se carga en el widget Cuenta.</summary>
+        /// <summary>Mesa ocupada: su cuenta se carga en el widget Cuenta; la libre se abre (OpenTable).</summary>
         private void OnTableSelected(TableInfo table)
         {
             TableSessionInfo session;
-            if (table == null || !_sessionsByTable.TryGetValue(table.Id ?? string.Empty, out session))
+            if (table == null)
                 return;
+            if (!_sessionsByTable.TryGetValue(table.Id ?? string.Empty, out session))
+            {
+                OpenTable(table);
+                return;
+            }
 
             _selectedTableId = table.Id;
             _workspace.LoadSession(session.Id);

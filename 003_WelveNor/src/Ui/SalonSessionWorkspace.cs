@@ -392,6 +392,8 @@ namespace WelveNor.Ui
             _sessionEmpty.Visible = true;
             _menuBody.Visible = false;
             _menuBody.Dishes.Clear();
+            // The tiles are gone, so the next render must rebuild them even for the same dishes.
+            _visibleDishesFingerprint = string.Empty;
             _visibleDishes.Clear();
             _focusedDishIndex = 0;
             _menuEmpty.Visible = true;
@@ -440,6 +442,8 @@ namespace WelveNor.Ui
             _itemsPanel.Visible = false;
             _sessionHeader.Visible = true;
             _sessionHeader.BindDeliveryOrder(label ?? "Domicilio salón");
+            if (_sessionPanelHead != null)
+                _sessionPanelHead.Subtitle = GetCuentaColumnSubtitle();
             _sessionFooter.Visible = false;
             _actionBar.Visible = true;
             _actionBar.BindDeliveryMode();
@@ -635,13 +639,17 @@ namespace WelveNor.Ui
                 var selectedIds = GetSelectedUnpaidItemIds();
                 if (selectedIds.Count == 0)
                     selectedIds = null;
+                var pendingBefore = new HashSet<string>((_detail?.Items ?? new List<TableSessionItemInfo>())
+                    .Where(i => i.IsPendingKitchen).Select(i => i.Id), StringComparer.OrdinalIgnoreCase);
                 var result = _offline != null
                     ? _offline.SendToKitchen(_sessionId, selectedIds)
                     : _floor.SendToKitchen(_sessionId, selectedIds);
                 _detail = result.Session;
                 BindItems();
                 RaiseSessionUpdated();
-                TryPrintComanda(result);
+                // The slip lists the items this send moved from pending to the kitchen.
+                TryPrintComanda(result, (result.Session.Items ?? new List<TableSessionItemInfo>())
+                    .Where(i => pendingBefore.Contains(i.Id) && !i.IsPendingKitchen).ToList());
             }
             catch (Exception ex)
             {
@@ -1230,16 +1238,6 @@ namespace WelveNor.Ui
                 FloorPrintTemplates.FromSession(result.Session, _restaurantName, result.OrderNumber ?? result.Session.SessionNumber, items),
                 _printConfig.PaperWidth);
             SalonPrintHelper.TrySend(_owner, _printConfig, bytes, true, _openPrintSettings, ReportPrintSuccess);
-        }
-
-        private void TryPrintComanda(SendKitchenResult result)
-        {
-            // The slip lists only items still marked pending in the returned session; if none
-            // remain, it falls back to all items.
-            var pending = (result.Session.Items ?? new List<TableSessionItemInfo>())
-                .Where(i => !i.IsPaid && i.IsPendingKitchen)
-                .ToList();
-            TryPrintComanda(result, pending.Count > 0 ? pending : result.Session.Items);
         }
 
         private void TryPrintTicket(CloseSessionPreview preview, string paymentMethod, IList<string> itemIds, bool partial, string fiscalDocumentType)
