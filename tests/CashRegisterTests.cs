@@ -112,7 +112,7 @@ internal static class SalonRun
         };
     }
 
-    /// <summary>Loaded SalonForm on a WinForms context; the desktop settings file is put back afterwards.</summary>
+    /// <summary>Loaded SalonForm on a WinForms context, update prompt dismissed; the desktop settings file is put back afterwards.</summary>
     public static void With(string baseUrl, Action<SalonForm> run)
     {
         var settings = Path.Combine(DesktopConfig.ConfigDirectory, "settings.json");
@@ -121,6 +121,9 @@ internal static class SalonRun
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         try
         {
+            // The stand-in offers a newer release; its prompt would block a shown window.
+            var latest = JsonHelper.ParseObject(new TelrevioApiClient(baseUrl).Get("/api/public/desktop/latest"));
+            DesktopSettingsStore.SaveDismissedUpdateVersion(JsonHelper.GetString(latest, "version"));
             using (var salon = new SalonForm(Auth(baseUrl)))
             {
                 var done = false;

@@ -57,7 +57,6 @@ public class KeyboardKioskTests : IClassFixture<TaldeNexFixture>
     {
         SalonRun.With(_f.BaseUrl, salon =>
         {
-            DismissUpdate();
             salon.Show();
             SalonRun.Key(salon, Keys.D4);
             SalonRun.Key(salon, Keys.Enter);
@@ -84,7 +83,6 @@ public class KeyboardKioskTests : IClassFixture<TaldeNexFixture>
         {
             var offline = SalonRun.Field<SalonOfflineCoordinator>(salon, "_offline");
             Func<CashRegisterSessionInfo> shown = () => SalonRun.Field<DesktopBootstrapData>(salon, "_data").CashRegister;
-            DismissUpdate();
             salon.Show();
             floor.OpenCashRegister(1000, null, null);
             SalonRun.Key(salon, Keys.F6);
@@ -116,7 +114,6 @@ public class KeyboardKioskTests : IClassFixture<TaldeNexFixture>
             apply.Invoke(null, new object[] { new[] { "--no-kiosk", "--kiosk" } });
             Assert.True(DesktopSettingsStore.LoadKioskModeEnabled());
 
-            DismissUpdate();
             salon.Show();
             Assert.Equal(FormBorderStyle.None, salon.FormBorderStyle);
             Assert.Equal(Screen.FromControl(salon).Bounds, salon.Bounds);
@@ -145,7 +142,6 @@ public class KeyboardKioskTests : IClassFixture<TaldeNexFixture>
         var lucia = users.Cast<IDictionary<string, object>>().Single(u => (string)u["email"] == "lucia@bodegon.test");
         SalonRun.With(_f.BaseUrl, unused =>
         {
-            DismissUpdate();
             using (var form = new LoginForm())
             {
                 form.Show();
@@ -175,13 +171,6 @@ public class KeyboardKioskTests : IClassFixture<TaldeNexFixture>
                 Assert.Same(SalonRun.Field<TelrevioFormField>(form, "_passwordField").Input, form.ActiveControl);
             }
         });
-    }
-
-    /// <summary>The stand-in offers a newer release; its prompt would block a shown window.</summary>
-    private void DismissUpdate()
-    {
-        var latest = JsonHelper.ParseObject(new TelrevioApiClient(_f.CloudUrl).Get("/api/public/desktop/latest"));
-        DesktopSettingsStore.SaveDismissedUpdateVersion(JsonHelper.GetString(latest, "version"));
     }
 
     private static void Click(Control control) =>
