@@ -1,17 +1,13 @@
 // Charging a table from the main window (TaldeNexFixture: TaldeNex + cloud stand-in on free ports):
 // F1, F12 and F5 go through the window's keys, the workspace, the offline coordinator and FloorApi;
-// dialogs and message boxes are answered by timers (SalonRun, in CashRegisterTests.cs); tickets go
+// dialogs and message boxes are answered by timers (SalonRun.cs); tickets go
 // to a raw TCP sink standing in for the thermal printer.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Windows.Forms;
 using Telrevio.Salon.Core.Api;
-using Telrevio.Salon.Core.Config;
 using Telrevio.Salon.Core.Models;
 using Telrevio.Salon.Core.Session;
 using WelveNor.Forms;
@@ -25,8 +21,7 @@ public class ChargingTests : IClassFixture<TaldeNexFixture>
     public ChargingTests(TaldeNexFixture f)
     {
         _f = f;
-        TaldeNexFixture.Until(() => _f.Client().Get("/api/restaurants/r-centro/floor/desktop-bootstrap"),
-            j => j.Contains("t-p22") && j.Contains("d-flan"));
+        SalonRun.Bootstrap(_f, j => j.Contains("t-p22") && j.Contains("d-flan"));
     }
 
     private FloorApi Floor => new FloorApi(_f.Client(), TaldeNexFixture.Rid);
@@ -40,14 +35,14 @@ public class ChargingTests : IClassFixture<TaldeNexFixture>
             var sink = Select(salon, "1");
             SalonRun.Key(salon, Keys.F1);
 
-            var ticket = Job(sink);
+            var ticket = sink.Next();
             Assert.Contains("Ticket interno", ticket);
             Assert.Contains("1x Milanesa napolitana", ticket);
             Assert.Contains("2x Vino tinto (copa)", ticket);
             Assert.Contains(MoneyFormat.Pesos(13950m), ticket); // 15.500 less 10 % cash
-            Assert.False(Workspace(salon).HasSession);
+            Assert.False(SalonRun.Workspace(salon).HasSession);
             Assert.DoesNotContain(Floor.ListActiveSessions(), s => s.Id == sid);
-            sink.Stop();
+            sink.Dispose();
         });
     }
 
@@ -71,21 +66,21 @@ public class ChargingTests : IClassFixture<TaldeNexFixture>
                 SalonRun.Key(salon, Keys.F12);
 
             Assert.StartsWith("FACTURA_B 0003-", boxes[0]);
-            Assert.Contains("Factura B", Job(sink));
+            Assert.Contains("Factura B", sink.Next());
             Assert.StartsWith("%PDF", File.ReadAllText(pdf));
             Assert.DoesNotContain(Floor.ListActiveSessions(), s => s.Id == sid);
 
             // A restaurant whose default is Factura A: F12 refuses and the table stays open.
             SalonRun.Pump(() => SalonRun.Field<object>(salon, "_loadWorker") == null);
-            Select(salon, "20").Stop();
-            var ws = Workspace(salon);
+            Select(salon, "20").Dispose();
+            var ws = SalonRun.Workspace(salon);
             ws.SetFiscalConfig(new Dictionary<string, object> { { "enabled", true }, { "defaultDocumentType", "FACTURA_A" } });
             boxes.Clear();
             using (AnswerBoxes(boxes, text => "OK"))
                 SalonRun.Key(salon, Keys.F12);
             Assert.StartsWith("Factura A requiere CUIT", boxes.Single());
             Assert.True(ws.HasSession);
-            sink.Stop();
+            sink.Dispose();
         });
     }
 
@@ -96,7 +91,7 @@ public class ChargingTests : IClassFixture<TaldeNexFixture>
         SalonRun.With(_f.BaseUrl, salon =>
         {
             var sink = Select(salon, "3");
-            var ws = Workspace(salon);
+            var ws = SalonRun.Workspace(salon);
             var provoleta = ws.CurrentDetail.Items.Single(i => i.Name == "Provoleta").Id;
             SalonRun.Call(SalonRun.Field<SalonSessionItemsPanel>(ws, "_itemsPanel"), "ToggleCheck", provoleta);
 
@@ -138,13 +133,13 @@ public class ChargingTests : IClassFixture<TaldeNexFixture>
             Assert.Equal("Monotributo", iva);
             Assert.Equal(MoneyFormat.Pesos(12000m), hero); // debit: no discount, Provoleta left out
             Assert.StartsWith("FACTURA_A 0003-", boxes.Single());
-            var ticket = Job(sink);
+            var ticket = sink.Next();
             Assert.Contains("Factura A", ticket);
             Assert.Contains("2x Gaseosa 500 ml", ticket);
             Assert.DoesNotContain("Provoleta", ticket);
             Assert.True(ws.HasSession);
             Assert.Equal(new[] { "Provoleta" }, ws.CurrentDetail.Items.Where(i => !i.IsPaid).Select(i => i.Name));
-            sink.Stop();
+            sink.Dispose();
         });
     }
 
@@ -175,10 +170,10 @@ public class ChargingTests : IClassFixture<TaldeNexFixture>
             var parts = new[] { 7200m, 8550m, 4590m }.Select(MoneyFormat.Pesos).ToArray();
             Assert.Equal(parts, steps);
             foreach (var total in parts)
-                Assert.Contains(total, Job(sink));
-            Assert.False(Workspace(salon).HasSession);
+                Assert.Contains(total, sink.Next());
+            Assert.False(SalonRun.Workspace(salon).HasSession);
             Assert.DoesNotContain(Floor.ListActiveSessions(), s => s.Id == sid);
-            sink.Stop();
+            sink.Dispose();
         });
     }
 
@@ -192,33 +187,14 @@ public class ChargingTests : IClassFixture<TaldeNexFixture>
     }
 
     /// <summary>Selects busy table N as a click on the floor does; its tickets go to a new sink.</summary>
-    private static TcpListener Select(SalonForm salon, string number)
+    private static Sink Select(SalonForm salon, string number)
     {
         var table = SalonRun.Field<DesktopBootstrapData>(salon, "_data").Areas
             .SelectMany(a => a.Tables).Single(t => t.Number == number);
         SalonRun.Call(salon, "OnTableSelected", table);
-        var sink = new TcpListener(IPAddress.Loopback, 0);
-        sink.Start();
-        Workspace(salon).ConfigurePrinting(new PrintConfig
-        {
-            Enabled = true, PrinterMode = "tcp", PrinterHost = "127.0.0.1", PrinterPort = ((IPEndPoint)sink.LocalEndpoint).Port
-        }, "Bodegón");
+        var sink = new Sink();
+        SalonRun.Workspace(salon).ConfigurePrinting(sink.Config, "Bodegón");
         return sink;
-    }
-
-    private static SalonSessionWorkspace Workspace(SalonForm salon) => SalonRun.Field<SalonSessionWorkspace>(salon, "_workspace");
-
-    /// <summary>Next print job received by the sink, as Latin-1 text.</summary>
-    private static string Job(TcpListener sink)
-    {
-        var accept = sink.AcceptTcpClientAsync();
-        Assert.True(accept.Wait(5000), "no print job");
-        using (var client = accept.Result)
-        using (var buffer = new MemoryStream())
-        {
-            client.GetStream().CopyTo(buffer);
-            return Encoding.GetEncoding("ISO-8859-1").GetString(buffer.ToArray());
-        }
     }
 
     /// <summary>

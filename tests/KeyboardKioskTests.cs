@@ -1,6 +1,6 @@
 // Keyboard operation, refresh, kiosk mode and session expiry of the main window (TaldeNexFixture:
 // TaldeNex + cloud stand-in on free ports), driven through the window's own key handling and timers
-// (SalonRun, tests/CashRegisterTests.cs).
+// (tests/SalonRun.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,7 +23,7 @@ public class KeyboardKioskTests : IClassFixture<TaldeNexFixture>
     public KeyboardKioskTests(TaldeNexFixture f)
     {
         _f = f;
-        TaldeNexFixture.Until(() => _f.Client().Get("/api/restaurants/r-centro/floor/desktop-bootstrap"), j => j.Contains("\"tableId\":\"t-s4\""));
+        SalonRun.Bootstrap(_f, j => j.Contains("\"tableId\":\"t-s4\""));
     }
 
     [Fact]
@@ -34,7 +34,7 @@ public class KeyboardKioskTests : IClassFixture<TaldeNexFixture>
             var hints = SalonRun.Field<SalonKeyboardHintsBarControl>(salon, "_hintsBar");
             var pad = SalonRun.Field<SalonOperationWidgetControl>(salon, "_operation");
             SalonRun.Key(salon, Keys.D4);
-            Click(SalonRun.Find<TelrevioButton>(pad).Single(b => b.Text == "2"));
+            SalonRun.Click(SalonRun.Find<TelrevioButton>(pad).Single(b => b.Text == "2"));
             Assert.Equal("42", hints.Buffer);
             Assert.Equal("42", pad.Buffer);
             SalonRun.Key(salon, Keys.Back);
@@ -132,12 +132,7 @@ public class KeyboardKioskTests : IClassFixture<TaldeNexFixture>
     public void A_401_from_TaldeNex_closes_the_salon_as_expired_and_the_login_comes_back_with_the_password_focused()
     {
         // A user the cloud deactivates while the salon is open: TaldeNex passes on the cloud's 401.
-        var login = new TelrevioApiClient(_f.CloudUrl).Login("lucia@bodegon.test", "mozo123");
-        var auth = new AuthSession
-        {
-            Token = login.AccessToken, UserId = login.UserId, UserName = login.UserName, UserEmail = login.UserEmail,
-            RestaurantId = login.RestaurantId, RestaurantSlug = login.RestaurantSlug, ServerBaseUrl = _f.BaseUrl
-        };
+        var auth = SalonRun.Auth(new TelrevioApiClient(_f.CloudUrl).Login("lucia@bodegon.test", "mozo123"), _f.BaseUrl);
         var users = SalonRun.Field<List<object>>(SalonRun.Field<object>(_f.Cloud, "_data"), "_users");
         var lucia = users.Cast<IDictionary<string, object>>().Single(u => (string)u["email"] == "lucia@bodegon.test");
         SalonRun.With(_f.BaseUrl, unused =>
@@ -172,7 +167,4 @@ public class KeyboardKioskTests : IClassFixture<TaldeNexFixture>
             }
         });
     }
-
-    private static void Click(Control control) =>
-        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
 }

@@ -2,18 +2,11 @@
 // queue contents, the queue actions' Core calls and the phone delivery order typed at the keyboard.
 // Runs against TaldeNex + the cloud stand-in (TaldeNexFixture).
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using Telrevio.Salon.Core.Api;
-using Telrevio.Salon.Core.Config;
 using Telrevio.Salon.Core.Models;
-using Telrevio.Salon.Core.Storage;
 using Telrevio.Salon.Print;
 using WelveNor.Forms;
 using WelveNor.Ui;
@@ -27,8 +20,7 @@ public class QueueTests : IClassFixture<TaldeNexFixture>
     public QueueTests(TaldeNexFixture f)
     {
         _f = f;
-        TaldeNexFixture.Until(() => _f.Client().Get("/api/restaurants/" + Rid + "/floor/desktop-bootstrap"),
-            j => j.Contains("\"tableId\":\"t-s4\""));
+        SalonRun.Bootstrap(_f, j => j.Contains("\"tableId\":\"t-s4\""));
     }
 
     [Fact]
@@ -43,11 +35,11 @@ public class QueueTests : IClassFixture<TaldeNexFixture>
         TaldeNexFixture.Until(() => new OrdersApi(_f.Client(), Rid).ListOrders(120),
             list => list.Any(o => o.TableNumber == "2"));
 
-        WithSalon(salon =>
+        SalonRun.With(_f.BaseUrl, salon =>
         {
-            var queues = Find<SalonOrdersQueuePanelControl>(salon).ToList();
-            Find<SalonOperationWidgetControl>(salon).Single().Mode = SalonOperationMode.Counter;
-            Assert.Equal(SalonOperationMode.Counter, Find<SalonKeyboardHintsBarControl>(salon).Single().Mode);
+            var queues = SalonRun.Find<SalonOrdersQueuePanelControl>(salon).ToList();
+            SalonRun.Find<SalonOperationWidgetControl>(salon).Single().Mode = SalonOperationMode.Counter;
+            Assert.Equal(SalonOperationMode.Counter, SalonRun.Find<SalonKeyboardHintsBarControl>(salon).Single().Mode);
             Assert.True(queues[1].Active);
             Assert.False(queues[0].Active);
 
@@ -55,7 +47,7 @@ public class QueueTests : IClassFixture<TaldeNexFixture>
             // not a row of its own.
             Assert.Equal(3, queues[1].Count);
             Assert.True(queues[1].SelectByNumber("2"));
-            Assert.StartsWith("Mesa 2", Find<SalonFloatingWidget>(salon).Single(w => w.Key == "session").Header.Subtitle);
+            Assert.StartsWith("Mesa 2", SalonRun.Find<SalonFloatingWidget>(salon).Single(w => w.Key == "session").Header.Subtitle);
         });
     }
 
@@ -73,22 +65,13 @@ public class QueueTests : IClassFixture<TaldeNexFixture>
 
         // F7: the order's slip to a TCP printer.
         var order = orders.ListOrders(120).Single(o => o.Id == id);
-        var sink = new TcpListener(IPAddress.Loopback, 0);
-        sink.Start();
-        try
+        using (var sink = new Sink())
         {
-            var config = new PrintConfig { Enabled = true, PrinterMode = "tcp", PrinterHost = "127.0.0.1", PrinterPort = ((IPEndPoint)sink.LocalEndpoint).Port };
+            var config = sink.Config;
             PrintDispatcher.Send(config, FloorPrintTemplates.BuildComanda(FloorPrintTemplates.FromOrder(order, null), config.PaperWidth), true);
-            using (var received = sink.AcceptTcpClient())
-            {
-                var text = Encoding.GetEncoding(28591).GetString(ReadAll(received.GetStream()));
-                Assert.Contains("DOMICILIO", text);
-                Assert.Contains("Alsina 100", text);
-            }
-        }
-        finally
-        {
-            sink.Stop();
+            var text = sink.Next();
+            Assert.Contains("DOMICILIO", text);
+            Assert.Contains("Alsina 100", text);
         }
 
         // F2: a quick-added driver takes it, the unpaid order is charged on dispatch.
@@ -106,7 +89,7 @@ public class QueueTests : IClassFixture<TaldeNexFixture>
     [Fact]
     public void A_phone_order_typed_in_Domicilio_is_created_with_its_zone_and_takes_dishes()
     {
-        WithSalon(salon =>
+        SalonRun.With(_f.BaseUrl, salon =>
         {
             var handle = typeof(SalonForm).GetMethod("HandleQueueKey", BindingFlags.Instance | BindingFlags.NonPublic);
             Action<Keys> key = k => Assert.True((bool)handle.Invoke(salon, new object[] { k }));
@@ -116,9 +99,9 @@ public class QueueTests : IClassFixture<TaldeNexFixture>
                     key(char.IsDigit(c) ? Keys.D0 + (c - '0') : c == ' ' ? Keys.Space : c == '.' ? Keys.OemPeriod
                         : (Keys.A + (char.ToUpperInvariant(c) - 'A')) | (char.IsUpper(c) ? Keys.Shift : Keys.None));
             };
-            var queues = Find<SalonOrdersQueuePanelControl>(salon).ToList();
+            var queues = SalonRun.Find<SalonOrdersQueuePanelControl>(salon).ToList();
             int before = queues[0].Count;
-            Find<SalonOperationWidgetControl>(salon).Single().Mode = SalonOperationMode.Delivery;
+            SalonRun.Find<SalonOperationWidgetControl>(salon).Single().Mode = SalonOperationMode.Delivery;
 
             // * + Enter, address (zone found by the quote), phone, name, payment 3.
             key(Keys.Enter);
@@ -129,12 +112,12 @@ public class QueueTests : IClassFixture<TaldeNexFixture>
             type("Ana Test");
             key(Keys.Enter);
             key(Keys.D3);
-            Pump(() => queues[0].Count == before + 1);
-            Assert.Equal("Pedido domicilio salón", Find<SalonFloatingWidget>(salon).Single(w => w.Key == "session").Header.Subtitle);
+            SalonRun.Pump(() => queues[0].Count == before + 1);
+            Assert.Equal("Pedido domicilio salón", SalonRun.Find<SalonFloatingWidget>(salon).Single(w => w.Key == "session").Header.Subtitle);
 
             // A dish tile of the menu adds the dish and sends it to the kitchen.
-            var tile = Find<TelrevioDishTile>(salon).First(t => ((MenuDishInfo)t.Tag).Name == "Agua sin gas");
-            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tile, new object[] { EventArgs.Empty });
+            var tile = SalonRun.Find<TelrevioDishTile>(salon).First(t => ((MenuDishInfo)t.Tag).Name == "Agua sin gas");
+            SalonRun.Click(tile);
             var order = new OrdersApi(_f.Client(), Rid).ListOrders(120).Single(o => o.CustomerName == "Ana Test");
             Assert.Equal("Av. Belgrano 990", order.DeliveryAddress);
             Assert.Equal(1500m, order.DeliveryFee);
@@ -148,69 +131,5 @@ public class QueueTests : IClassFixture<TaldeNexFixture>
     {
         var root = JsonHelper.ParseObject(floor.CreateSalonDeliveryOrder("1144440000", address, "Test", "cash", null));
         return JsonHelper.GetString(JsonHelper.GetObject(root, "order"), "id");
-    }
-
-    private static byte[] ReadAll(NetworkStream stream)
-    {
-        var buffer = new List<byte>();
-        var chunk = new byte[4096];
-        int n;
-        while ((n = stream.Read(chunk, 0, chunk.Length)) > 0)
-            buffer.AddRange(chunk.Take(n));
-        return buffer.ToArray();
-    }
-
-    /// <summary>SalonForm logged in and loaded as the startup window builds it.</summary>
-    private void WithSalon(Action<SalonForm> test)
-    {
-        var login = _f.Login;
-        var auth = new AuthSession
-        {
-            Token = login.AccessToken,
-            UserId = login.UserId,
-            UserName = login.UserName,
-            RestaurantId = login.RestaurantId,
-            RestaurantSlug = login.RestaurantSlug,
-            ServerBaseUrl = _f.BaseUrl
-        };
-        var previous = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        try
-        {
-            using (var salon = new SalonForm(auth))
-            {
-                var completed = false;
-                salon.InitialLoadCompleted += (s, e) => completed = true;
-                salon.BeginInitialLoad();
-                Pump(() => completed);
-                Assert.True(completed);
-                test(salon);
-            }
-        }
-        finally
-        {
-            SynchronizationContext.SetSynchronizationContext(previous);
-        }
-    }
-
-    private static void Pump(Func<bool> done)
-    {
-        var end = DateTime.UtcNow.AddSeconds(20);
-        while (!done() && DateTime.UtcNow < end)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-    }
-
-    private static IEnumerable<T> Find<T>(Control root) where T : Control
-    {
-        foreach (Control c in root.Controls)
-        {
-            if (c is T match)
-                yield return match;
-            foreach (var inner in Find<T>(c))
-                yield return inner;
-        }
     }
 }

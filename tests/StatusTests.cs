@@ -27,7 +27,7 @@ public class StatusTests : IClassFixture<TaldeNexFixture>
         // Each test starts with no offline snapshot or queue for the restaurant.
         var offline = Path.Combine(DesktopConfig.ConfigDirectory, "offline", TaldeNexFixture.Rid);
         if (Directory.Exists(offline)) Directory.Delete(offline, true);
-        TaldeNexFixture.Until(() => _f.Client().Get("/api/restaurants/r-centro/floor/desktop-bootstrap"), j => j.Contains("t-s6"));
+        SalonRun.Bootstrap(_f, j => j.Contains("t-s6"));
     }
 
     [Fact]

@@ -1,17 +1,11 @@
 // Table service from the main window (TaldeNexFixture: TaldeNex + cloud stand-in on free ports):
 // the window's own key handling opens the real dialogs, which a timer answers (SalonRun, in
-// CashRegisterTests.cs); comandas go to a raw TCP sink standing in for the thermal printer.
+// SalonRun.cs); comandas go to a raw TCP sink standing in for the thermal printer.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using Telrevio.Salon.Core.Api;
-using Telrevio.Salon.Core.Config;
 using Telrevio.Salon.Core.Models;
 using Telrevio.Salon.Core.Session;
 using WelveNor.Forms;
@@ -26,8 +20,7 @@ public class TableServiceTests : IClassFixture<TaldeNexFixture>
     {
         _f = f;
         // Tables and menu (d-flan is in the last category) reach TaldeNex with its first pull.
-        TaldeNexFixture.Until(() => _f.Client().Get("/api/restaurants/r-centro/floor/desktop-bootstrap"),
-            j => j.Contains("t-p22") && j.Contains("d-flan"));
+        SalonRun.Bootstrap(_f, j => j.Contains("t-p22") && j.Contains("d-flan"));
     }
 
     [Fact]
@@ -37,7 +30,7 @@ public class TableServiceTests : IClassFixture<TaldeNexFixture>
         {
             SalonRun.Answer<OpenSessionDialog>(d => ((Button)d.CancelButton).PerformClick());
             SalonRun.Call(salon, "OpenOrSelectTableByNumber", "20");
-            Assert.False(Workspace(salon).HasSession);
+            Assert.False(SalonRun.Workspace(salon).HasSession);
 
             var detail = Open(salon, "20").CurrentDetail;
             Assert.Equal("20", detail.TableNumber);
@@ -91,7 +84,7 @@ public class TableServiceTests : IClassFixture<TaldeNexFixture>
             var ws = Open(salon, "22");
             using (var sink = new Sink())
             {
-                ws.ConfigurePrinting(new PrintConfig { Enabled = true, PrinterMode = "tcp", PrinterHost = "127.0.0.1", PrinterPort = sink.Port }, "Bodegón");
+                ws.ConfigurePrinting(sink.Config, "Bodegón");
                 // Enter sends Agua (first of Todos) at once; → → Empanada goes to the bill with "+".
                 Press(salon, Keys.Enter, Keys.Right, Keys.Right, Keys.Add);
                 Press(salon, Keys.F4);
@@ -127,7 +120,7 @@ public class TableServiceTests : IClassFixture<TaldeNexFixture>
             SalonRun.Answer<VoidSessionDialog>(d => SalonRun.Find<TelrevioButton>(d).Single(b => b.Text == "Liberar mesa").PerformClick());
             Press(salon, Keys.F3);
 
-            Assert.False(Workspace(salon).HasSession);
+            Assert.False(SalonRun.Workspace(salon).HasSession);
             SalonRun.Pump(() => TableStatus(salon) == "CLEANING");
             Assert.Equal("CLEANING", TableStatus(salon));
             Assert.False(SalonRun.Field<Dictionary<string, TableSessionInfo>>(salon, "_sessionsByTable").ContainsKey("t-s6"));
@@ -169,12 +162,10 @@ public class TableServiceTests : IClassFixture<TaldeNexFixture>
         SalonRun.Answer<SalonWaiterPickerDialog>(d => SalonRun.Call(d, "TrySelectByCode", 3),
             d => SalonRun.Field<IList<SalonStaffMember>>(d, "_staff").Count > 0);
         SalonRun.Call(salon, "OpenOrSelectTableByNumber", number);
-        var ws = Workspace(salon);
+        var ws = SalonRun.Workspace(salon);
         Assert.Equal(number, ws.CurrentDetail.TableNumber);
         return ws;
     }
-
-    private static SalonSessionWorkspace Workspace(SalonForm salon) => SalonRun.Field<SalonSessionWorkspace>(salon, "_workspace");
 
     private static void Press(SalonForm salon, params Keys[] keys)
     {
@@ -187,32 +178,5 @@ public class TableServiceTests : IClassFixture<TaldeNexFixture>
         Application.DoEvents();
         return SalonRun.Field<DesktopBootstrapData>(salon, "_data").Areas
             .SelectMany(a => a.Tables).Single(t => t.Id == "t-s6").Status;
-    }
-
-    /// <summary>Raw TCP printer stand-in: one string (Latin-1) per print job.</summary>
-    private sealed class Sink : IDisposable
-    {
-        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
-
-        public Sink()
-        {
-            _listener.Start();
-        }
-
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-        public string Next()
-        {
-            var accept = _listener.AcceptTcpClientAsync();
-            Assert.True(accept.Wait(5000), "no print job");
-            using (var client = accept.Result)
-            using (var buffer = new MemoryStream())
-            {
-                client.GetStream().CopyTo(buffer);
-                return Encoding.GetEncoding("ISO-8859-1").GetString(buffer.ToArray());
-            }
-        }
-
-        public void Dispose() => _listener.Stop();
     }
 }

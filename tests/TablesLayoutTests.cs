@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Telrevio.Salon.Core.Api;
 using Telrevio.Salon.Core.Config;
@@ -30,17 +29,17 @@ public class TablesLayoutTests : IClassFixture<TaldeNexFixture>
     {
         using (var setup = new TablesSetupForm(_f.Client(), TaldeNexFixture.Rid))
         {
-            Call(setup, "ReloadAreas");
-            Field<TextBox>(setup, "_quickAreaName").Text = "Terraza";
-            Field<NumericUpDown>(setup, "_quickCount").Value = 3;
-            Call(setup, "OnQuickCreate", null, EventArgs.Empty);
-            Assert.Equal("Listo: 3 mesa(s) creada(s).", Field<Label>(setup, "_quickStatus").Text);
+            SalonRun.Call(setup, "ReloadAreas");
+            SalonRun.Field<TextBox>(setup, "_quickAreaName").Text = "Terraza";
+            SalonRun.Field<NumericUpDown>(setup, "_quickCount").Value = 3;
+            SalonRun.Call(setup, "OnQuickCreate", null, EventArgs.Empty);
+            Assert.Equal("Listo: 3 mesa(s) creada(s).", SalonRun.Field<Label>(setup, "_quickStatus").Text);
             // Numbering goes on after the highest number of every zone (Patio ends at 22).
             var terraza = Cloud().Single(a => a.Name == "Terraza");
             Assert.Equal(new[] { "23", "24", "25" }, terraza.Tables.Select(t => t.Number).OrderBy(n => n));
 
             // A second run with the same name adds to that zone instead of making another one.
-            Call(setup, "OnQuickCreate", null, EventArgs.Empty);
+            SalonRun.Call(setup, "OnQuickCreate", null, EventArgs.Empty);
             Assert.Equal(6, Cloud().Single(a => a.Name == "Terraza").Tables.Count);
         }
 
@@ -67,9 +66,9 @@ public class TablesLayoutTests : IClassFixture<TaldeNexFixture>
         var table = data.Areas.SelectMany(a => a.Tables).Single(t => t.Id == "t-s2");
 
         // The canvas reports the dropped centre in percent; leaving "Editar" saves at once.
-        Call(panel, "ToggleEditMode");
-        Call(panel, "OnCanvasPositionChanged", table, 33.4, 61.6);
-        Call(panel, "ToggleEditMode");
+        SalonRun.Call(panel, "ToggleEditMode");
+        SalonRun.Call(panel, "OnCanvasPositionChanged", table, 33.4, 61.6);
+        SalonRun.Call(panel, "ToggleEditMode");
 
         var reloaded = floorApi.FetchDesktopBootstrap().Areas.SelectMany(a => a.Tables).Single(t => t.Id == "t-s2");
         Assert.Equal((33.0, 62.0), (reloaded.PositionX, reloaded.PositionY));
@@ -96,7 +95,7 @@ public class TablesLayoutTests : IClassFixture<TaldeNexFixture>
 
         panel.SetData(new List<TableAreaInfo> { area }, sessions, null);
 
-        var tiles = Find<TableTileControl>(panel).Where(t => t.Parent is SalonTablesCanvasPanel).ToDictionary(t => t.TableNumber);
+        var tiles = SalonRun.Find<TableTileControl>(panel).Where(t => t.Parent is SalonTablesCanvasPanel).ToDictionary(t => t.TableNumber);
         Assert.Equal(new[] { "1", "2" }, tiles.Keys.OrderBy(k => k));
         Assert.Equal(new System.Drawing.Size(76, 62), tiles["1"].Size);
         Assert.Equal(new System.Drawing.Size(88, 74), tiles["2"].Size);
@@ -104,8 +103,8 @@ public class TablesLayoutTests : IClassFixture<TaldeNexFixture>
         // A reload with the zone renamed and table 1 renumbered shows both on the reused tile.
         var renumbered = new TableInfo { Id = "t1", Number = "1A", Status = "AVAILABLE", PositionX = 20, PositionY = 30 };
         panel.SetData(new List<TableAreaInfo> { new TableAreaInfo { Id = "a1", Name = "Vereda", Tables = new List<TableInfo> { renumbered } } }, sessions, null);
-        Assert.Equal("Vereda", ((TableAreaInfo)Find<ComboBox>(panel).First().SelectedItem).Name);
-        Assert.Same(tiles["1"], Find<TableTileControl>(panel).Single(t => t.Parent is SalonTablesCanvasPanel));
+        Assert.Equal("Vereda", ((TableAreaInfo)SalonRun.Find<ComboBox>(panel).First().SelectedItem).Name);
+        Assert.Same(tiles["1"], SalonRun.Find<TableTileControl>(panel).Single(t => t.Parent is SalonTablesCanvasPanel));
         Assert.Equal("1A", tiles["1"].TableNumber);
     }
 
@@ -114,19 +113,19 @@ public class TablesLayoutTests : IClassFixture<TaldeNexFixture>
     {
         WithLayoutFileAside(() =>
         {
-            using (var salon = new SalonForm(Auth()))
+            using (var salon = new SalonForm(SalonRun.Auth(_f.Login, _f.BaseUrl)))
             {
-                var tables = Find<SalonFloatingWidget>(salon).Single(w => w.Key == "tables");
+                var tables = SalonRun.Find<SalonFloatingWidget>(salon).Single(w => w.Key == "tables");
                 tables.Bounds = new System.Drawing.Rectangle(100, 80, 400, 300);
-                Call(salon, "OnWidgetLayoutChanged", tables, EventArgs.Empty);
+                SalonRun.Call(salon, "OnWidgetLayoutChanged", tables, EventArgs.Empty);
             }
 
             var saved = SalonLayoutStore.Load().Single(b => b.Key == "tables");
             Assert.Equal((100, 80, 400, 300), (saved.X, saved.Y, saved.Width, saved.Height));
 
-            using (var salon = new SalonForm(Auth()))
+            using (var salon = new SalonForm(SalonRun.Auth(_f.Login, _f.BaseUrl)))
             {
-                var tables = Find<SalonFloatingWidget>(salon).Single(w => w.Key == "tables");
+                var tables = SalonRun.Find<SalonFloatingWidget>(salon).Single(w => w.Key == "tables");
                 Assert.Equal(new System.Drawing.Rectangle(100, 80, 400, 300), tables.Bounds);
             }
         });
@@ -140,9 +139,9 @@ public class TablesLayoutTests : IClassFixture<TaldeNexFixture>
             var file = Path.Combine(Path.GetTempPath(), "layout-" + Guid.NewGuid().ToString("N") + ".json");
             try
             {
-                using (var salon = new SalonForm(Auth()))
+                using (var salon = new SalonForm(SalonRun.Auth(_f.Login, _f.BaseUrl)))
                 {
-                    var rows = (List<SalonWidgetBounds>)Call(salon, "CurrentWidgetBounds");
+                    var rows = (List<SalonWidgetBounds>)SalonRun.Call(salon, "CurrentWidgetBounds");
                     SalonLayoutStore.ExportTo(file, rows);
                     var imported = SalonLayoutStore.ImportFrom(file);
                     Assert.Equal(rows.Select(r => (r.Key, r.X, r.Nx)), imported.Select(r => (r.Key, r.X, r.Nx)));
@@ -169,20 +168,6 @@ public class TablesLayoutTests : IClassFixture<TaldeNexFixture>
         return new TablesApi(_f.CloudClient(), TaldeNexFixture.Rid).ListAreasWithTables();
     }
 
-    private AuthSession Auth()
-    {
-        var l = _f.Login;
-        return new AuthSession
-        {
-            Token = l.AccessToken,
-            UserId = l.UserId,
-            UserName = l.UserName,
-            RestaurantId = l.RestaurantId,
-            RestaurantSlug = l.RestaurantSlug,
-            ServerBaseUrl = _f.BaseUrl
-        };
-    }
-
     private static void WithLayoutFileAside(Action body)
     {
         var path = Path.Combine(DesktopConfig.ConfigDirectory, "layout.json");
@@ -197,27 +182,6 @@ public class TablesLayoutTests : IClassFixture<TaldeNexFixture>
             SalonLayoutStore.Clear();
             if (before != null)
                 File.WriteAllBytes(path, before);
-        }
-    }
-
-    private static object Call(object target, string name, params object[] args)
-    {
-        return target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
-    }
-
-    private static T Field<T>(object target, string name)
-    {
-        return (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-    }
-
-    private static IEnumerable<T> Find<T>(Control root) where T : Control
-    {
-        foreach (Control c in root.Controls)
-        {
-            if (c is T match)
-                yield return match;
-            foreach (var inner in Find<T>(c))
-                yield return inner;
         }
     }
 }

@@ -1,15 +1,10 @@
 // The desktop's start as LoginForm and SalonStartupLoadingForm join it: login through the real
 // client to TaldeNex (TaldeNexFixture: TaldeNex + cloud stand-in on free ports), then SalonForm's
 // initial load, and a click on a busy table.
-using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using Telrevio.Salon.Core.Api;
 using Telrevio.Salon.Core.Models;
-using Telrevio.Salon.Core.Storage;
 using WelveNor.Forms;
 using WelveNor.Ui;
 using Xunit;
@@ -27,19 +22,8 @@ public class WelveNorStartTests : IClassFixture<TaldeNexFixture>
     public void Login_then_initial_load_fills_floor_and_queues_and_a_busy_table_opens_its_account()
     {
         // The seeded areas and the seeded open account of table 4 reach TaldeNex with its first pull.
-        TaldeNexFixture.Until(() => _f.Client().Get("/api/restaurants/r-centro/floor/desktop-bootstrap"),
-            j => j.Contains("\"tableId\":\"t-s4\""));
-        var login = new TelrevioApiClient(_f.BaseUrl).Login("admin@bodegon.test", "admin123");
-        var auth = new AuthSession
-        {
-            Token = login.AccessToken,
-            UserId = login.UserId,
-            UserName = login.UserName,
-            UserEmail = login.UserEmail,
-            RestaurantId = login.RestaurantId,
-            RestaurantSlug = login.RestaurantSlug,
-            ServerBaseUrl = _f.BaseUrl
-        };
+        SalonRun.Bootstrap(_f, j => j.Contains("\"tableId\":\"t-s4\""));
+        var auth = SalonRun.Auth(_f.BaseUrl);
 
         var previous = SynchronizationContext.Current;
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
@@ -52,49 +36,28 @@ public class WelveNorStartTests : IClassFixture<TaldeNexFixture>
                 salon.InitialLoadCompleted += (s, e) => completed = true;
                 salon.InitialLoadFailed += (s, e) => failed = e;
                 salon.BeginInitialLoad();
-                Pump(() => completed || failed != null);
+                SalonRun.Pump(() => completed || failed != null);
                 Assert.Null(failed);
                 Assert.True(completed);
 
-                var zones = Find<ComboBox>(Find<SalonTablesFloorPanel>(salon).Single()).First().Items.Cast<TableAreaInfo>().ToList();
+                var zones = SalonRun.Find<ComboBox>(SalonRun.Find<SalonTablesFloorPanel>(salon).Single()).First().Items.Cast<TableAreaInfo>().ToList();
                 Assert.Equal(6, zones.Single(a => a.Name == "Salón").Tables.Count);
                 Assert.Equal(3, zones.Single(a => a.Name == "Patio").Tables.Count);
                 // Domicilio holds the two seeded delivery orders (read from the cloud through
                 // TaldeNex); Mostrador lists the open account of table 4 by its number.
-                var queues = Find<SalonOrdersQueuePanelControl>(salon).ToList();
+                var queues = SalonRun.Find<SalonOrdersQueuePanelControl>(salon).ToList();
                 Assert.Equal(2, queues[0].Count);
                 Assert.True(queues[1].SelectByNumber("4"));
 
-                var tile = Find<TableTileControl>(salon).First(t => ((TableInfo)t.Tag).Number == "4");
-                typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tile, new object[] { EventArgs.Empty });
-                var account = Find<SalonFloatingWidget>(salon).Single(w => w.Key == "session");
+                var tile = SalonRun.Find<TableTileControl>(salon).First(t => ((TableInfo)t.Tag).Number == "4");
+                SalonRun.Click(tile);
+                var account = SalonRun.Find<SalonFloatingWidget>(salon).Single(w => w.Key == "session");
                 Assert.StartsWith("Mesa 4", account.Header.Subtitle);
             }
         }
         finally
         {
             SynchronizationContext.SetSynchronizationContext(previous);
-        }
-    }
-
-    private static void Pump(Func<bool> done)
-    {
-        var end = DateTime.UtcNow.AddSeconds(20);
-        while (!done() && DateTime.UtcNow < end)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-    }
-
-    private static IEnumerable<T> Find<T>(Control root) where T : Control
-    {
-        foreach (Control c in root.Controls)
-        {
-            if (c is T match)
-                yield return match;
-            foreach (var inner in Find<T>(c))
-                yield return inner;
         }
     }
 }
