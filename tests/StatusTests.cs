@@ -103,6 +103,28 @@ public class StatusTests : IClassFixture<TaldeNexFixture>
     }
 
     [Fact]
+    public void An_account_loaded_before_a_live_reload_still_takes_a_dish_once_taldenex_is_gone()
+    {
+        using (var cable = new Cable(_f.BaseUrl))
+            SalonRun.With(cable.Url, salon =>
+            {
+                var offline = SalonRun.Field<SalonOfflineCoordinator>(salon, "_offline");
+                var table = offline.GetAreas().SelectMany(a => a.Tables).Single(t => t.Id == "t-p21");
+                var session = offline.OpenSession(table, 2, "Lucía");
+                var dish = offline.GetMenu().SelectMany(c => c.Dishes).First();
+                offline.AddItems(session.Id, dish, 1, true, null);
+                SalonRun.Workspace(salon).LoadSession(session.Id);
+                SalonRun.Call(salon, "ReloadData");
+                SalonRun.Pump(() => SalonRun.Field<System.ComponentModel.BackgroundWorker>(salon, "_loadWorker") == null);
+
+                cable.Cut();
+                offline.RecheckConnectivity();
+                Assert.Equal(2, offline.AddItems(session.Id, dish, 1, false, null).Items.Count);
+                Assert.Equal(1, offline.PendingCount);
+            });
+    }
+
+    [Fact]
     public void Sync_defers_on_a_network_error_and_maps_offline_item_ids_for_a_later_kitchen_send()
     {
         using (var cable = new Cable(_f.BaseUrl))

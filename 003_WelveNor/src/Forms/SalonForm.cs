@@ -253,6 +253,11 @@ namespace WelveNor.Forms
                     _sessionsByTable[s.TableId] = s;
             }
 
+            // El snapshot offline se reemplaza antes de refrescar la cuenta en pantalla, que así
+            // vuelve a quedar en caché si se relee.
+            if (!_loadedFromCache)
+                _offline.ReplaceSnapshotFromLive(areas, data.Menu, sessions, data.CashRegister);
+
             // La cuenta en pantalla se refresca; si ya no está abierta, se limpia.
             if (_workspace.HasSession)
             {
@@ -277,8 +282,6 @@ namespace WelveNor.Forms
                 areas.Sum(a => a.Tables != null ? a.Tables.Count : 0),
                 _deliveryQueue.Count,
                 _counterQueue.Count);
-            if (!_loadedFromCache)
-                _offline.ReplaceSnapshotFromLive(areas, data.Menu, sessions, data.CashRegister);
             UpdateContextBar();
         }
 
