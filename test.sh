@@ -4,4 +4,5 @@ set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build TelrevioSalon.slnx -nologo -v q
 out=tests/bin/Debug/net48
-xvfb-run -a mono "$out/runner/xunit.console.exe" "$out/Telrevio.Salon.Tests.dll" -parallel none
+# A random first display number keeps clear of a display left behind by an earlier run.
+xvfb-run -a -n $((100 + RANDOM % 800)) mono "$out/runner/xunit.console.exe" "$out/Telrevio.Salon.Tests.dll" -parallel none
