@@ -175,6 +175,9 @@ namespace WelveNor.Forms
         private DesktopBootstrapData FetchData()
         {
             var data = FetchBootstrapOrCache();
+            // Sin servidor, el caché ya es todo lo que hay.
+            if (_loadedFromCache)
+                return data;
             RefreshFiscalConfig();
             if (data.Orders == null || data.Orders.Count == 0)
             {
@@ -201,6 +204,15 @@ namespace WelveNor.Forms
             {
                 _reloadPending = false;
                 OnLoadFailed(e.Error);
+                return;
+            }
+
+            // Una recarga pedida durante esta lectura la vuelve vieja (p. ej. una mesa recién
+            // abierta): se descarta y se lee de nuevo.
+            if (_reloadPending && _initialLoadDone)
+            {
+                _reloadPending = false;
+                ReloadData();
                 return;
             }
 

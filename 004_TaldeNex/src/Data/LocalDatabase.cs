@@ -1,5 +1,6 @@
 using System;
 using System.Data.SQLite;
+using System.Threading;
 using TaldeNex.Config;
 
 namespace TaldeNex.Data
@@ -45,23 +46,35 @@ CREATE TABLE IF NOT EXISTS restaurant_terminals (
   id TEXT PRIMARY KEY, restaurant_id TEXT, name TEXT, is_active INTEGER, last_ping_at TEXT);
 CREATE TABLE IF NOT EXISTS local_settings (key TEXT PRIMARY KEY, value TEXT);";
 
-        private readonly SQLiteConnection _connection;
+        // One connection per thread: an ADO.NET connection is not safe to share between the HTTP
+        // threads and the sync timer.
+        private readonly ThreadLocal<SQLiteConnection> _connections =
+            new ThreadLocal<SQLiteConnection>(Open, true);
 
         public LocalDatabase()
         {
             LocalServerPaths.EnsureDirectories();
-            _connection = new SQLiteConnection("Data Source=" + LocalServerPaths.DatabasePath + ";Version=3;");
-            _connection.Open();
-            // WAL and a busy timeout let the HTTP threads and the sync timer share the file.
+            // WAL (kept in the file) and each connection's busy timeout let the threads share the file.
             Execute("PRAGMA journal_mode=WAL;");
-            Execute("PRAGMA busy_timeout=5000;");
             Execute(Schema);
         }
 
-        /// <summary>Conexión abierta, compartida por el servidor HTTP y el sync.</summary>
+        private static SQLiteConnection Open()
+        {
+            var connection = new SQLiteConnection("Data Source=" + LocalServerPaths.DatabasePath + ";Version=3;");
+            connection.Open();
+            using (var cmd = connection.CreateCommand())
+            {
+                cmd.CommandText = "PRAGMA busy_timeout=5000;";
+                cmd.ExecuteNonQuery();
+            }
+            return connection;
+        }
+
+        /// <summary>Conexión abierta del hilo que llama.</summary>
         public SQLiteConnection Connection
         {
-            get { return _connection; }
+            get { return _connections.Value; }
         }
 
         public int Execute(string sql, params SQLiteParameter[] parameters)
@@ -82,7 +95,7 @@ CREATE TABLE IF NOT EXISTS local_settings (key TEXT PRIMARY KEY, value TEXT);";
 
         private SQLiteCommand CreateCommand(string sql, SQLiteParameter[] parameters)
         {
-            var cmd = _connection.CreateCommand();
+            var cmd = Connection.CreateCommand();
             cmd.CommandText = sql;
             if (parameters != null)
                 cmd.Parameters.AddRange(parameters);
@@ -91,7 +104,9 @@ CREATE TABLE IF NOT EXISTS local_settings (key TEXT PRIMARY KEY, value TEXT);";
 
         public void Dispose()
         {
-            _connection.Dispose();
+            foreach (var connection in _connections.Values)
+                connection.Dispose();
+            _connections.Dispose();
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Telrevio.Salon.Core.Api;
 using Telrevio.Salon.Core.Models;
 using TaldeNex.Data;
@@ -11,7 +12,8 @@ namespace TaldeNex.Sync
     {
         /// <summary>
         /// Returns the cloud ids in the same order as localItemIds, or null when any id cannot be
-        /// mapped. A partial mapping is never returned.
+        /// mapped. A partial mapping is never returned. pendingKitchenFirst matches cloud items not yet
+        /// sent to the kitchen before the others.
         /// </summary>
         public static IList<string> ResolveCloudItemIds(
             LocalFloorStore store,
@@ -19,7 +21,8 @@ namespace TaldeNex.Sync
             string restaurantId,
             string localSessionId,
             string cloudSessionId,
-            IList<string> localItemIds)
+            IList<string> localItemIds,
+            bool pendingKitchenFirst = false)
         {
             if (localItemIds == null || localItemIds.Count == 0)
                 return null;
@@ -40,6 +43,10 @@ namespace TaldeNex.Sync
             }
 
             var cloudUnpaid = CollectUnpaidItems(cloudSession);
+            // For a kitchen send the cloud's pending items are matched first, so an earlier round
+            // of the same dish doesn't take a pending line's place.
+            if (pendingKitchenFirst)
+                cloudUnpaid = cloudUnpaid.OrderBy(i => i.IsPendingKitchen ? 0 : 1).ToList();
             if (cloudUnpaid.Count == 0)
                 return null;
 

@@ -265,7 +265,7 @@ namespace TaldeNex.Sync
                     // Local item ids are translated to the cloud's, as for a partial close.
                     IList<string> localKitchenIds = ParseItemIdList(kitchenBody);
                     IList<string> kitchenItemIds = CloudSessionItemMapper.ResolveCloudItemIds(
-                        _store, floor, restaurantId, kitchenRef, kitchenSessionId, localKitchenIds);
+                        _store, floor, restaurantId, kitchenRef, kitchenSessionId, localKitchenIds, true);
                     if (localKitchenIds != null && kitchenItemIds == null)
                         throw new InvalidOperationException("No se pudieron asociar los ítems enviados a cocina con la nube");
                     floor.SendToKitchen(kitchenSessionId, kitchenItemIds, JsonHelper.GetString(kitchenBody, "clientMutationId"));
