@@ -200,7 +200,7 @@ namespace WelveNor.Forms
             var config = DesktopSettingsStore.LoadPrintConfig();
             if (!SalonPrintHelper.EnsureReady(this, config, OpenPrintSettings))
                 return;
-            var bytes = FloorPrintTemplates.BuildComanda(FloorPrintTemplates.FromOrder(order, null), config.PaperWidth);
+            var bytes = FloorPrintTemplates.BuildComanda(FloorPrintTemplates.FromOrder(order, _restaurantName), config.PaperWidth);
             SalonPrintHelper.TrySend(this, config, bytes, true, OpenPrintSettings,
                 text => _sidebar.SetStatus(text, TelrevioTheme.Success));
         }

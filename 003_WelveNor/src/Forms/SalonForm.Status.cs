@@ -49,7 +49,7 @@ namespace WelveNor.Forms
                 if (dialog.ShowDialog(this) != DialogResult.OK)
                     return;
                 DesktopSettingsStore.SavePrintConfig(dialog.ResultConfig);
-                _workspace.ConfigurePrinting(dialog.ResultConfig, null);
+                _workspace.ConfigurePrinting(dialog.ResultConfig, _restaurantName);
             }
         }
 

@@ -54,6 +54,8 @@ namespace WelveNor.Forms
         private BackgroundWorker _loadWorker;
         private bool _reloadPending;
         private bool _initialLoadDone;
+        /// <summary>Nombre del restaurante para comandas y tickets; se lee en la primera carga.</summary>
+        private string _restaurantName;
 
         /// <summary>Primera carga terminada; se lanza en el hilo de la UI.</summary>
         public event EventHandler InitialLoadCompleted;
@@ -179,6 +181,16 @@ namespace WelveNor.Forms
             if (_loadedFromCache)
                 return data;
             RefreshFiscalConfig();
+            if (string.IsNullOrEmpty(_restaurantName))
+            {
+                try
+                {
+                    _restaurantName = new RestaurantsApi(_client, _auth.RestaurantId).GetRestaurant().Name;
+                }
+                catch (ApiException ex) when (ex.StatusCode != 401)
+                {
+                }
+            }
             if (data.Orders == null || data.Orders.Count == 0)
             {
                 try
@@ -286,6 +298,7 @@ namespace WelveNor.Forms
 
             _floor.SetData(areas, _sessionsByTable, _selectedTableId);
             _workspace.SetSharedMenu(data.Menu);
+            _workspace.SetRestaurantName(_restaurantName);
             _cashStrip.SetSession(data.CashRegister);
             _deliveryQueue.SetOrders(SalonQueueHelper.FilterDeliveryOrders(orders));
             _counterQueue.SetOrders(SalonQueueHelper.MergeCounterOrders(orders, sessions, null));

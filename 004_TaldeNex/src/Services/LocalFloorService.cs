@@ -578,6 +578,8 @@ namespace TaldeNex.Services
                     new Dictionary<string, object>
                     {
                         { "id", restaurantId },
+                        { "name", _store.GetSetting("restaurant_name:" + restaurantId) },
+                        { "logoUrl", _store.GetSetting("restaurant_logo:" + restaurantId) },
                         { "businessRules", businessRules }
                     }
                 }

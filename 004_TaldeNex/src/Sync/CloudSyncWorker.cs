@@ -207,6 +207,12 @@ namespace TaldeNex.Sync
                 var root = JsonHelper.ParseObject(json);
                 var restaurant = JsonHelper.GetObject(root, "restaurant");
                 var rules = restaurant != null ? JsonHelper.GetObject(restaurant, "businessRules") : null;
+                if (restaurant != null)
+                {
+                    // Name and logo for the desktop's loading screen and printed tickets.
+                    _store.SaveSetting("restaurant_name:" + restaurantId, JsonHelper.GetString(restaurant, "name"));
+                    _store.SaveSetting("restaurant_logo:" + restaurantId, JsonHelper.GetString(restaurant, "logoUrl"));
+                }
                 if (rules != null)
                 {
                     var rulesJson = JsonHelper.Serialize(rules);
