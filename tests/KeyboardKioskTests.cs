@@ -33,7 +33,7 @@ public class KeyboardKioskTests : IClassFixture<TaldeNexFixture>
         {
             var hints = SalonRun.Field<SalonKeyboardHintsBarControl>(salon, "_hintsBar");
             var pad = SalonRun.Field<SalonOperationWidgetControl>(salon, "_operation");
-            SalonRun.Key(salon, Keys.D4);
+            SalonRun.Type(salon, "4");
             SalonRun.Click(SalonRun.Find<TelrevioButton>(pad).Single(b => b.Text == "2"));
             Assert.Equal("42", hints.Buffer);
             Assert.Equal("42", pad.Buffer);
@@ -42,12 +42,13 @@ public class KeyboardKioskTests : IClassFixture<TaldeNexFixture>
             Assert.Equal("", hints.Buffer);
             Assert.StartsWith("Mesa 4", SalonRun.Find<SalonFloatingWidget>(salon).Single(w => w.Key == "session").Header.Subtitle);
 
-            SalonRun.Key(salon, Keys.D7);
+            SalonRun.Type(salon, "7");
             SalonRun.Key(salon, Keys.Escape);
             Assert.Equal("", pad.Buffer);
             // `*` is Domicilio, where the number picks the order.
-            foreach (var key in new[] { Keys.Multiply, Keys.D1, Keys.D0, Keys.D0, Keys.D3, Keys.Enter })
-                SalonRun.Key(salon, key);
+            SalonRun.Key(salon, Keys.Multiply);
+            SalonRun.Type(salon, "1003");
+            SalonRun.Key(salon, Keys.Enter);
             Assert.Equal("1003", SalonRun.Field<SalonOrdersQueuePanelControl>(salon, "_deliveryQueue").SelectedOrder.OrderNumber);
         });
     }
@@ -58,7 +59,7 @@ public class KeyboardKioskTests : IClassFixture<TaldeNexFixture>
         SalonRun.With(_f.BaseUrl, salon =>
         {
             salon.Show();
-            SalonRun.Key(salon, Keys.D4);
+            SalonRun.Type(salon, "4");
             SalonRun.Key(salon, Keys.Enter);
             var workspace = SalonRun.Field<SalonSessionWorkspace>(salon, "_workspace");
             var hints = SalonRun.Field<SalonKeyboardHintsBarControl>(salon, "_hintsBar");

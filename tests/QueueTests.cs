@@ -93,32 +93,27 @@ public class QueueTests : IClassFixture<TaldeNexFixture>
         {
             var handle = typeof(SalonForm).GetMethod("HandleQueueKey", BindingFlags.Instance | BindingFlags.NonPublic);
             Action<Keys> key = k => Assert.True((bool)handle.Invoke(salon, new object[] { k }));
-            Action<string> type = text =>
-            {
-                foreach (char c in text)
-                    key(char.IsDigit(c) ? Keys.D0 + (c - '0') : c == ' ' ? Keys.Space : c == '.' ? Keys.OemPeriod
-                        : (Keys.A + (char.ToUpperInvariant(c) - 'A')) | (char.IsUpper(c) ? Keys.Shift : Keys.None));
-            };
             var queues = SalonRun.Find<SalonOrdersQueuePanelControl>(salon).ToList();
             int before = queues[0].Count;
             SalonRun.Find<SalonOperationWidgetControl>(salon).Single().Mode = SalonOperationMode.Delivery;
 
             // * + Enter, address (zone found by the quote), phone, name, payment 3.
             key(Keys.Enter);
-            type("Av. Belgrano 990");
+            SalonRun.Type(salon, "Av. Belgrano 990");
             key(Keys.Enter);
-            type("1155550404");
+            SalonRun.Type(salon, "1155550404");
             key(Keys.Enter);
-            type("Ana Test");
+            // Typed characters of any layout: ñ and accents are kept.
+            SalonRun.Type(salon, "Ana Núñez");
             key(Keys.Enter);
-            key(Keys.D3);
+            SalonRun.Type(salon, "3");
             SalonRun.Pump(() => queues[0].Count == before + 1);
             Assert.Equal("Pedido domicilio salón", SalonRun.Find<SalonFloatingWidget>(salon).Single(w => w.Key == "session").Header.Subtitle);
 
             // A dish tile of the menu adds the dish and sends it to the kitchen.
             var tile = SalonRun.Find<TelrevioDishTile>(salon).First(t => ((MenuDishInfo)t.Tag).Name == "Agua sin gas");
             SalonRun.Click(tile);
-            var order = new OrdersApi(_f.Client(), Rid).ListOrders(120).Single(o => o.CustomerName == "Ana Test");
+            var order = new OrdersApi(_f.Client(), Rid).ListOrders(120).Single(o => o.CustomerName == "Ana Núñez");
             Assert.Equal("Av. Belgrano 990", order.DeliveryAddress);
             Assert.Equal(1500m, order.DeliveryFee);
             Assert.Single(order.Items);

@@ -93,6 +93,17 @@ internal static class SalonRun
             .Invoke(form, new object[] { msg, key });
     }
 
+    /// <summary>Types text as the window receives it (KeyPress with the typed character); each one must be taken.</summary>
+    public static void Type(Form form, string text)
+    {
+        foreach (char c in text)
+        {
+            var e = new KeyPressEventArgs(c);
+            typeof(Control).GetMethod("OnKeyPress", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { e });
+            Assert.True(e.Handled, "'" + c + "' not taken");
+        }
+    }
+
     public static object Call(object target, string method, params object[] args) =>
         target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
 

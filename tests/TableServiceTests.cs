@@ -64,8 +64,9 @@ public class TableServiceTests : IClassFixture<TaldeNexFixture>
                 ((Button)d.AcceptButton).PerformClick();
             });
             // "[" back to Todos, "bife" searched, PgDn quantity 1, Enter adds and sends.
-            Press(salon, Keys.OemOpenBrackets, Keys.B, Keys.I,
-                Keys.F, Keys.E, Keys.PageDown, Keys.Enter);
+            Press(salon, Keys.OemOpenBrackets);
+            SalonRun.Type(salon, "bife");
+            Press(salon, Keys.PageDown, Keys.Enter);
 
             Assert.Equal("Ensalada mixta  +" + MoneyFormat.Pesos(800), shown);
             var bife = ws.CurrentDetail.Items.Single(i => i.Name == "Bife de chorizo");

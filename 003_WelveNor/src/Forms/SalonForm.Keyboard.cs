@@ -73,7 +73,39 @@ namespace WelveNor.Forms
             bool handled = _mode == SalonOperationMode.Salon
                 ? HandleSessionKey(keyData) || HandleChargeKey(keyData)
                 : HandleQueueKey(keyData);
-            return handled || HandleTypedKey(keyData);
+            return handled || !IsDeliveryDraftActive && HandleTypedKey(keyData);
+        }
+
+        /// <summary>
+        /// Lo tecleado llega como carácter (KeyPreview), sea cual sea la distribución del teclado:
+        /// borrador del pedido telefónico, búsqueda del menú, `−` `*` `/` y dígitos al número.
+        /// </summary>
+        protected override void OnKeyPress(KeyPressEventArgs e)
+        {
+            e.Handled = DispatchChar(e.KeyChar);
+            base.OnKeyPress(e);
+        }
+
+        private bool DispatchChar(char c)
+        {
+            if (char.IsControl(c))
+                return false;
+            if (IsDeliveryDraftActive)
+                return HandleDraftChar(c);
+            if (_mode == SalonOperationMode.Salon && HandleSessionChar(c))
+                return true;
+            if (IsTypingElsewhere() || !SalonMenuKeyboard.IsTypingKey(c))
+                return false;
+            switch (c)
+            {
+                case '-': SetMode(SalonOperationMode.Salon); return true;
+                case '*': SetMode(SalonOperationMode.Delivery); return true;
+                case '/': SetMode(SalonOperationMode.Counter); return true;
+            }
+            if (!char.IsDigit(c))
+                return false;
+            SetKeyBuffer(_keyBuffer + c);
+            return true;
         }
 
         /// <summary>Teclas válidas en cualquier modo.</summary>
@@ -112,10 +144,7 @@ namespace WelveNor.Forms
             return false;
         }
 
-        /// <summary>
-        /// Lo que ningún modo tomó: dígitos al número, `−` `*` `/` cambian el modo de foco y Esc
-        /// sale del modo terminal.
-        /// </summary>
+        /// <summary>Lo que ningún modo tomó: `−` `*` `/` del numpad cambian el modo de foco y Esc sale del modo terminal.</summary>
         private bool HandleTypedKey(Keys keyData)
         {
             if (keyData == Keys.Escape && _kioskActive)
@@ -128,25 +157,16 @@ namespace WelveNor.Forms
             switch (keyData)
             {
                 case Keys.Subtract:
-                case Keys.OemMinus:
                     SetMode(SalonOperationMode.Salon);
                     return true;
                 case Keys.Multiply:
-                case Keys.Shift | Keys.D8:
                     SetMode(SalonOperationMode.Delivery);
                     return true;
                 case Keys.Divide:
-                case Keys.OemQuestion:
                     SetMode(SalonOperationMode.Counter);
                     return true;
             }
-            if (keyData >= Keys.D0 && keyData <= Keys.D9)
-                SetKeyBuffer(_keyBuffer + (char)('0' + (keyData - Keys.D0)));
-            else if (keyData >= Keys.NumPad0 && keyData <= Keys.NumPad9)
-                SetKeyBuffer(_keyBuffer + (char)('0' + (keyData - Keys.NumPad0)));
-            else
-                return false;
-            return true;
+            return false;
         }
 
         /// <summary>Enter: abre o elige la mesa N en Salón, el pedido N en las colas.</summary>

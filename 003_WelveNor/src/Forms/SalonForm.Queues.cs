@@ -48,9 +48,9 @@ namespace WelveNor.Forms
                     LoadCounterSession(_counterQueue.SelectedOrder, false);
             };
             // El teclado numérico del widget escribe en el borrador como las teclas.
-            _operation.DigitPressed += digit => DraftFromNumpad(Keys.D0 + (digit[0] - '0'));
-            _operation.BackspaceRequested += delegate { DraftFromNumpad(Keys.Back); };
-            _operation.ClearRequested += delegate { DraftFromNumpad(Keys.Escape); };
+            _operation.DigitPressed += digit => DraftFromNumpad(Keys.None, digit[0]);
+            _operation.BackspaceRequested += delegate { DraftFromNumpad(Keys.Back, '\0'); };
+            _operation.ClearRequested += delegate { DraftFromNumpad(Keys.Escape, '\0'); };
             _deliveryQueue.CountChanged += delegate
             {
                 if (_selectAfterReload == null)
@@ -321,12 +321,15 @@ namespace WelveNor.Forms
         }
 
         /// <summary>Con un borrador abierto, el número del widget no queda en el número tecleado.</summary>
-        private void DraftFromNumpad(Keys keyData)
+        private void DraftFromNumpad(Keys keyData, char c)
         {
             if (!IsDeliveryDraftActive)
                 return;
             SetKeyBuffer(string.Empty);
-            HandleDraftKey(keyData);
+            if (c == '\0')
+                HandleDraftKey(keyData);
+            else
+                HandleDraftChar(c);
         }
 
         private bool HandleDraftKey(Keys keyData)
@@ -345,10 +348,12 @@ namespace WelveNor.Forms
                     ShowDraft();
                     return true;
             }
+            return false;
+        }
 
-            char c = KeyToChar(keyData);
-            if (c == '\0')
-                return false;
+        /// <summary>Carácter tecleado en el borrador: dirección, teléfono y nombre (ñ y acentos incluidos); 1-9 en zona/pago.</summary>
+        private bool HandleDraftChar(char c)
+        {
             if (_draftStep == SalonDeliveryDraftStep.Zone || _draftStep == SalonDeliveryDraftStep.Payment)
             {
                 if (c >= '1' && c <= '9')
@@ -450,38 +455,6 @@ namespace WelveNor.Forms
             _workspace.BindPhoneDeliveryOrder(orderId, label);
             _selectAfterReload = orderId;
             ReloadData();
-        }
-
-        /// <summary>Tecla → carácter para el borrador (letras, dígitos y la puntuación de dirección/teléfono).</summary>
-        private static char KeyToChar(Keys keyData)
-        {
-            if ((keyData & (Keys.Control | Keys.Alt)) != 0)
-                return '\0';
-            Keys key = keyData & Keys.KeyCode;
-            bool shift = (keyData & Keys.Shift) != 0;
-            if (key >= Keys.A && key <= Keys.Z)
-            {
-                char c = (char)('a' + (key - Keys.A));
-                return shift ? char.ToUpperInvariant(c) : c;
-            }
-            if (key >= Keys.D0 && key <= Keys.D9 && !shift)
-                return (char)('0' + (key - Keys.D0));
-            if (key >= Keys.NumPad0 && key <= Keys.NumPad9)
-                return (char)('0' + (key - Keys.NumPad0));
-            switch (key)
-            {
-                case Keys.Space: return ' ';
-                case Keys.OemPeriod:
-                case Keys.Decimal: return '.';
-                case Keys.Oemcomma: return ',';
-                case Keys.OemMinus:
-                case Keys.Subtract: return '-';
-                case Keys.Divide:
-                case Keys.OemQuestion: return shift ? '\0' : '/';
-                case Keys.Add: return '+';
-                case Keys.Oemplus: return shift ? '+' : '\0';
-            }
-            return '\0';
         }
     }
 }

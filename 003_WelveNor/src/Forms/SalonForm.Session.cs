@@ -133,14 +133,16 @@ namespace WelveNor.Forms
                     return true;
             }
 
-            if (key >= Keys.A && key <= Keys.Z)
-            {
-                char c = (char)('a' + (key - Keys.A));
-                _workspace.AppendMenuSearch((shift ? char.ToUpperInvariant(c) : c).ToString());
-                return true;
-            }
-
             return false;
+        }
+
+        /// <summary>Una letra tecleada (de cualquier distribución, con acento o ñ) busca en el menú.</summary>
+        private bool HandleSessionChar(char c)
+        {
+            if (!_workspace.HasSession || !_workspace.MenuKeyboardEnabled || !SalonMenuKeyboard.IsStarterKey(c))
+                return false;
+            _workspace.AppendMenuSearch(c.ToString());
+            return true;
         }
 
         private void ShowSessionModal()
@@ -156,6 +158,7 @@ namespace WelveNor.Forms
                     if (HandleGlobalKey(e.KeyData) || HandleSessionKey(e.KeyData) || HandleChargeKey(e.KeyData))
                         e.Handled = e.SuppressKeyPress = true;
                 };
+                _sessionModal.KeyPress += (s, e) => e.Handled = HandleSessionChar(e.KeyChar);
             }
 
             UpdateSessionModal();
