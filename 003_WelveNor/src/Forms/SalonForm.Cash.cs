@@ -95,9 +95,7 @@ namespace WelveNor.Forms
             }
             catch (Exception ex)
             {
-                var api = ex as ApiException;
-                MessageBox.Show(this, api != null ? api.ToUserMessage() : ex.Message, "Caja",
-                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                ShowActionError("Caja", ex);
             }
             ReloadData();
         }
@@ -123,9 +121,7 @@ namespace WelveNor.Forms
             }
             catch (Exception ex)
             {
-                var api = ex as ApiException;
-                MessageBox.Show(this, api != null ? api.ToUserMessage() : ex.Message, "PC",
-                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                ShowActionError("PC", ex);
             }
         }
 

@@ -229,8 +229,7 @@ namespace WelveNor.Forms
             }
             catch (Exception ex)
             {
-                var api = ex as ApiException;
-                MessageBox.Show(this, api != null ? api.ToUserMessage() : ex.Message, title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                ShowActionError(title, ex);
                 return;
             }
             _sidebar.SetStatus(done, TelrevioTheme.Success);
@@ -425,8 +424,7 @@ namespace WelveNor.Forms
             }
             catch (Exception ex)
             {
-                var api = ex as ApiException;
-                MessageBox.Show(this, api != null ? api.ToUserMessage() : ex.Message, "Pedido a domicilio", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                ShowActionError("Pedido a domicilio", ex);
             }
         }
 

@@ -138,6 +138,14 @@ namespace WelveNor.Forms
             WireQueues();
         }
 
+        /// <summary>Aviso de una acción fallida, con el texto del servidor cuando lo hay.</summary>
+        private void ShowActionError(string title, Exception ex)
+        {
+            var api = ex as ApiException;
+            MessageBox.Show(this, api != null ? api.ToUserMessage() : ex.Message, title,
+                MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+
         /// <summary>Arranca la primera carga; termina con InitialLoadCompleted o InitialLoadFailed.</summary>
         public void BeginInitialLoad()
         {
