@@ -370,6 +370,7 @@ namespace TaldeNex.Http
             try
             {
                 var json = _auth.Login(email, password);
+                _sync.TrySync();
                 HttpResponseWriter.WriteJson(response, 200, json);
             }
             catch (ApiException ex)
@@ -388,7 +389,10 @@ namespace TaldeNex.Http
                 if (method == "GET")
                     json = _auth.ProxyGet(path, authHeader);
                 else if (method == "POST")
+                {
                     json = _auth.ProxyPost(path, authHeader, body);
+                    _sync.TrySync();
+                }
                 else
                 {
                     HttpResponseWriter.WriteError(response, 405, "Método no permitido");

@@ -74,9 +74,9 @@ namespace TaldeNex.Sync
 
         /// <summary>
         /// All errors are swallowed, so a failed cycle leaves local data as it was and the timer
-        /// keeps running.
+        /// keeps running. Also run by the router right after a login or restaurant switch.
         /// </summary>
-        private void TrySync()
+        public void TrySync()
         {
             if (string.IsNullOrEmpty(_config.RestaurantId) ||
                 string.IsNullOrEmpty(_config.AccessToken))
