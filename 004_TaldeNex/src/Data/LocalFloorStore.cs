@@ -564,12 +564,17 @@ namespace TaldeNex.Data
                     // A row already closed on this terminal keeps its state. A late snapshot must
                     // not reopen it.
                     if (!string.Equals(GetSessionStatus(id), "CLOSED", StringComparison.OrdinalIgnoreCase))
+                    {
                         UpdateSessionMetadataFromCloud(restaurantId, id, session);
+                        // Queued changes still name the local items, so those are kept.
+                        if (!pending.Contains(id))
+                            ReplaceSessionItemsFromCloud(id, session);
+                    }
                 }
                 else
                 {
-                    // Only the header is written here, with no items. Items come from elsewhere.
                     InsertSessionHeaderFromCloud(restaurantId, session);
+                    ReplaceSessionItemsFromCloud(id, session);
                 }
             }
         }
@@ -668,6 +673,21 @@ namespace TaldeNex.Data
                 Param("@o", opened.ToString("o")),
                 Param("@r", restaurantId),
                 Param("@id", sessionId));
+        }
+
+        /// <summary>The cloud session's items under their cloud ids, so closes map them directly.</summary>
+        private void ReplaceSessionItemsFromCloud(string sessionId,
+            System.Collections.Generic.Dictionary<string, object> cloudSession)
+        {
+            _db.Execute("DELETE FROM session_items WHERE session_id = @id", Param("@id", sessionId));
+            foreach (var raw in JsonHelper.GetList(cloudSession, "items"))
+            {
+                var item = raw as System.Collections.Generic.Dictionary<string, object>;
+                if (item == null) continue;
+                var modifiers = JsonHelper.GetList(item, "modifiers");
+                item["modifiersJson"] = modifiers.Count > 0 ? JsonHelper.Serialize(modifiers) : null;
+                InsertSessionItem(sessionId, item);
+            }
         }
 
         private void InsertSessionHeaderFromCloud(string restaurantId,
