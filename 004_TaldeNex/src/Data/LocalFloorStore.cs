@@ -1012,6 +1012,13 @@ namespace TaldeNex.Data
                 Param("@c", countedCash), Param("@d", diff), Param("@n", notes), Param("@id", sessionId));
         }
 
+        public void AddExpectedCash(string cashSessionId, int amount)
+        {
+            _db.Execute(
+                "UPDATE cash_register_sessions SET expected_cash = expected_cash + @a WHERE id = @id",
+                Param("@a", amount), Param("@id", cashSessionId));
+        }
+
         public System.Collections.Generic.IList<System.Collections.Generic.Dictionary<string, object>> ListTerminals(string restaurantId)
         {
             var list = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();

@@ -228,6 +228,15 @@ namespace TaldeNex.Services
                     throw new InvalidOperationException("Cuenta no encontrada");
 
                 var itemIds = ParseItemIdsFromBody(body);
+                // A cash charge adds what is charged, after the payment-method discount, to the
+                // open register's expected cash.
+                var paymentMethod = JsonHelper.GetString(body, "paymentMethod");
+                var cash = _store.GetOpenCashRegister(restaurantId);
+                if (cash != null && FloorPaymentDiscountHelper.NormalizePaymentMethod(paymentMethod) == "cash")
+                {
+                    var charged = JsonHelper.GetDecimal(JsonHelper.ParseObject(ClosePreview(restaurantId, sessionId, paymentMethod, itemIds)), "total");
+                    _store.AddExpectedCash(JsonHelper.GetString(cash, "id"), (int)Math.Round(charged, MidpointRounding.AwayFromZero));
+                }
                 var orderId = Guid.NewGuid().ToString("N");
                 _store.MarkItemsPaid(sessionId, itemIds, orderId);
 
