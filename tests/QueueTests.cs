@@ -1,13 +1,13 @@
 // Domicilio / Mostrador queues as the main window joins them (SalonForm.Queues.cs): focus mode,
-// queue contents, the queue actions' Core calls and the phone delivery order typed at the keyboard.
+// queue contents, the queue actions on the selected row and the phone delivery order typed at the keyboard.
 // Runs against TaldeNex + the cloud stand-in (TaldeNexFixture).
 using System;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Telrevio.Salon.Core.Api;
+using Telrevio.Salon.Core.Config;
 using Telrevio.Salon.Core.Models;
-using Telrevio.Salon.Print;
 using WelveNor.Forms;
 using WelveNor.Ui;
 using Xunit;
@@ -52,38 +52,56 @@ public class QueueTests : IClassFixture<TaldeNexFixture>
     }
 
     [Fact]
-    public void Queue_actions_change_the_order_assign_a_driver_print_the_slip_and_cancel()
+    public void Queue_keys_mark_ready_print_the_slip_dispatch_cancel_and_deliver_the_selected_row()
     {
-        var client = _f.Client();
-        var floor = new FloorApi(client, Rid);
-        var orders = new OrdersApi(client, Rid);
-        var delivery = new DeliveryApi(client, Rid);
-        string id = NewPhoneOrder(floor, "Alsina 100");
-
-        // F3
-        Assert.Equal("READY", orders.UpdateStatus(id, "READY").Status);
-
-        // F7: the order's slip to a TCP printer.
-        var order = orders.ListOrders(120).Single(o => o.Id == id);
-        using (var sink = new Sink())
+        var floor = new FloorApi(_f.Client(), Rid);
+        var orders = new OrdersApi(_f.Client(), Rid);
+        string id = NewPhoneOrder(floor, "Alsina 100"), other = NewPhoneOrder(floor, "Alsina 200");
+        Func<string, SalonOrderInfo> read = orderId => orders.ListOrders(120).Single(o => o.Id == orderId);
+        SalonRun.With(_f.BaseUrl, salon =>
         {
-            var config = sink.Config;
-            PrintDispatcher.Send(config, FloorPrintTemplates.BuildComanda(FloorPrintTemplates.FromOrder(order, null), config.PaperWidth), true);
-            var text = sink.Next();
-            Assert.Contains("DOMICILIO", text);
-            Assert.Contains("Alsina 100", text);
-        }
+            var queues = SalonRun.Find<SalonOrdersQueuePanelControl>(salon).ToList();
+            Action<int, string, Keys> press = (queue, orderId, key) =>
+            {
+                queues[queue].SelectOrderById(orderId);
+                Assert.Equal(orderId, queues[queue].SelectedOrder?.Id);
+                SalonRun.Key(salon, key);
+            };
+            SalonRun.Find<SalonOperationWidgetControl>(salon).Single().Mode = SalonOperationMode.Delivery;
 
-        // F2: a quick-added driver takes it, the unpaid order is charged on dispatch.
-        var driver = delivery.CreateDriver("Nico Repartidor", "1140001234");
-        Assert.Equal("ON_THE_WAY", orders.DispatchDeliveryFromSalon(id, driver.Id, "cash").Status);
-        Assert.Equal("PAID", orders.ListOrders(120).Single(o => o.Id == id).PaymentStatus);
-        Assert.False(delivery.ListDrivers(true).Single(d => d.Id == driver.Id).IsAvailable);
+            press(0, id, Keys.F3);
+            Assert.Equal("READY", read(id).Status);
 
-        // F11
-        string other = NewPhoneOrder(floor, "Alsina 200");
-        floor.CancelSalonDeliveryOrder(other);
-        Assert.Equal("CANCELLED", orders.ListOrders(120).Single(o => o.Id == other).Status);
+            using (var sink = new Sink())
+            {
+                DesktopSettingsStore.SavePrintConfig(sink.Config);
+                press(0, id, Keys.F7);
+                var text = sink.Next();
+                Assert.Contains("DOMICILIO", text);
+                Assert.Contains("Alsina 100", text);
+            }
+
+            // F2: a driver quick-added in the dialog takes it; the unpaid order is charged in cash.
+            SalonRun.Answer<DeliveryDispatchDialog>(d =>
+            {
+                SalonRun.Field<TextBox>(d, "_quickName").Text = "Nico Repartidor";
+                SalonRun.Field<TextBox>(d, "_quickPhone").Text = "1140001234";
+                SalonRun.Field<TelrevioButton>(d, "_quickAddBtn").PerformClick();
+                ((Button)d.AcceptButton).PerformClick();
+            });
+            press(0, id, Keys.F2);
+            Assert.Equal(new[] { "ON_THE_WAY", "PAID" }, new[] { read(id).Status, read(id).PaymentStatus });
+
+            SalonRun.Answer<Form>(box => SalonRun.Find<Button>(box).Single(b => b.Text == "Yes").PerformClick(), f => f.GetType().Name == "MessageBoxForm");
+            press(0, other, Keys.F11);
+            Assert.Equal("CANCELLED", read(other).Status);
+
+            // F2 in Mostrador delivers the paid counter order 1002.
+            SalonRun.Find<SalonOperationWidgetControl>(salon).Single().Mode = SalonOperationMode.Counter;
+            var counter = orders.ListOrders(120).Single(o => o.OrderNumber == "1002").Id;
+            press(1, counter, Keys.F2);
+            Assert.Equal("DELIVERED", read(counter).Status);
+        });
     }
 
     [Fact]

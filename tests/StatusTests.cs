@@ -17,17 +17,25 @@ using WelveNor.Forms;
 using WelveNor.Ui;
 using Xunit;
 
-public class StatusTests : IClassFixture<TaldeNexFixture>
+public class StatusTests : IClassFixture<TaldeNexFixture>, IDisposable
 {
     private readonly TaldeNexFixture _f;
+    private readonly string _offline = Path.Combine(DesktopConfig.ConfigDirectory, "offline", TaldeNexFixture.Rid);
+    private readonly string _aside = Path.Combine(DesktopConfig.ConfigDirectory, "offline", "tests-aside-" + Guid.NewGuid().ToString("N"));
 
     public StatusTests(TaldeNexFixture f)
     {
         _f = f;
-        // Each test starts with no offline snapshot or queue for the restaurant.
-        var offline = Path.Combine(DesktopConfig.ConfigDirectory, "offline", TaldeNexFixture.Rid);
-        if (Directory.Exists(offline)) Directory.Delete(offline, true);
+        // Each test starts with no offline snapshot or queue for the restaurant; the user's own
+        // are moved aside and put back afterwards.
+        if (Directory.Exists(_offline)) Directory.Move(_offline, _aside);
         SalonRun.Bootstrap(_f, j => j.Contains("t-s6"));
+    }
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_offline)) Directory.Delete(_offline, true);
+        if (Directory.Exists(_aside)) Directory.Move(_aside, _offline);
     }
 
     [Fact]

@@ -141,26 +141,47 @@ public class TablesLayoutTests : IClassFixture<TaldeNexFixture>
             {
                 using (var salon = new SalonForm(SalonRun.Auth(_f.Login, _f.BaseUrl)))
                 {
-                    var rows = (List<SalonWidgetBounds>)SalonRun.Call(salon, "CurrentWidgetBounds");
-                    SalonLayoutStore.ExportTo(file, rows);
-                    var imported = SalonLayoutStore.ImportFrom(file);
-                    Assert.Equal(rows.Select(r => (r.Key, r.X, r.Nx)), imported.Select(r => (r.Key, r.X, r.Nx)));
-
-                    SalonLayoutStore.Save(imported);
-                    SalonLayoutStore.Clear();
+                    var tables = SalonRun.Find<SalonFloatingWidget>(salon).Single(w => w.Key == "tables");
+                    var moved = new System.Drawing.Rectangle(100, 80, 400, 300);
+                    tables.Bounds = moved;
+                    SalonRun.Call(salon, "OnWidgetLayoutChanged", tables, EventArgs.Empty);
+                    LayoutTool(salon, "Exportar layout…", file);
+                    Assert.True(File.Exists(file));
+                    LayoutTool(salon, "Restaurar disposición por defecto", null);
                     Assert.Null(SalonLayoutStore.Load());
-                }
+                    Assert.NotEqual(moved, tables.Bounds);
 
-                // A file with fewer than three widgets is refused with a message for the user.
-                SalonLayoutStore.ExportTo(file, new[] { new SalonWidgetBounds { Key = "tables", Nx = 0.1m } });
-                var ex = Assert.Throws<InvalidOperationException>(() => SalonLayoutStore.ImportFrom(file));
-                Assert.Equal("El layout debe incluir al menos 3 widgets.", ex.Message);
+                    LayoutTool(salon, "Importar layout…", file);
+                    Assert.Equal(moved, tables.Bounds);
+                    Assert.Equal(100, SalonLayoutStore.Load().Single(b => b.Key == "tables").X);
+
+                    // A file with fewer than three widgets is refused with a message for the user.
+                    SalonLayoutStore.ExportTo(file, new[] { new SalonWidgetBounds { Key = "tables", Nx = 0.1m } });
+                    string warning = null;
+                    SalonRun.Answer<Form>(box => { warning = SalonRun.Field<string>(box, "msgbox_text"); box.Close(); }, f => f.GetType().Name == "MessageBoxForm");
+                    LayoutTool(salon, "Importar layout…", file);
+                    Assert.Equal("El layout debe incluir al menos 3 widgets.", warning);
+                }
             }
             finally
             {
                 File.Delete(file);
             }
         });
+    }
+
+    /// <summary>Ctrl+Shift+L, the tools dialog's button and, for export/import, the file dialog answered with the file.</summary>
+    private static void LayoutTool(SalonForm salon, string button, string file)
+    {
+        SalonRun.Answer<SalonLayoutToolsDialog>(d => SalonRun.Find<TelrevioButton>(d).Single(b => b.Text == button).PerformClick());
+        if (file != null)
+            SalonRun.Answer<Form>(form =>
+            {
+                var dialog = SalonRun.Field<FileDialog>(form, "owner");
+                SalonRun.Field<ComboBox>(dialog, "fileNameComboBox").Text = file;
+                SalonRun.Field<Button>(dialog, "openSaveButton").PerformClick();
+            }, f => f.GetType().Name == "DialogForm");
+        SalonRun.Key(salon, Keys.Control | Keys.Shift | Keys.L);
     }
 
     private IList<TableAreaInfo> Cloud()
