@@ -675,18 +675,25 @@ namespace TaldeNex.Data
                 Param("@id", sessionId));
         }
 
-        /// <summary>The cloud session's items under their cloud ids, so closes map them directly.</summary>
+        /// <summary>
+        /// The cloud session's items under their cloud ids, so closes map them directly. One
+        /// transaction, so a read or close on another thread never finds the account empty.
+        /// </summary>
         private void ReplaceSessionItemsFromCloud(string sessionId,
             System.Collections.Generic.Dictionary<string, object> cloudSession)
         {
-            _db.Execute("DELETE FROM session_items WHERE session_id = @id", Param("@id", sessionId));
-            foreach (var raw in JsonHelper.GetList(cloudSession, "items"))
+            using (var transaction = _db.Connection.BeginTransaction())
             {
-                var item = raw as System.Collections.Generic.Dictionary<string, object>;
-                if (item == null) continue;
-                var modifiers = JsonHelper.GetList(item, "modifiers");
-                item["modifiersJson"] = modifiers.Count > 0 ? JsonHelper.Serialize(modifiers) : null;
-                InsertSessionItem(sessionId, item);
+                _db.Execute("DELETE FROM session_items WHERE session_id = @id", Param("@id", sessionId));
+                foreach (var raw in JsonHelper.GetList(cloudSession, "items"))
+                {
+                    var item = raw as System.Collections.Generic.Dictionary<string, object>;
+                    if (item == null) continue;
+                    var modifiers = JsonHelper.GetList(item, "modifiers");
+                    item["modifiersJson"] = modifiers.Count > 0 ? JsonHelper.Serialize(modifiers) : null;
+                    InsertSessionItem(sessionId, item);
+                }
+                transaction.Commit();
             }
         }
 
