@@ -206,7 +206,7 @@ public class ChargingTests : IClassFixture<TaldeNexFixture>
         var timer = new Timer { Interval = 50 };
         timer.Tick += delegate
         {
-            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm");
+            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && SalonRun.IsMessageBox(f));
             if (box == null)
                 return;
             var text = SalonRun.Field<string>(box, "msgbox_text");

@@ -90,9 +90,10 @@ public class QueueTests : IClassFixture<TaldeNexFixture>
                 ((Button)d.AcceptButton).PerformClick();
             });
             press(0, id, Keys.F2);
-            Assert.Equal(new[] { "ON_THE_WAY", "PAID" }, new[] { read(id).Status, read(id).PaymentStatus });
+            var dispatched = read(id);
+            Assert.Equal(new[] { "ON_THE_WAY", "PAID" }, new[] { dispatched.Status, dispatched.PaymentStatus });
 
-            SalonRun.Answer<Form>(box => SalonRun.Find<Button>(box).Single(b => b.Text == "Yes").PerformClick(), f => f.GetType().Name == "MessageBoxForm");
+            SalonRun.Answer<Form>(box => SalonRun.Find<Button>(box).Single(b => b.Text == "Yes").PerformClick(), SalonRun.IsMessageBox);
             press(0, other, Keys.F11);
             Assert.Equal("CANCELLED", read(other).Status);
 

@@ -76,6 +76,8 @@ internal static class SalonRun
         timer.Start();
     }
 
+    public static bool IsMessageBox(Form f) => f.GetType().Name == "MessageBoxForm";
+
     public static void Pump(Func<bool> done)
     {
         var end = DateTime.UtcNow.AddSeconds(20);

@@ -56,7 +56,7 @@ public class StatusTests : IClassFixture<TaldeNexFixture>, IDisposable
                 SalonRun.Field<ComboBox>(d, "_mode").SelectedIndex = 1;
                 SalonRun.Field<TelrevioStyledInput>(d, "_host").Text = "127.0.0.1";
                 SalonRun.Field<TelrevioNumberStepper>(d, "_port").Value = ((IPEndPoint)sink.LocalEndpoint).Port;
-                SalonRun.Answer<Form>(box => { answer = box.Text + ": " + SalonRun.Find<Label>(box).FirstOrDefault()?.Text; box.Close(); }, IsMessageBox);
+                SalonRun.Answer<Form>(box => { answer = box.Text + ": " + SalonRun.Find<Label>(box).FirstOrDefault()?.Text; box.Close(); }, SalonRun.IsMessageBox);
                 SalonRun.Find<TelrevioButton>(d).Single(b => b.Text == "Probar impresión").PerformClick();
                 ((Button)d.AcceptButton).PerformClick();
             });
@@ -98,7 +98,7 @@ public class StatusTests : IClassFixture<TaldeNexFixture>, IDisposable
                 {
                     var list = SalonRun.Field<ListView>(d, "_list");
                     before = list.Items.Count;
-                    SalonRun.Answer<Form>(box => box.Close(), IsMessageBox);
+                    SalonRun.Answer<Form>(box => box.Close(), SalonRun.IsMessageBox);
                     SalonRun.Find<TelrevioButton>(d).Single(b => b.Text == "Sincronizar ahora").PerformClick();
                     after = list.Items.Count;
                     d.Close();
@@ -191,7 +191,7 @@ public class StatusTests : IClassFixture<TaldeNexFixture>, IDisposable
         SalonRun.With(_f.BaseUrl, salon =>
         {
             DesktopSettingsStore.SaveDismissedUpdateVersion(null);
-            SalonRun.Answer<Form>(box => SalonRun.Find<Button>(box).Single(b => b.Text == "No").PerformClick(), IsMessageBox);
+            SalonRun.Answer<Form>(box => SalonRun.Find<Button>(box).Single(b => b.Text == "No").PerformClick(), SalonRun.IsMessageBox);
             SalonRun.Call(salon, "BeginUpdateCheck");
             var sidebar = SalonRun.Field<SalonSidebarNav>(salon, "_sidebar");
             SalonRun.Pump(() => DesktopSettingsStore.LoadDismissedUpdateVersion() == "1.2.0");
@@ -201,8 +201,6 @@ public class StatusTests : IClassFixture<TaldeNexFixture>, IDisposable
             Assert.EndsWith("/api/uploads/TelrevioSalonSetup-1.2.0.exe", SalonRun.Field<string>(salon, "_updateInstallerUrl"));
         });
     }
-
-    private static bool IsMessageBox(Form f) => f.GetType().Name == "MessageBoxForm";
 }
 
 /// <summary>A loopback port in front of TaldeNex; Cut drops every connection, as stopping it would.</summary>

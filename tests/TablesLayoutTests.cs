@@ -158,7 +158,7 @@ public class TablesLayoutTests : IClassFixture<TaldeNexFixture>
                     // A file with fewer than three widgets is refused with a message for the user.
                     SalonLayoutStore.ExportTo(file, new[] { new SalonWidgetBounds { Key = "tables", Nx = 0.1m } });
                     string warning = null;
-                    SalonRun.Answer<Form>(box => { warning = SalonRun.Field<string>(box, "msgbox_text"); box.Close(); }, f => f.GetType().Name == "MessageBoxForm");
+                    SalonRun.Answer<Form>(box => { warning = SalonRun.Field<string>(box, "msgbox_text"); box.Close(); }, SalonRun.IsMessageBox);
                     LayoutTool(salon, "Importar layout…", file);
                     Assert.Equal("El layout debe incluir al menos 3 widgets.", warning);
                 }
