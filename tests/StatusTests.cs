@@ -44,7 +44,7 @@ public class StatusTests : IClassFixture<TaldeNexFixture>, IDisposable
         var sink = new TcpListener(IPAddress.Loopback, 0);
         sink.Start();
         var received = new MemoryStream();
-        var reader = new Thread(() => { using (var c = sink.AcceptTcpClient()) c.GetStream().CopyTo(received); });
+        var reader = new Thread(() => { using (var c = sink.AcceptTcpClient()) c.GetStream().CopyTo(received); }) { IsBackground = true };
         reader.Start();
         SalonRun.With(_f.BaseUrl, salon =>
         {
@@ -228,7 +228,8 @@ internal sealed class Cable : IDisposable
                     Pipe(outbound, inbound);
                 }
             }
-            catch (SocketException) { }
+            // Stop ends the loop; under Mono the pending accept then throws InvalidOperationException.
+            catch (Exception) { }
         }) { IsBackground = true }.Start();
     }
 
