@@ -1166,7 +1166,15 @@ namespace TaldeNex.Data
             System.Collections.Generic.IList<System.Collections.Generic.Dictionary<string, object>> areas)
         {
             // Tables are deleted before their areas, and each area is inserted before its tables.
-            // The table rows reference area ids.
+            // The table rows reference area ids. One transaction, so a read on another thread
+            // never finds the floor empty.
+            using var transaction = _db.Connection.BeginTransaction();
+            // A table whose account still has queued changes keeps its local status: the cloud
+            // has not seen the open, close or void yet.
+            var localStatus = new System.Collections.Generic.Dictionary<string, object>();
+            foreach (var sessionId in CollectSessionIdsReferencedByPendingOutbox())
+                if (_db.Scalar("SELECT table_id FROM table_sessions WHERE id = @s", Param("@s", sessionId)) is string tableId)
+                    localStatus[tableId] = _db.Scalar("SELECT status FROM tables WHERE id = @t", Param("@t", tableId));
             _db.Execute("DELETE FROM tables WHERE restaurant_id = @r", Param("@r", restaurantId));
             _db.Execute("DELETE FROM table_areas WHERE restaurant_id = @r", Param("@r", restaurantId));
 
@@ -1201,17 +1209,20 @@ namespace TaldeNex.Data
                         Param("@r", restaurantId), Param("@a", areaId),
                         Param("@n", JsonHelper.GetString(t, "number") ?? "?"),
                         Param("@c", JsonHelper.GetInt(t, "capacity") ?? 4),
-                        Param("@s", JsonHelper.GetString(t, "status") ?? "AVAILABLE"),
+                        Param("@s", (localStatus.TryGetValue(JsonHelper.GetString(t, "id") ?? "", out var kept) ? kept : null)
+                            ?? JsonHelper.GetString(t, "status") ?? "AVAILABLE"),
                         Param("@x", (double)px), Param("@y", (double)py));
                 }
             }
+            transaction.Commit();
         }
 
         public void ReplaceMenuFromCloud(string restaurantId,
             System.Collections.Generic.IList<System.Collections.Generic.Dictionary<string, object>> categories)
         {
             // Dishes are deleted before categories, and each category is inserted before its
-            // dishes, mirroring the table refresh.
+            // dishes, mirroring the table refresh, in one transaction as well.
+            using var transaction = _db.Connection.BeginTransaction();
             _db.Execute("DELETE FROM menu_dishes WHERE restaurant_id = @r", Param("@r", restaurantId));
             _db.Execute("DELETE FROM menu_categories WHERE restaurant_id = @r", Param("@r", restaurantId));
 
@@ -1248,6 +1259,7 @@ namespace TaldeNex.Data
                         Param("@img", JsonHelper.GetString(d, "image")));
                 }
             }
+            transaction.Commit();
         }
 
         public void SaveSetting(string key, string value)

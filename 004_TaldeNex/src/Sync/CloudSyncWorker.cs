@@ -16,6 +16,9 @@ namespace TaldeNex.Sync
         private readonly CloudAuthProxy _auth;
         private readonly OutboxPushService _push;
         private System.Threading.Timer _timer;
+        // One sync or push at a time, and none after Dispose: the host closes the database next.
+        private readonly object _gate = new object();
+        private bool _disposed;
         public SyncPushResult LastPushResult { get; private set; }
 
         public CloudSyncWorker(LocalServerConfig config, LocalFloorStore store, CloudAuthProxy auth)
@@ -28,8 +31,8 @@ namespace TaldeNex.Sync
 
         public void Start()
         {
-            // The first run comes 5 s after start, then every 30 s. Timer callbacks can overlap if
-            // one sync takes longer than the period.
+            // The first run comes 5 s after start, then every 30 s. A callback that comes while a
+            // sync still runs waits for it.
             _timer = new System.Threading.Timer(
                 delegate { TrySync(); },
                 null,
@@ -51,7 +54,9 @@ namespace TaldeNex.Sync
                 // next cycle.
                 if (!client.PingHealth())
                     return;
-                LastPushResult = _push.PushPending(client, _config.RestaurantId);
+                lock (_gate)
+                    if (!_disposed)
+                        LastPushResult = _push.PushPending(client, _config.RestaurantId);
             }
             catch { }
         }
@@ -91,9 +96,13 @@ namespace TaldeNex.Sync
                 // Static data is pulled first and open sessions are replaced only after the push,
                 // so the cloud state already includes local changes before local sessions are
                 // overwritten.
-                PullStaticData(client);
-                LastPushResult = _push.PushPending(client, _config.RestaurantId);
-                PullActiveSessions(client);
+                lock (_gate)
+                {
+                    if (_disposed) return;
+                    PullStaticData(client);
+                    LastPushResult = _push.PushPending(client, _config.RestaurantId);
+                    PullActiveSessions(client);
+                }
             }
             catch { }
         }
@@ -241,8 +250,12 @@ namespace TaldeNex.Sync
 
         public void Dispose()
         {
-            if (_timer != null)
-                _timer.Dispose();
+            lock (_gate)
+            {
+                _disposed = true;
+                if (_timer != null)
+                    _timer.Dispose();
+            }
         }
     }
 }
