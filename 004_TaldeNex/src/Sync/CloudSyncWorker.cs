@@ -16,7 +16,8 @@ namespace TaldeNex.Sync
         private readonly CloudAuthProxy _auth;
         private readonly OutboxPushService _push;
         private System.Threading.Timer _timer;
-        // One sync or push at a time, and none after Dispose: the host closes the database next.
+        // One sync, push or pull at a time, and none after Dispose: the host closes the database
+        // next.
         private readonly object _gate = new object();
         private bool _disposed;
         public SyncPushResult LastPushResult { get; private set; }
@@ -54,9 +55,7 @@ namespace TaldeNex.Sync
                 // next cycle.
                 if (!client.PingHealth())
                     return;
-                lock (_gate)
-                    if (!_disposed)
-                        LastPushResult = _push.PushPending(client, _config.RestaurantId);
+                InTurn(() => LastPushResult = _push.PushPending(client, _config.RestaurantId));
             }
             catch { }
         }
@@ -72,7 +71,7 @@ namespace TaldeNex.Sync
                 var client = _auth.CreateAuthedClient();
                 if (!client.PingHealth())
                     return;
-                _push.PushPrerequisitesForSession(client, _config.RestaurantId, localSessionId);
+                InTurn(() => _push.PushPrerequisitesForSession(client, _config.RestaurantId, localSessionId));
             }
             catch { }
         }
@@ -96,13 +95,12 @@ namespace TaldeNex.Sync
                 // Static data is pulled first and open sessions are replaced only after the push,
                 // so the cloud state already includes local changes before local sessions are
                 // overwritten.
-                lock (_gate)
+                InTurn(() =>
                 {
-                    if (_disposed) return;
                     PullStaticData(client);
                     LastPushResult = _push.PushPending(client, _config.RestaurantId);
                     PullActiveSessions(client);
-                }
+                });
             }
             catch { }
         }
@@ -125,7 +123,7 @@ namespace TaldeNex.Sync
                 var client = _auth.CreateAuthedClient();
                 if (!client.PingHealth())
                     return;
-                PullTables(client);
+                InTurn(() => PullTables(client));
             }
             catch { }
         }
@@ -141,7 +139,7 @@ namespace TaldeNex.Sync
             {
                 var client = _auth.CreateAuthedClient();
                 client.SetAccessToken(bearerToken);
-                PullActiveSessions(client);
+                InTurn(() => PullActiveSessions(client));
             }
             catch { }
         }
@@ -246,6 +244,13 @@ namespace TaldeNex.Sync
                     _store.MergeTerminalsFromCloud(restaurantId, terminals);
             }
             catch { /* conserva terminales locales */ }
+        }
+
+        private void InTurn(Action work)
+        {
+            lock (_gate)
+                if (!_disposed)
+                    work();
         }
 
         public void Dispose()
