@@ -231,8 +231,9 @@ namespace TaldeNex.Services
                 // A cash charge adds what is charged, after the payment-method discount, to the
                 // open register's expected cash.
                 var paymentMethod = JsonHelper.GetString(body, "paymentMethod");
-                var cash = _store.GetOpenCashRegister(restaurantId);
-                if (cash != null && FloorPaymentDiscountHelper.NormalizePaymentMethod(paymentMethod) == "cash")
+                var cash = FloorPaymentDiscountHelper.NormalizePaymentMethod(paymentMethod) == "cash"
+                    ? _store.GetOpenCashRegister(restaurantId) : null;
+                if (cash != null)
                 {
                     var charged = JsonHelper.GetDecimal(JsonHelper.ParseObject(ClosePreview(restaurantId, sessionId, paymentMethod, itemIds)), "total");
                     _store.AddExpectedCash(JsonHelper.GetString(cash, "id"), (int)Math.Round(charged, MidpointRounding.AwayFromZero));
