@@ -120,8 +120,8 @@ namespace WelveNor.Ui
         }
 
         /// <summary>
-        /// TotalTables is not part of the fingerprint. A change that only moves TotalTables across
-        /// 0 does not rebuild the chips.
+        /// TotalTables is part of the fingerprint, because the free-tables chip shows only while it
+        /// is above 0.
         /// </summary>
         private static string BuildKpiFingerprint(SalonContextSnapshot snapshot)
         {
@@ -132,7 +132,7 @@ namespace WelveNor.Ui
 
             // Amounts are rounded to 2 decimals. For example, 10.004 and 10.001 both give "10", so
             // they count as equal.
-            return snapshot.FreeTables + "|" + snapshot.OpenSessions + "|" +
+            return snapshot.FreeTables + "|" + snapshot.TotalTables + "|" + snapshot.OpenSessions + "|" +
                    snapshot.ActiveRevenue.ToString("0.##") + "|" +
                    (snapshot.CashRegisterOpen ? "1" : "0") + "|" +
                    snapshot.CashRegisterExpected.ToString("0.##");
