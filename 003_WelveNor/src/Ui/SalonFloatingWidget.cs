@@ -262,9 +262,12 @@ namespace WelveNor.Ui {
                     return;
                 Point now = Control.MousePosition;
                 // More than 4 pixels on either axis counts as a drag. Anything smaller ends as a
-                // header tap, which raises HeaderClicked instead of LayoutChanged.
+                // header tap, which leaves the widget in place and raises HeaderClicked instead of
+                // LayoutChanged.
                 if (isHead && (Math.Abs(now.X - _dragScreenStart.X) > 4 || Math.Abs(now.Y - _dragScreenStart.Y) > 4))
                     _headDragMoved = true;
+                if (isHead && !_headDragMoved)
+                    return;
                 var delta = new Point(now.X - _dragScreenStart.X, now.Y - _dragScreenStart.Y);
                 ApplyBoundsWithRepaint(_locStart.X + delta.X, _locStart.Y + delta.Y, Width, Height);
                 ClampToParent();
@@ -402,10 +405,17 @@ namespace WelveNor.Ui {
                 w = maxW;
             if (h > maxH)
                 h = maxH;
-            if (x < margin)
+            // A left or top edge resize keeps the opposite edge where it is.
+            if (x < margin) {
+                if (_sizing && (_resizeEdge & WidgetResizeEdge.Left) != 0)
+                    w = Math.Min(w, Left + Width - margin);
                 x = margin;
-            if (y < margin)
+            }
+            if (y < margin) {
+                if (_sizing && (_resizeEdge & WidgetResizeEdge.Top) != 0)
+                    h = Math.Min(h, Top + Height - margin);
                 y = margin;
+            }
             if (x + w > parent.ClientSize.Width - margin)
                 x = Math.Max(margin, parent.ClientSize.Width - w - margin);
             if (y + h > parent.ClientSize.Height - margin)
