@@ -19,6 +19,7 @@ public sealed class SalonStartupLoadingPanel : Panel
     private string _status = "Preparando terminal…";
     private int _animPhase;
     private int _dotPhase;
+    private int _statusY;
     private static readonly string[] StepLabels =
         { "Terminal", "Mesas y menú", "Listo" };
 
@@ -120,9 +121,10 @@ public sealed class SalonStartupLoadingPanel : Panel
         // Bar + hint only (skip header / steps / artwork).
         int barTop = Height - PadTop - 72;
         // The region runs from Height - 104 to the bottom. It covers the bar at Height - 80 and
-        // the footer at Height - 48, but not the status line, so the status dots refresh only on
-        // full invalidations.
+        // the footer at Height - 48, but not the status line, which is added while its dots move.
         Invalidate(new Rectangle(0, barTop - 8, Width, Height - barTop + 8));
+        if (_phase == SalonStartupLoadPhase.LoadingData)
+            Invalidate(new Rectangle(0, _statusY, Width, PadTop));
     }
 
     protected override void OnPaint(PaintEventArgs e)
@@ -147,6 +149,7 @@ public sealed class SalonStartupLoadingPanel : Panel
         PaintSteps(g, PadX, stepsY, Width - PadX * 2);
 
         int statusY = stepsY + 72;
+        _statusY = statusY;
         PaintStatus(g, PadX, statusY);
 
         // The bar sits 56 px above the bottom padding, independent of the header height. On a
@@ -196,10 +199,13 @@ public sealed class SalonStartupLoadingPanel : Panel
             : "Telrevio Salon";
         var titleFlags = TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine
                          | TextFormatFlags.NoPadding;
+        // The title shares its row with the 132 px badge painted afterwards, so it ends 8 px
+        // before the badge.
+        int titleW = Math.Max(80, textW - 132 - 8);
         int h = TextRenderer.MeasureText(g, restaurantTitle, titleFont,
-            new Size(textW, int.MaxValue), titleFlags).Height;
+            new Size(titleW, int.MaxValue), titleFlags).Height;
         TextRenderer.DrawText(g, restaurantTitle, titleFont,
-            new Rectangle(textX, y, textW, h + 2),
+            new Rectangle(textX, y, titleW, h + 2),
             TelrevioTheme.BrandTeal, titleFlags);
         y += h + 6;
 
