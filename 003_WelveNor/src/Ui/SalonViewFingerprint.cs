@@ -24,7 +24,7 @@ namespace WelveNor.Ui
                     sb.Append(area.Id).Append(':').Append(area.Name).Append('|');
                     // Tables are sorted by Id so the same tables in a different list order give
                     // the same signature; areas keep their given order.
-                    foreach (var t in (area.Tables ?? new List<TableInfo>()).OrderBy(t => t.Id))
+                    foreach (var t in (area.Tables ?? new List<TableInfo>()).OrderBy(t => t?.Id))
                     {
                         if (t == null) continue;
                         sb.Append(t.Id).Append(':').Append(t.Status).Append(':').Append(t.Number).Append(';');
@@ -57,7 +57,7 @@ namespace WelveNor.Ui
             {
                 if (cat == null) continue;
                 sb.Append(cat.Id).Append(':').Append(cat.Name).Append('#');
-                foreach (var d in (cat.Dishes ?? new List<MenuDishInfo>()).OrderBy(d => d.Id))
+                foreach (var d in (cat.Dishes ?? new List<MenuDishInfo>()).OrderBy(d => d?.Id))
                 {
                     if (d == null) continue;
                     sb.Append(d.Id).Append('@').Append(d.UnitPrice.ToString("0.##")).Append(';');
