@@ -218,9 +218,9 @@ public sealed class TableTileControl : Control
     {
         var g = e.Graphics;
         TelrevioTheme.PrepareGraphics(g);
-        // A 1px inset plus width/height minus 3 leaves room for the selection ring, which inflates
+        // A 2px inset plus width/height minus 5 leaves room for the selection ring, which inflates
         // the rect by 2px.
-        var rect = new Rectangle(1, 1, Width - 3, Height - 3);
+        var rect = new Rectangle(2, 2, Width - 5, Height - 5);
         var radius = TelrevioTheme.CornerRadiusMedium;
         // Only active tiles get a shadow. Hover deepens it from 5 to 8.
         if (Kind != TableTileKind.Unavailable && Kind != TableTileKind.Cleaning)
