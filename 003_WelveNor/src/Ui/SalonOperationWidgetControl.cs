@@ -239,6 +239,16 @@ namespace WelveNor.Ui
             return "\u2212";
         }
 
+        /// <summary>
+        /// The display ToolTip belongs to no container, so it is disposed here with the widget.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                _displayTip.Dispose();
+            base.Dispose(disposing);
+        }
+
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
