@@ -181,11 +181,13 @@ namespace WelveNor.Ui
             }
             set
             {
-                // Null or empty restores the placeholder. A whitespace-only value is taken as real
-                // text and shown in the primary color.
+                // Null or empty restores the placeholder and drops the filled-search tint, which
+                // TextChanged skips while muted. A whitespace-only value is taken as real text and
+                // shown in the primary color.
                 if (string.IsNullOrEmpty(value))
                 {
                     Search.ForeColor = TelrevioTheme.TextMuted;
+                    Search.BackColor = TelrevioTheme.BgSurface;
                     Search.Text = "Buscar plato…";
                 }
                 else
