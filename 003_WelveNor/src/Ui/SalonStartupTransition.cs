@@ -36,10 +36,11 @@ internal static class SalonStartupTransition
             {
                 timer.Stop();
                 timer.Dispose();
-                // Opacity is restored to 1 before onComplete. This method does not close or hide
-                // the form.
-                loadingForm.Opacity = 1.0;
+                // Opacity is restored to 1 after onComplete, so a form that onComplete closes is
+                // not shown again at full opacity. This method does not close or hide the form.
                 onComplete?.Invoke();
+                if (!loadingForm.IsDisposed)
+                    loadingForm.Opacity = 1.0;
             }
         };
         timer.Start();
