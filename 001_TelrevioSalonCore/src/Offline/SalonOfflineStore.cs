@@ -84,7 +84,12 @@ namespace Telrevio.Salon.Core.Offline
             }
         }
 
-        public IList<SalonOfflineQueueEntry> LoadQueue()
+        /// <summary>
+        /// A file that cannot be read or parsed reads as an empty queue, except when the queue is
+        /// loaded to be saved back (forSave): the error is then raised, so its entries are not
+        /// overwritten.
+        /// </summary>
+        public IList<SalonOfflineQueueEntry> LoadQueue(bool forSave = false)
         {
             var path = QueuePath;
             if (!File.Exists(path))
@@ -94,7 +99,7 @@ namespace Telrevio.Salon.Core.Offline
                 var text = File.ReadAllText(path, Encoding.UTF8);
                 return _json.Deserialize<List<SalonOfflineQueueEntry>>(text) ?? new List<SalonOfflineQueueEntry>();
             }
-            catch
+            catch when (!forSave)
             {
                 return new List<SalonOfflineQueueEntry>();
             }
@@ -113,7 +118,7 @@ namespace Telrevio.Salon.Core.Offline
         /// </summary>
         public void Enqueue(SalonOfflineQueueEntry entry)
         {
-            var q = LoadQueue();
+            var q = LoadQueue(true);
             q.Add(entry);
             SaveQueue(q);
         }
@@ -124,7 +129,7 @@ namespace Telrevio.Salon.Core.Offline
         /// </summary>
         public void UpdateQueueEntry(string entryId, string status, string error)
         {
-            var q = LoadQueue();
+            var q = LoadQueue(true);
             foreach (var e in q)
             {
                 if (string.Equals(e.Id, entryId, StringComparison.OrdinalIgnoreCase))
@@ -140,7 +145,7 @@ namespace Telrevio.Salon.Core.Offline
         /// <summary>Quita completados y conserva pending/failed (lo que falta sincronizar).</summary>
         public void ClearCompletedQueue()
         {
-            var q = LoadQueue();
+            var q = LoadQueue(true);
             var kept = new List<SalonOfflineQueueEntry>();
             foreach (var e in q)
             {
@@ -163,7 +168,11 @@ namespace Telrevio.Salon.Core.Offline
             return n;
         }
 
-        public IDictionary<string, string> LoadIdMap()
+        /// <summary>
+        /// Like LoadQueue: an unreadable map reads as empty, but not when it is loaded to be saved
+        /// back (forSave).
+        /// </summary>
+        public IDictionary<string, string> LoadIdMap(bool forSave = false)
         {
             var path = IdMapPath;
             if (!File.Exists(path))
@@ -173,7 +182,7 @@ namespace Telrevio.Salon.Core.Offline
                 var text = File.ReadAllText(path, Encoding.UTF8);
                 return _json.Deserialize<Dictionary<string, string>>(text) ?? new Dictionary<string, string>();
             }
-            catch
+            catch when (!forSave)
             {
                 return new Dictionary<string, string>();
             }
@@ -190,7 +199,7 @@ namespace Telrevio.Salon.Core.Offline
         {
             if (string.IsNullOrEmpty(offlineId) || string.IsNullOrEmpty(serverId))
                 return;
-            var map = LoadIdMap();
+            var map = LoadIdMap(true);
             map[offlineId] = serverId;
             SaveIdMap(map);
         }
