@@ -146,7 +146,8 @@ namespace Telrevio.Salon.Core.Offline
                 // session.Items is assumed to hold no null entries here, unlike the filtered list
                 // above.
                 var item = CloneItem(source);
-                if (payableIds.Contains(item.Id))
+                // Items paid earlier or cancelled keep their state even when their id is listed.
+                if (payableIds.Contains(item.Id) && !item.IsPaid && !SalonSessionKitchenStatusHelper.IsCancelled(item.KitchenStatus))
                     item.PaidInOrderId = paidInOrderId;
                 mutated.Add(item);
             }
