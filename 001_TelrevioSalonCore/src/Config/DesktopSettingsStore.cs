@@ -33,7 +33,7 @@ namespace Telrevio.Salon.Core.Config
         {
             Directory.CreateDirectory(DesktopConfig.ConfigDirectory);
             string normalized = ServerUrlHelper.Normalize(url);
-            var dict = LoadSettingsDictionary();
+            var dict = LoadSettingsDictionary(true);
             dict["ServerBaseUrl"] = normalized;
             WriteSettings(dict);
         }
@@ -60,7 +60,7 @@ namespace Telrevio.Salon.Core.Config
             }
 
             Directory.CreateDirectory(DesktopConfig.ConfigDirectory);
-            var dict = LoadSettingsDictionary();
+            var dict = LoadSettingsDictionary(true);
             dict["PrintEnabled"] = config.Enabled;
             dict["PrinterMode"] = config.PrinterMode ?? "usb";
             dict["PrinterName"] = config.PrinterName ?? string.Empty;
@@ -80,7 +80,7 @@ namespace Telrevio.Salon.Core.Config
         public static void SaveMenuPhotosEnabled(bool enabled)
         {
             Directory.CreateDirectory(DesktopConfig.ConfigDirectory);
-            var dict = LoadSettingsDictionary();
+            var dict = LoadSettingsDictionary(true);
             dict["MenuPhotosEnabled"] = enabled;
             WriteSettings(dict);
         }
@@ -101,7 +101,7 @@ namespace Telrevio.Salon.Core.Config
         public static void SaveLowMemoryModeOverride(bool? enabled)
         {
             Directory.CreateDirectory(DesktopConfig.ConfigDirectory);
-            var dict = LoadSettingsDictionary();
+            var dict = LoadSettingsDictionary(true);
             if (enabled.HasValue)
             {
                 dict["LowMemoryMode"] = enabled.Value;
@@ -124,7 +124,7 @@ namespace Telrevio.Salon.Core.Config
         public static void SaveKioskModeEnabled(bool enabled)
         {
             Directory.CreateDirectory(DesktopConfig.ConfigDirectory);
-            var dict = LoadSettingsDictionary();
+            var dict = LoadSettingsDictionary(true);
             if (enabled)
             {
                 dict["KioskMode"] = true;
@@ -158,7 +158,7 @@ namespace Telrevio.Salon.Core.Config
             }
 
             Directory.CreateDirectory(DesktopConfig.ConfigDirectory);
-            var dict = LoadSettingsDictionary();
+            var dict = LoadSettingsDictionary(true);
             string key = "TerminalId_" + restaurantId;
             if (string.IsNullOrEmpty(terminalId))
             {
@@ -190,7 +190,7 @@ namespace Telrevio.Salon.Core.Config
         public static void SaveDismissedUpdateVersion(string version)
         {
             Directory.CreateDirectory(DesktopConfig.ConfigDirectory);
-            var dict = LoadSettingsDictionary();
+            var dict = LoadSettingsDictionary(true);
             dict["DismissedUpdateVersion"] = version ?? string.Empty;
             WriteSettings(dict);
         }
@@ -202,9 +202,10 @@ namespace Telrevio.Salon.Core.Config
 
         /// <summary>
         /// A missing or unparsable file yields an empty dictionary, so the next save rewrites it
-        /// from scratch.
+        /// from scratch. A file that cannot be read does too, except for a setter (forSave): the
+        /// read error is then raised, so the other stored settings are not overwritten.
         /// </summary>
-        private static Dictionary<string, object> LoadSettingsDictionary()
+        private static Dictionary<string, object> LoadSettingsDictionary(bool forSave = false)
         {
             if (!File.Exists(ConfigPath))
             {
@@ -216,7 +217,7 @@ namespace Telrevio.Salon.Core.Config
                 string json = File.ReadAllText(ConfigPath, System.Text.Encoding.UTF8);
                 return JsonHelper.ParseObject(json);
             }
-            catch
+            catch when (!forSave)
             {
                 return new Dictionary<string, object>();
             }
