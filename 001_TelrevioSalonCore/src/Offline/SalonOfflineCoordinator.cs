@@ -199,11 +199,9 @@ namespace Telrevio.Salon.Core.Offline
                 catch (ApiException ex) when (SalonOfflineHelpers.IsNetworkError(ex))
                 {
                     // On a network failure the cached detail is served instead, and the flag tells
-                    // the UI it is looking at local data.
+                    // the UI it is looking at local data. Other errors from the server propagate to
+                    // the caller.
                     _usingCache = true;
-                }
-                catch
-                {
                 }
             }
 
