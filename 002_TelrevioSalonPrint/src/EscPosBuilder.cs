@@ -79,11 +79,9 @@ namespace Telrevio.Salon.Print
             // One column is reserved for at least one space between the two sides.
             var maxLeft = _lineWidth - right.Length - 1;
             // Left text is shortened to fit; for 48 columns and a 10-character right side, maxLeft
-            // is 37, so the left becomes its first 36 characters plus "...". This makes it 39
-            // wide, two past maxLeft, so the line may still exceed the width and wrap on the
-            // printer.
-            if (left.Length > maxLeft && maxLeft > 1)
-                left = left.Substring(0, maxLeft - 1) + "...";
+            // is 37, so the left becomes its first 34 characters plus "...", 37 wide.
+            if (left.Length > maxLeft && maxLeft > 3)
+                left = left.Substring(0, maxLeft - 3) + "...";
             // At least one space is kept even when the two sides already overflow the line.
             var spaces = Math.Max(1, _lineWidth - left.Length - right.Length);
             return Line(left + new string(' ', spaces) + right);

@@ -36,7 +36,7 @@ namespace Telrevio.Salon.Print
             // The '·' is above 255 in UTF-16 is not, it is 0xB7, so it passes through as one byte;
             // the time is taken from the local clock at print time.
             b.Line((data.RestaurantName ?? "Telrevio") + " · " + DateTime.Now.ToString("HH:mm")).Feed(1).AlignLeft();
-            b.Columns("Pedido", data.OrderNumber ?? "—");
+            b.Columns("Pedido", data.OrderNumber ?? "-");
 
             // Comparison uses the lowered value, so "Salon" and "SALON" count as table orders;
             // other channels fall to counter fields.
@@ -96,8 +96,8 @@ namespace Telrevio.Salon.Print
         public static byte[] BuildTicket(TicketPrintData data, int paperWidth)
         {
             var b = new EscPosBuilder(paperWidth).Init();
-            // A null method is looked up as an empty key, misses, and prints "—".
-            var payment = PaymentLabels.TryGetValue(data.PaymentMethod ?? string.Empty, out var known) ? known : data.PaymentMethod ?? "—";
+            // A null method is looked up as an empty key, misses, and prints "-".
+            var payment = PaymentLabels.TryGetValue(data.PaymentMethod ?? string.Empty, out var known) ? known : data.PaymentMethod ?? "-";
 
             b.AlignCenter().Bold(true).DoubleHeight(true).Line(data.RestaurantName ?? "Telrevio").DoubleHeight(false).Bold(false);
             // A fiscal label overrides both the partial-payment and plain ticket subtitles.
@@ -105,8 +105,8 @@ namespace Telrevio.Salon.Print
                 ? (data.Partial ? "Pago parcial" : "Ticket")
                 : data.FiscalLabel;
             b.Line(subtitle + " · " + DateTime.Now.ToString("g")).Feed(1).AlignLeft();
-            b.Columns("Mesa", data.TableNumber ?? "—");
-            b.Columns("Cuenta", data.SessionNumber ?? "—");
+            b.Columns("Mesa", data.TableNumber ?? "-");
+            b.Columns("Cuenta", data.SessionNumber ?? "-");
             b.Separator('-');
 
             if (data.Items != null)
