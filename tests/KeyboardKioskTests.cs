@@ -3,6 +3,7 @@
 // (tests/SalonRun.cs).
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -51,6 +52,24 @@ public class KeyboardKioskTests : IClassFixture<TaldeNexFixture>
             SalonRun.Key(salon, Keys.Enter);
             Assert.Equal("1003", SalonRun.Field<SalonOrdersQueuePanelControl>(salon, "_deliveryQueue").SelectedOrder.OrderNumber);
         });
+    }
+
+    [Fact]
+    public void A_typed_digit_disposes_the_hints_it_replaces_and_each_new_hint_is_wide_enough_for_its_label()
+    {
+        using (var hints = new SalonKeyboardHintsBarControl())
+        {
+            var before = SalonRun.Find<TelrevioKbdHint>(hints).ToList();
+            hints.Buffer = "4";
+            Assert.All(before, h => Assert.True(h.IsDisposed));
+            // The label is painted at 7.5 pt after the key pill (key + 10) and a 4 px gap.
+            foreach (var h in SalonRun.Find<TelrevioKbdHint>(hints))
+            {
+                int key = TextRenderer.MeasureText(h.KeysText, TelrevioTheme.UiFont(7f, FontStyle.Bold)).Width + 10;
+                int label = TextRenderer.MeasureText(h.LabelText, TelrevioTheme.UiFont(7.5f, FontStyle.Regular)).Width;
+                Assert.True(h.Width - key - 4 >= label, h.LabelText);
+            }
+        }
     }
 
     [Fact]

@@ -111,9 +111,9 @@ namespace WelveNor.Ui
         private void UpdateWidth()
         {
             Font keyFont = TelrevioTheme.UiFont(7f, FontStyle.Bold);
-            // The label is measured here at 7 pt while OnPaint draws it at 7.5 pt; EndEllipsis
-            // trims whatever overflows.
-            Font labFont = TelrevioTheme.UiFont(7f, FontStyle.Regular);
+            // The label is measured at the 7.5 pt that OnPaint draws it with, so it fits without
+            // the ellipsis.
+            Font labFont = TelrevioTheme.UiFont(7.5f, FontStyle.Regular);
             int keyW = TextRenderer.MeasureText(_keys, keyFont).Width + 10;
             int labW = TextRenderer.MeasureText(_label, labFont).Width;
             // A key measuring 20 and a label measuring 40 give 20 + 10 + 4 + 40 = 74.
