@@ -186,6 +186,19 @@ public class StatusTests : IClassFixture<TaldeNexFixture>, IDisposable
     }
 
     [Fact]
+    public void A_user_with_a_blank_name_gets_the_main_window_with_the_Usuario_sidebar()
+    {
+        var auth = SalonRun.Auth(_f.BaseUrl);
+        auth.UserName = "   ";
+        using (var salon = new SalonForm(auth))
+        {
+            var sidebar = SalonRun.Field<SalonSidebarNav>(salon, "_sidebar");
+            Assert.Equal("Usuario", SalonRun.Field<string>(sidebar, "_userName"));
+            Assert.Equal("U", SalonRun.Field<string>(sidebar, "_avatarInitial"));
+        }
+    }
+
+    [Fact]
     public void A_newer_release_shows_the_prompt_whose_no_is_remembered_and_the_sidebar_update_line()
     {
         SalonRun.With(_f.BaseUrl, salon =>

@@ -44,10 +44,9 @@ namespace WelveNor.Ui
 
         public SalonSidebarNav(string userName, string restaurantSlug)
         {
-            // A null or empty name falls back to "Usuario", so the name is never empty and taking
-            // its first character below cannot fail; a whitespace-only name still passes here and
-            // trims to empty.
-            _userName = string.IsNullOrEmpty(userName) ? "Usuario" : userName.Trim();
+            // A null, empty or whitespace-only name falls back to "Usuario", so the trimmed name is
+            // never empty and taking its first character below cannot fail.
+            _userName = string.IsNullOrWhiteSpace(userName) ? "Usuario" : userName.Trim();
             _restaurantSlug = string.IsNullOrEmpty(restaurantSlug) ? string.Empty : restaurantSlug.Trim();
             // The avatar shows only the first character of the trimmed name, upper-cased with the
             // invariant culture.
@@ -267,8 +266,7 @@ namespace WelveNor.Ui
 
         /// <summary>
         /// These offsets must match the y steps in PaintFooter: 8 at the start, 8 + 20 + 4 = 32
-        /// after the status pill, plus 16 + 4 after the hint, with a 2-pixel difference from
-        /// PaintFooter on the update line.
+        /// after the status pill, plus 16 + 4 after the hint.
         /// </summary>
         private Rectangle GetUpdateRect(Panel panel)
         {
@@ -276,7 +274,7 @@ namespace WelveNor.Ui
             // El texto de actualización siempre va debajo del estado/conectividad.
             int top = 8;
             if (!string.IsNullOrEmpty(_statusText)) top = 32;         // estado + gap
-            if (!string.IsNullOrEmpty(_connectivityHint)) top += 18; // gap adicional encima
+            if (!string.IsNullOrEmpty(_connectivityHint)) top += 20; // renglón del hint + gap
             return new Rectangle(14, top, panel.Width - 28, 16);
         }
 
@@ -357,7 +355,8 @@ namespace WelveNor.Ui
             var panel = (Panel)sender;
             var g = e.Graphics;
             TelrevioTheme.PrepareGraphics(g);
-            g.FillRectangle(new SolidBrush(TelrevioTheme.NavBgDeep), panel.ClientRectangle);
+            using (var back = new SolidBrush(TelrevioTheme.NavBgDeep))
+                g.FillRectangle(back, panel.ClientRectangle);
             // Repeats the sidebar gradient over only the top 24 pixels of the footer, capped at
             // the footer height, to blend with the stack above.
             TelrevioTheme.PaintSidebarGradient(g, new Rectangle(0, 0, panel.Width, Math.Min(24, panel.Height)));
