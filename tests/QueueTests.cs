@@ -2,6 +2,8 @@
 // queue contents, the queue actions on the selected row and the phone delivery order typed at the keyboard.
 // Runs against TaldeNex + the cloud stand-in (TaldeNexFixture).
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -139,6 +141,23 @@ public class QueueTests : IClassFixture<TaldeNexFixture>
             Assert.Equal("PREPARING", order.Status);
             Assert.Equal(order.Id, queues[0].SelectedOrder.Id);
         });
+    }
+
+    [Fact]
+    public void A_cancelled_item_whose_box_is_clicked_in_the_account_is_not_among_the_items_to_charge()
+    {
+        using (var panel = new SalonSessionItemsPanel { Size = new Size(320, 400) })
+        {
+            panel.SetItems(new List<TableSessionItemInfo>
+            {
+                new TableSessionItemInfo { Id = "i-empanada", Name = "Empanada", Quantity = 1, Subtotal = 1800m, KitchenStatus = "SENT" },
+                new TableSessionItemInfo { Id = "i-flan", Name = "Flan", Quantity = 1, Subtotal = 2500m, KitchenStatus = "CANCELLED" }
+            });
+            // Rows: "En cocina" header (26), Empanada (38), "Pagados / cerrados" header (26), Flan (38).
+            var click = new MouseEventArgs(MouseButtons.Left, 1, 16, 26 + 38 + 26 + 19, 0);
+            typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(panel, new object[] { click });
+            Assert.Equal(new[] { "i-empanada" }, panel.GetCheckedUnpaidIds());
+        }
     }
 
     private static string NewPhoneOrder(FloorApi floor, string address)

@@ -119,15 +119,16 @@ namespace WelveNor.Ui
         }
 
         /// <summary>
-        /// Returns ids in display order (unsent, kitchen, paid), not in tick order; a paid row is
-        /// skipped even if its id is still in _checked.
+        /// Returns ids in display order (unsent, kitchen, paid), not in tick order; a paid or
+        /// cancelled row is skipped even if its id is still in _checked.
         /// </summary>
         public List<string> GetCheckedUnpaidIds()
         {
             var ids = new List<string>();
             foreach (var row in _rows)
             {
-                if (row.Item == null || row.Item.IsPaid || string.IsNullOrEmpty(row.Item.Id))
+                if (row.Item == null || row.Item.IsPaid || SalonSessionKitchenStatus.IsCancelled(row.Item.KitchenStatus) ||
+                    string.IsNullOrEmpty(row.Item.Id))
                     continue;
                 if (_checked.Contains(row.Item.Id))
                     ids.Add(row.Item.Id);
