@@ -491,6 +491,16 @@ namespace WelveNor.Ui
                 UpdateScrollExtents();
             }
 
+            protected override void Dispose(bool disposing)
+            {
+                // The tooltip has no container, so the panel releases it itself.
+                if (disposing)
+                {
+                    _toolTip.Dispose();
+                }
+                base.Dispose(disposing);
+            }
+
             protected override void OnMouseMove(MouseEventArgs e)
             {
                 int index = HitTestRow(e.Y);

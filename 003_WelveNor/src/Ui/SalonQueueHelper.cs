@@ -165,12 +165,12 @@ namespace WelveNor.Ui
             var anyPending = active.Any(i => i.IsPendingKitchen);
 
             // Cooking wins over ready, so a table with one ready and one sent item shows
-            // PREPARING.
+            // PREPARING; an item not yet sent keeps a ready table at CONFIRMED.
             if (allReady && !anyPending && !anyCooking)
                 return "READY";
             if (anyCooking)
                 return "PREPARING";
-            if (allReady)
+            if (allReady && !anyPending)
                 return "READY";
             return "CONFIRMED";
         }
