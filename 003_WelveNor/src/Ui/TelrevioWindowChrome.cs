@@ -178,6 +178,10 @@ namespace WelveNor.Ui
             form.ShowIcon = true;
             form.Padding = Padding.Empty;
             form.BackColor = TelrevioTheme.NavBgDeep;
+            // Without a native frame the client area is the whole form, so the minimum client
+            // size is the form's minimum size. Dialog leaves it empty.
+            if (!options.MinimumClientSize.IsEmpty)
+                form.MinimumSize = options.MinimumClientSize;
 
             Panel body;
             if (!options.IsDialog)
@@ -232,6 +236,16 @@ namespace WelveNor.Ui
         /// </summary>
         private static void AttachResizeHook(Form form, int border)
         {
+            // Windows sends WM_NCHITTEST to the child under the pointer, and the root table fills
+            // the client area, so in the normal state the form keeps a border-wide margin of its
+            // own for the hook to answer.
+            EventHandler margin = delegate
+            {
+                form.Padding = form.WindowState == FormWindowState.Normal ? new Padding(border) : Padding.Empty;
+            };
+            form.Resize += margin;
+            margin(null, EventArgs.Empty);
+
             ResizeHook hook = null;
             EventHandler attach = null;
             attach = delegate
@@ -604,7 +618,9 @@ namespace WelveNor.Ui
                         // Edits the structure Windows passed in place, then lets base processing
                         // run on the edited values.
                         MinMaxInfo mmi = (MinMaxInfo)Marshal.PtrToStructure(m.LParam, typeof(MinMaxInfo));
-                        mmi.ptMaxPosition = new PointApi { X = work.X, Y = work.Y };
+                        // The maximized position is relative to the monitor's origin, so the
+                        // work area is offset by the monitor bounds.
+                        mmi.ptMaxPosition = new PointApi { X = work.X - screen.Bounds.X, Y = work.Y - screen.Bounds.Y };
                         mmi.ptMaxSize = new PointApi { X = work.Width, Y = work.Height };
                         Marshal.StructureToPtr(mmi, m.LParam, true);
                     }
