@@ -415,6 +415,18 @@ namespace TaldeNex.Http
                 return false;
             }
 
+            // Without a restaurant the next step answers 503 and nothing local is read.
+            if (string.IsNullOrEmpty(_config.RestaurantId))
+                return true;
+            try
+            {
+                _auth.EnsureKnownToken(bearer, _config.RestaurantId);
+            }
+            catch (ApiException ex)
+            {
+                HttpResponseWriter.WriteError(response, ex.StatusCode > 0 ? ex.StatusCode : 502, ex.Message);
+                return false;
+            }
             return true;
         }
 

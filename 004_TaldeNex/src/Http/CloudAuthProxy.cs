@@ -17,6 +17,8 @@ namespace TaldeNex.Http
 
         // Shared with the router and the sync worker, which read the token and restaurant live.
         private readonly LocalServerConfig _config;
+        // Bearer tokens the cloud gave out through this server (login, switch) or accepted.
+        private readonly HashSet<string> _knownTokens = new HashSet<string>(StringComparer.Ordinal);
 
         public CloudAuthProxy(LocalServerConfig config)
         {
@@ -33,6 +35,23 @@ namespace TaldeNex.Http
             var json = new TelrevioApiClient(_config.CloudApiUrl).PostJson("/api/auth/login", body, false);
             StoreSession(json);
             return OrEmptyObject(json);
+        }
+
+        /// <summary>
+        /// Local routes answer from SQLite, so their bearer is checked here: the saved token or one
+        /// known already passes, any other is asked once of the cloud on the restaurant's route.
+        /// Throws the cloud's ApiException when it refuses the token.
+        /// </summary>
+        public void EnsureKnownToken(string bearerToken, string restaurantId)
+        {
+            lock (_knownTokens)
+            {
+                if (bearerToken == _config.AccessToken || _knownTokens.Contains(bearerToken))
+                    return;
+            }
+            CreateClient(bearerToken).Get("/api/restaurants/" + restaurantId);
+            lock (_knownTokens)
+                _knownTokens.Add(bearerToken);
         }
 
         public string ProxyGet(string pathWithQuery, string bearerToken)
@@ -141,6 +160,8 @@ namespace TaldeNex.Http
                 restaurantId = JsonHelper.GetString(restaurant, "id");
 
             _config.AccessToken = token;
+            lock (_knownTokens)
+                _knownTokens.Add(token);
             if (!string.IsNullOrEmpty(restaurantId))
                 _config.RestaurantId = restaurantId;
             _config.Save();
