@@ -531,11 +531,16 @@ namespace TaldeNex.Data
                 if (pending.Contains(localSessionId)) continue;
 
                 var cloudId = ResolveSyncId(localSessionId);
-                // With no cloud mapping, the session was opened here and never confirmed by the
-                // cloud. Its absence from the snapshot means nothing, so it is kept.
-                if (string.IsNullOrEmpty(cloudId)) continue;
+                // With no cloud mapping, a session opened here waits for its queued open (asked
+                // again now: it may have been opened since the pending set was read) and is kept.
+                // Otherwise the row was received from the cloud and is stored under its cloud id.
+                if (string.IsNullOrEmpty(cloudId))
+                {
+                    if (HasPendingOpenSessionForLocalId(localSessionId)) continue;
+                    cloudId = localSessionId;
+                }
 
-                // The session is mapped and no longer open in the cloud, so another terminal
+                // The session is no longer open in the cloud, so another terminal
                 // closed it. The local row and its items are removed.
                 if (!cloudOpenIds.Contains(cloudId))
                 {
@@ -562,13 +567,12 @@ namespace TaldeNex.Data
                 if (SessionExists(id))
                 {
                     // A row already closed on this terminal keeps its state. A late snapshot must
-                    // not reopen it.
-                    if (!string.Equals(GetSessionStatus(id), "CLOSED", StringComparison.OrdinalIgnoreCase))
+                    // not reopen it. One with queued changes is left untouched, as above.
+                    if (!string.Equals(GetSessionStatus(id), "CLOSED", StringComparison.OrdinalIgnoreCase) &&
+                        !pending.Contains(id))
                     {
                         UpdateSessionMetadataFromCloud(restaurantId, id, session);
-                        // Queued changes still name the local items, so those are kept.
-                        if (!pending.Contains(id))
-                            ReplaceSessionItemsFromCloud(id, session);
+                        ReplaceSessionItemsFromCloud(id, session);
                     }
                 }
                 else
