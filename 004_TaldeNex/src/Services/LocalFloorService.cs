@@ -434,6 +434,11 @@ namespace TaldeNex.Services
                 }));
 
                 var difference = countedCash - expectedCash;
+                // The row as just closed, not as it was read while still open.
+                open["status"] = "CLOSED";
+                open["countedCash"] = countedCash;
+                open["difference"] = difference;
+                open["notes"] = notes;
                 return JsonHelper.Serialize(new Dictionary<string, object>
                 {
                     { "session", open },
