@@ -29,6 +29,13 @@ namespace TaldeNex
             catch (Exception ex)
             {
                 WriteStartupError(ex);
+                // OnStop is not called after a failed start, so the host's database and listeners
+                // are released here.
+                if (_host != null)
+                {
+                    _host.Dispose();
+                    _host = null;
+                }
                 // Rethrown so the Service Control Manager marks the start as failed.
                 throw;
             }
