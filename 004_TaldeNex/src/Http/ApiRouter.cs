@@ -370,7 +370,8 @@ namespace TaldeNex.Http
             try
             {
                 var json = _auth.Login(email, password);
-                _sync.TrySync();
+                if (_sync != null)
+                    _sync.TrySync();
                 HttpResponseWriter.WriteJson(response, 200, json);
             }
             catch (ApiException ex)
@@ -391,7 +392,8 @@ namespace TaldeNex.Http
                 else if (method == "POST")
                 {
                     json = _auth.ProxyPost(path, authHeader, body);
-                    _sync.TrySync();
+                    if (_sync != null)
+                        _sync.TrySync();
                 }
                 else
                 {
@@ -637,7 +639,8 @@ namespace TaldeNex.Http
                 if (method == "POST")
                 {
                     var json = _auth.ProxyPost(proxyPath, authHeader, body);
-                    _sync.PullTablesNow();
+                    if (_sync != null)
+                        _sync.PullTablesNow();
                     HttpResponseWriter.WriteJson(response, 200, json);
                     return true;
                 }
@@ -650,7 +653,7 @@ namespace TaldeNex.Http
                         var parsed = JsonHelper.ParseObject(body);
                         _store.UpdateTablePositions(restaurantId, JsonHelper.GetList(parsed, "positions"));
                     }
-                    else
+                    else if (_sync != null)
                         _sync.PullTablesNow();
                     HttpResponseWriter.WriteJson(response, 200, json);
                     return true;
@@ -659,7 +662,8 @@ namespace TaldeNex.Http
                 if (method == "DELETE")
                 {
                     _auth.ProxyDelete(proxyPath, authHeader);
-                    _sync.PullTablesNow();
+                    if (_sync != null)
+                        _sync.PullTablesNow();
                     HttpResponseWriter.WriteJson(response, 200, "{}");
                     return true;
                 }
