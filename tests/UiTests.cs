@@ -1,5 +1,9 @@
 using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
+using Telrevio.Salon.Core.Api;
+using Telrevio.Salon.Core.Models;
 using Telrevio.Salon.Core.Storage;
 using WelveNor.Ui;
 using Xunit;
@@ -41,6 +45,66 @@ public class UiTests
             Assert.Single(closeBodies);
             Assert.DoesNotContain("itemIds", closeBodies[0]);
             Assert.False(workspace.HasSession);
+        }
+    }
+
+    /// <summary>
+    /// The scrolling panels place their children in view coordinates (content position moved by
+    /// the scroll offset): after a scroll, a relayout keeps the content where the scroll bar says,
+    /// a far dish focused from the keyboard gets a tile in view, and the last grid row can be
+    /// scrolled fully into view.
+    /// </summary>
+    [Fact]
+    public void Scrolled_panels_keep_their_children_under_the_scroll_offset()
+    {
+        using (var form = new Form { ClientSize = new Size(320, 240) })
+        {
+            var stack = new TelrevioFormStack { Dock = DockStyle.Fill };
+            form.Controls.Add(stack);
+            form.Show();
+            for (var i = 0; i < 12; i++)
+                stack.Controls.Add(new Panel { Height = 50 });
+            Application.DoEvents();
+            stack.AutoScrollPosition = new Point(0, 200);
+            Application.DoEvents();
+            var tops = stack.Controls.Cast<Control>().Select(c => c.Top).ToList();
+            Assert.Equal(stack.Padding.Top - 200, tops[0]);
+            form.ClientSize = new Size(300, 240);
+            Application.DoEvents();
+            Assert.Equal(tops, stack.Controls.Cast<Control>().Select(c => c.Top));
+            form.Controls.Clear();
+            stack.Dispose();
+
+            var dishes = new SalonVirtualDishPanel { Dock = DockStyle.Fill };
+            form.Controls.Add(dishes);
+            var menu = Enumerable.Range(0, 100).Select(i => new MenuDishInfo { Id = "d" + i, Name = "Plato " + i, UnitPrice = 100 }).ToList();
+            dishes.SetDishes(menu, 96, false, null);
+            Application.DoEvents();
+            dishes.ApplyFocusVisual(90, 1);
+            var focused = dishes.Controls.OfType<TelrevioDishTile>().SingleOrDefault(t => t.Tag == menu[90]);
+            Assert.NotNull(focused);
+            Assert.True(dishes.ClientRectangle.Contains(focused.Bounds), focused.Bounds + " outside " + dishes.ClientRectangle);
+            var row90 = 90 / dishes.ColumnCount;
+            var tileTops = dishes.Controls.OfType<TelrevioDishTile>().ToDictionary(t => t.Tag, t => t.Top);
+            Assert.All(dishes.Controls.OfType<TelrevioDishTile>(), t =>
+                Assert.Equal(focused.Top + (menu.IndexOf((MenuDishInfo)t.Tag) / dishes.ColumnCount - row90) * (t.Height + 8), t.Top));
+            form.ClientSize = new Size(340, 240);
+            Application.DoEvents();
+            Application.DoEvents();
+            Assert.Equal(3, dishes.ColumnCount);
+            Assert.All(dishes.Controls.OfType<TelrevioDishTile>(), t => Assert.Equal(tileTops[t.Tag], t.Top));
+            form.Controls.Clear();
+            dishes.Dispose();
+
+            var grid = new SalonTablesGridPanel();
+            form.Controls.Add(grid);
+            for (var i = 0; i < 140; i++)
+                grid.Controls.Add(new TableTileControl { TableNumber = (i + 1).ToString() });
+            Application.DoEvents();
+            grid.AutoScrollPosition = new Point(0, 100000);
+            Application.DoEvents();
+            var last = grid.Controls[grid.Controls.Count - 1];
+            Assert.True(last.Bottom <= grid.ClientSize.Height, last.Bounds + " below " + grid.ClientSize);
         }
     }
 }

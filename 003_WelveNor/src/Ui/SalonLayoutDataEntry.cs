@@ -805,7 +805,11 @@ namespace WelveNor.Ui
             // Width never drops below 120 even in a narrow panel; AutoScroll then allows
             // horizontal scrolling.
             int innerW = Math.Max(120, ClientSize.Width - Padding.Horizontal);
-            int y = Padding.Top;
+            // Children are placed in view coordinates: DisplayRectangle starts at the padding
+            // corner and moves up and left by the scroll offset, so a relayout while scrolled
+            // keeps the content under the scroll bar.
+            int x = DisplayRectangle.X;
+            int y = DisplayRectangle.Y;
             SuspendLayout();
             foreach (Control raw in Controls)
             {
@@ -825,11 +829,11 @@ namespace WelveNor.Ui
                     || raw is TelrevioNumberStepper;
                 if (wantsFullWidth)
                 {
-                    raw.SetBounds(Padding.Left, y, innerW, prefH);
+                    raw.SetBounds(x, y, innerW, prefH);
                 }
                 else
                 {
-                    raw.Location = new Point(Padding.Left, y);
+                    raw.Location = new Point(x, y);
                     // AutoSize labels keep their own width; other controls get the full inner
                     // width but keep their own height.
                     if (!(raw is Label) || !raw.AutoSize) { raw.Width = innerW; }

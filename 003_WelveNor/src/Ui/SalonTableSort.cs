@@ -115,6 +115,9 @@ namespace WelveNor.Ui
             // usable px: (400+4)/(52+4)=7 columns, cellW=(400-6*4)/7=53.
             int cols = Math.Max(1, (usableW + CellGap) / (minCell + CellGap));
             int cellW = Math.Max(GridRowHeight, (usableW - (cols - 1) * CellGap) / cols);
+            // Children are placed in view coordinates: DisplayRectangle starts at the padding
+            // corner and moves up and left by the scroll offset.
+            var origin = DisplayRectangle.Location;
 
             for (int i = 0; i < list.Count; i++)
             {
@@ -130,16 +133,16 @@ namespace WelveNor.Ui
                 else
                     c.Width = cw;
                 c.Height = GridRowHeight;
-                // Rows step by 36+4 plus the vertical margin, while AutoScrollMinSize omits the
-                // margin. Keep the two formulas in step when changing spacing.
+                // Rows step by 36+4 plus the vertical margin, and AutoScrollMinSize counts the
+                // same margin. Keep the two formulas in step when changing spacing.
                 c.Location = new Point(
-                    Padding.Left + col * (cellW + CellGap) + c.Margin.Left,
-                    Padding.Top + row * (GridRowHeight + 4 + c.Margin.Vertical) + c.Margin.Top);
+                    origin.X + col * (cellW + CellGap) + c.Margin.Left,
+                    origin.Y + row * (GridRowHeight + 4 + c.Margin.Vertical) + c.Margin.Top);
             }
 
             // Ceiling division: 15 tiles in 7 columns gives 3 rows.
             int rows = (list.Count + cols - 1) / cols;
-            AutoScrollMinSize = new Size(0, Padding.Vertical + rows * (GridRowHeight + 4));
+            AutoScrollMinSize = new Size(0, Padding.Vertical + rows * (GridRowHeight + 4 + list.Max(c => c.Margin.Vertical)));
         }
     }
 }

@@ -137,6 +137,9 @@ namespace WelveNor.Ui
             // Negative offsets are clamped to the top.
             if (y < 0) y = 0;
             AutoScrollPosition = new Point(AutoScrollPosition.X, y);
+            // Scrolling from code raises no Scroll event, so the tiles of the new view are built
+            // here.
+            SyncVisibleTiles();
         }
 
         private void ScheduleSync()
@@ -222,7 +225,10 @@ namespace WelveNor.Ui
                 // changed.
                 BindTile(tile, index);
             }
-            tile.Location = GetTileLocation(index);
+            // GetTileLocation is a content position; a child of a scrolled panel sits in view
+            // coordinates, moved up and left by the scroll offset, as DisplayRectangle is.
+            var loc = GetTileLocation(index);
+            tile.Location = new Point(loc.X - Padding.Left + DisplayRectangle.X, loc.Y - Padding.Top + DisplayRectangle.Y);
             // Keeps tiles above the empty label if it is still in Controls.
             tile.BringToFront();
         }
