@@ -107,4 +107,26 @@ public class UiTests
             Assert.True(last.Bottom <= grid.ClientSize.Height, last.Bounds + " below " + grid.ClientSize);
         }
     }
+
+    /// <summary>
+    /// A reload that renumbers a table keeps its grid tile; clicking that tile opens the table as
+    /// now loaded, not as it was when the tile was built.
+    /// </summary>
+    [Fact]
+    public void A_reused_grid_tile_opens_the_reloaded_table()
+    {
+        var panel = new SalonTablesFloorPanel(new TablesApi(new TelrevioApiClient("http://127.0.0.1:9"), "r1"), null);
+        SalonRun.Call(panel, "ToggleView");
+        var first = new TableInfo { Id = "t1", Number = "1", Status = "AVAILABLE", Capacity = 4 };
+        panel.SetData(new List<TableAreaInfo> { new TableAreaInfo { Id = "a1", Name = "Salón", Tables = new List<TableInfo> { first } } }, null, null);
+        var tile = SalonRun.Find<TableTileControl>(panel).Single(t => t.Parent is SalonTablesGridPanel);
+
+        var reloaded = new TableInfo { Id = "t1", Number = "1A", Status = "AVAILABLE", Capacity = 6 };
+        panel.SetData(new List<TableAreaInfo> { new TableAreaInfo { Id = "a1", Name = "Salón", Tables = new List<TableInfo> { reloaded } } }, null, null);
+        Assert.Same(tile, SalonRun.Find<TableTileControl>(panel).Single(t => t.Parent is SalonTablesGridPanel));
+        TableInfo opened = null;
+        panel.TableSelected += t => opened = t;
+        SalonRun.Click(tile);
+        Assert.Same(reloaded, opened);
+    }
 }

@@ -395,13 +395,19 @@ namespace WelveNor.Ui
                 }
 
                 // Iterates backwards so RemoveAt does not shift tiles still to be checked; tiles
-                // whose table left the zone, or that lack a TableInfo tag, are dropped.
+                // whose table left the zone, or that lack a TableInfo tag, are dropped, taken off
+                // the tooltip and disposed.
                 for (int i = _grid.Controls.Count - 1; i >= 0; i--)
                 {
-                    var tile = _grid.Controls[i] as TableTileControl;
+                    var removed = _grid.Controls[i];
+                    var tile = removed as TableTileControl;
                     var id = tile != null ? tile.Tag as TableInfo : null;
                     if (id == null || !ids.Contains(id.Id))
+                    {
                         _grid.Controls.RemoveAt(i);
+                        _tableToolTip.SetToolTip(removed, null);
+                        removed.Dispose();
+                    }
                 }
 
                 foreach (var table in tables)
@@ -415,9 +421,8 @@ namespace WelveNor.Ui
                     var tile = FindGridTile(table.Id);
                     if (tile == null)
                     {
-                        // Handlers close over the table seen at creation. When the tile is reused,
-                        // only its Tag is refreshed, so clicks still pass that first TableInfo
-                        // instance.
+                        // Handlers read the table from the tile's Tag at click time, since a reused
+                        // tile gets the fresh TableInfo there.
                         tile = new TableTileControl
                         {
                             TableNumber = table.Number,
@@ -425,18 +430,18 @@ namespace WelveNor.Ui
                             Display = TableTileDisplay.Grid,
                         };
                         _tableToolTip.SetToolTip(tile, tile.TooltipHint);
-                        tile.Click += delegate
+                        tile.Click += delegate(object s, EventArgs e)
                         {
                             // In edit mode a left click does nothing; the context menu still works
                             // and offers edit/delete.
                             if (_editMode)
                                 return;
-                            RaiseTableSelected(table);
+                            RaiseTableSelected(((TableTileControl)s).Tag as TableInfo);
                         };
                         tile.MouseUp += delegate(object s, MouseEventArgs e)
                         {
                             if (e.Button == MouseButtons.Right)
-                                ShowTableContextMenu(table);
+                                ShowTableContextMenu(((TableTileControl)s).Tag as TableInfo);
                         };
                         _grid.Controls.Add(tile);
                     }
@@ -683,6 +688,8 @@ namespace WelveNor.Ui
             menu.Items.Add("Nueva zona", null, delegate { CreateArea(); });
             menu.Items.Add("Renombrar zona", null, delegate { RenameCurrentArea(); });
             menu.Items.Add("Eliminar zona", null, delegate { DeleteCurrentArea(); });
+            // Disposed once closed; queued, so the clicked item's handler runs first.
+            menu.Closed += delegate { menu.BeginInvoke(new Action(menu.Dispose)); };
             menu.Show(_areaBtn, new Point(0, _areaBtn.Height));
         }
 
@@ -795,6 +802,8 @@ namespace WelveNor.Ui
                 menu.Items.Add("Eliminar mesa", null, delegate { DeleteTable(table); });
             }
 
+            // Disposed once closed; queued, so the clicked item's handler runs first.
+            menu.Closed += delegate { menu.BeginInvoke(new Action(menu.Dispose)); };
             menu.Show(Cursor.Position);
         }
 
