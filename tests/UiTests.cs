@@ -129,4 +129,29 @@ public class UiTests
         SalonRun.Click(tile);
         Assert.Same(reloaded, opened);
     }
+
+    /// <summary>
+    /// Rebinding the floor plan disposes the tiles of tables that left the zone (and all of them
+    /// for an empty zone), and keeps the reused ones alive.
+    /// </summary>
+    [Fact]
+    public void Plan_rebind_disposes_the_tiles_it_drops()
+    {
+        using (var canvas = new SalonTablesCanvasPanel { Size = new Size(400, 300) })
+        {
+            var t1 = new TableInfo { Id = "t1", Number = "1", Status = "AVAILABLE", PositionX = 20, PositionY = 30 };
+            var t2 = new TableInfo { Id = "t2", Number = "2", Status = "AVAILABLE", PositionX = 60, PositionY = 30 };
+            canvas.BindArea(new TableAreaInfo { Id = "a1", Tables = new List<TableInfo> { t1, t2 } }, null, null);
+            var tiles = canvas.Controls.OfType<TableTileControl>().ToDictionary(t => t.TableNumber);
+
+            canvas.BindArea(new TableAreaInfo { Id = "a1", Tables = new List<TableInfo> { t1 } }, null, null);
+            Assert.True(tiles["2"].IsDisposed);
+            Assert.False(tiles["1"].IsDisposed);
+            Assert.Same(tiles["1"], canvas.Controls.OfType<TableTileControl>().Single());
+
+            canvas.BindArea(new TableAreaInfo { Id = "a2", Tables = new List<TableInfo>() }, null, null);
+            Assert.Empty(canvas.Controls);
+            Assert.True(tiles["1"].IsDisposed);
+        }
+    }
 }

@@ -55,7 +55,15 @@ namespace WelveNor.Ui
         {
             if (area == null || area.Tables == null || area.Tables.Count == 0)
             {
+                // The dropped tiles are disposed once out of Controls.
+                var dropped = new Control[Controls.Count];
+                Controls.CopyTo(dropped, 0);
                 Controls.Clear();
+                foreach (var tile in dropped)
+                {
+                    tile.Dispose();
+                }
+
                 _positions.Clear();
                 _tablesById.Clear();
                 return;
@@ -72,14 +80,16 @@ namespace WelveNor.Ui
             }
 
             // Walks backwards because RemoveAt shifts later indexes; tiles whose table left the
-            // area are dropped together with their cached position and table.
+            // area are dropped and disposed, together with their cached position and table.
             for (var c = Controls.Count - 1; c >= 0; c--)
             {
-                var tile = Controls[c] as TableTileControl;
+                var removed = Controls[c];
+                var tile = removed as TableTileControl;
                 var tag = tile != null ? tile.Tag as TableInfo : null;
                 if (tag == null || !activeTableIds.Contains(tag.Id))
                 {
                     Controls.RemoveAt(c);
+                    removed.Dispose();
                     if (tag != null)
                     {
                         _positions.Remove(tag.Id);
