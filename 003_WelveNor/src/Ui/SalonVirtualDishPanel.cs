@@ -350,12 +350,13 @@ namespace WelveNor.Ui
             _grid.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
             Categories = new TelrevioCategoryList { Dock = DockStyle.Fill, Margin = Padding.Empty };
-            Dishes = new SalonVirtualDishPanel { Dock = DockStyle.Fill, Margin = Padding.Empty };
+            // The one-pixel left margin leaves the grid's surface bare where the divider is drawn.
+            Dishes = new SalonVirtualDishPanel { Dock = DockStyle.Fill, Margin = new Padding(1, 0, 0, 0) };
             _grid.Controls.Add(Categories, 0, 0);
             _grid.Controls.Add(Dishes, 1, 0);
             Controls.Add(_grid);
 
-            Paint += PaintDivider;
+            _grid.Paint += PaintDivider;
             Resize += (s, e) => ApplyColumnWidth();
         }
 
