@@ -98,7 +98,8 @@ public class UiTests
 
             var grid = new SalonTablesGridPanel();
             form.Controls.Add(grid);
-            for (var i = 0; i < 140; i++)
+            form.ClientSize = new Size(120, 240);
+            for (var i = 0; i < 48; i++)
                 grid.Controls.Add(new TableTileControl { TableNumber = (i + 1).ToString() });
             Application.DoEvents();
             grid.AutoScrollPosition = new Point(0, 100000);
