@@ -144,6 +144,45 @@ public class ChargingTests : IClassFixture<TaldeNexFixture>
     }
 
     [Fact]
+    public void A_CUIT_short_of_11_digits_charges_nothing_and_a_lookup_answered_after_the_checkout_closed_is_dropped()
+    {
+        var sid = OpenWith("t-p21", "d-flan");
+        bool? confirmForDni = null, confirmForCuit = null;
+        var split = true;
+        var boxes = new List<string>();
+        using (var dialog = new CloseSessionDialog(Floor, sid, new List<string>(), CloseDialogPreset.Standard, "", 2))
+        {
+            SalonRun.Answer<CloseSessionDialog>(d =>
+            {
+                SalonRun.Pump(() => SalonRun.Field<bool>(d, "_previewLoaded"));
+                var confirm = SalonRun.Field<Button>(d, "_confirmButton");
+                var doc = SalonRun.Field<TextBox>(d, "_docNumber");
+                SalonRun.Field<ComboBox>(d, "_billingType").SelectedIndex = 1; // Factura B
+                doc.Text = "28765432";
+                confirmForDni = confirm.Enabled;
+                SalonRun.Field<ComboBox>(d, "_docType").SelectedIndex = 1; // the same 8 digits as a CUIT
+                confirmForCuit = confirm.Enabled;
+                using (AnswerBoxes(boxes, text => "OK"))
+                    SalonRun.Find<TelrevioButton>(d).Single(b => b.Text == "Cobrar en partes iguales").PerformClick();
+                split = d.RequestEqualSplit;
+
+                // The lookup of a whole CUIT is still on its way when the dialog closes and is disposed.
+                doc.Text = "20287654325";
+                SalonRun.Field<Button>(d, "_padronBtn").PerformClick();
+                ((Button)d.CancelButton).PerformClick();
+            });
+            Assert.Equal(DialogResult.Cancel, dialog.ShowDialog());
+        }
+        var end = DateTime.UtcNow.AddSeconds(3);
+        SalonRun.Pump(() => DateTime.UtcNow > end);
+
+        Assert.Equal(new bool?[] { true, false }, new[] { confirmForDni, confirmForCuit });
+        Assert.False(split);
+        Assert.Equal(new[] { "El CUIT debe tener 11 dígitos." }, boxes);
+        Assert.Contains(Floor.ListActiveSessions(), s => s.Id == sid);
+    }
+
+    [Fact]
     public void Equal_split_from_the_checkout_charges_three_parts_one_by_one_and_frees_the_table()
     {
         var sid = OpenWith("t-s6", "d-milanesa", "d-pizza", "d-empanada", "d-empanada", "d-empanada", "d-agua");

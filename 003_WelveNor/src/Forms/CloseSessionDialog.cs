@@ -267,7 +267,7 @@ namespace WelveNor.Forms
             _docType.Items.Add("DNI");
             _docType.Items.Add("CUIT");
             _docType.SelectedIndex = 0;
-            _docType.SelectedIndexChanged += delegate { UpdateIvaVisibility(); };
+            _docType.SelectedIndexChanged += delegate { UpdateIvaVisibility(); UpdateConfirmState(); };
 
             var docInput = new TelrevioStyledInput(false)
             {
@@ -384,24 +384,33 @@ namespace WelveNor.Forms
                 }
 
                 // Control updates must run on the UI thread, so they go through BeginInvoke. A
-                // failed result with no message shows nothing.
-                BeginInvoke((Action)(() =>
+                // failed result with no message shows nothing. A dialog already closed and disposed
+                // (Confirm right after the CUIT was typed) refuses BeginInvoke: nothing is left to
+                // update.
+                try
                 {
-                    _padronBtn.Text = "ARCA";
-                    _padronBtn.Enabled = _cloudReachable;
+                    BeginInvoke((Action)(() =>
+                    {
+                        _padronBtn.Text = "ARCA";
+                        _padronBtn.Enabled = _cloudReachable;
 
-                    if (result != null && result.Ok)
-                    {
-                        if (!string.IsNullOrEmpty(result.RazonSocial))
-                            _customerName.Text = result.RazonSocial;
-                        if (result.CondicionIvaId.HasValue)
-                            SelectIvaCondition(result.CondicionIvaId.Value);
-                    }
-                    else if (result != null && !string.IsNullOrEmpty(result.Message))
-                    {
-                        MessageBox.Show(this, result.Message, "Padrón ARCA", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    }
-                }));
+                        if (result != null && result.Ok)
+                        {
+                            if (!string.IsNullOrEmpty(result.RazonSocial))
+                                _customerName.Text = result.RazonSocial;
+                            if (result.CondicionIvaId.HasValue)
+                                SelectIvaCondition(result.CondicionIvaId.Value);
+                        }
+                        else if (result != null && !string.IsNullOrEmpty(result.Message))
+                        {
+                            MessageBox.Show(this, result.Message, "Padrón ARCA", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        }
+                    }));
+                }
+                catch (InvalidOperationException)
+                {
+                    // disposed
+                }
             });
         }
 
@@ -620,11 +629,17 @@ namespace WelveNor.Forms
 
             if (billingType != "INTERNAL_TICKET")
             {
-                // Unlike IsFiscalDocMissing, this does not check the CUIT length. Confirm is kept
-                // disabled by UpdateConfirmState instead.
+                // The same document rules as IsFiscalDocMissing, with a message for each.
                 if ((_docNumber.Text ?? string.Empty).Trim().Length == 0)
                 {
                     validationError = "Ingresá el documento del cliente para factura fiscal.";
+                    _docNumber.Focus();
+                    return false;
+                }
+
+                if (IsCuitDocType() && _docNumber.Text.Trim().Replace(" ", "").Replace("-", "").Length != 11)
+                {
+                    validationError = "El CUIT debe tener 11 dígitos.";
                     _docNumber.Focus();
                     return false;
                 }
