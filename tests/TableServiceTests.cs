@@ -154,6 +154,67 @@ public class TableServiceTests : IClassFixture<TaldeNexFixture>
         });
     }
 
+    [Fact]
+    public void Waiter_codes_of_two_digits_are_typed_on_the_grid_while_the_text_boxes_keep_their_digits_and_Enter()
+    {
+        var staffApi = new SalonStaffApi(_f.Client(), TaldeNexFixture.Rid);
+        for (var n = staffApi.ListSalonStaff().Count; n < 12; n++)
+            staffApi.QuickAddWaiter("Mozo " + (n + 1), string.Empty);
+
+        // On the grid: 1 then 2 is code 12, keypad 1 then 0 is 10, 1 then Enter is 1, a lone 4
+        // is 4 at once, and Backspace takes a wrong digit back.
+        Assert.Equal("12", Pick(staffApi, d => Press(d, null, Keys.D1, Keys.D2)));
+        Assert.Equal("10", Pick(staffApi, d => Press(d, null, Keys.NumPad1, Keys.NumPad0)));
+        Assert.Equal("1", Pick(staffApi, d => Press(d, null, Keys.D1, Keys.Enter)));
+        Assert.Equal("4", Pick(staffApi, d => Press(d, null, Keys.D4)));
+        Assert.Equal("2", Pick(staffApi, d => Press(d, null, Keys.D1, Keys.Back, Keys.D2)));
+
+        // With the quick-add form shown, its phone takes the digit and Enter in its name picks no
+        // waiter; Enter in the manual name opens the table under that name.
+        Assert.Null(Pick(staffApi, d =>
+        {
+            SalonRun.Call(d, "FocusQuickAddName");
+            Press(d, SalonRun.Field<TextBox>(d, "_quickPhone"), Keys.D3);
+            Press(d, SalonRun.Field<TextBox>(d, "_quickName"), Keys.Enter);
+        }));
+        Assert.Equal("Invitada", Pick(staffApi, d =>
+        {
+            SalonRun.Call(d, "FocusQuickAddName");
+            var manual = SalonRun.Field<TextBox>(d, "_manualName");
+            manual.Text = "Invitada";
+            Press(d, manual, Keys.Enter);
+        }));
+    }
+
+    /// <summary>The waiter picker for table 1 with its staff loaded; what it picked (a code or a typed name), or null while it stays open.</summary>
+    private static string Pick(SalonStaffApi staffApi, Action<SalonWaiterPickerDialog> act)
+    {
+        using (var d = new SalonWaiterPickerDialog(new TableInfo { Id = "t-s1", Number = "1" }, staffApi, null, "Admin"))
+        {
+            d.Show();
+            SalonRun.Pump(() => SalonRun.Field<IList<SalonStaffMember>>(d, "_staff").Count > 0);
+            act(d);
+            if (d.DialogResult != DialogResult.OK)
+                return null;
+            return d.SelectedMember != null ? d.SelectedMember.Code.ToString() : d.SelectedWaiterName;
+        }
+    }
+
+    /// <summary>Keys as the picker gets them with KeyPreview: the dialog first, then the focused control (null: a waiter tile).</summary>
+    private static void Press(SalonWaiterPickerDialog d, Control focus, params Keys[] keys)
+    {
+        foreach (var k in keys)
+        {
+            if (d.DialogResult == DialogResult.OK)
+                return;
+            d.ActiveControl = focus ?? SalonRun.Field<List<TelrevioStaffTile>>(d, "_tileButtons")[0];
+            var e = new KeyEventArgs(k);
+            SalonRun.Call(d, "OnKeyDown", e);
+            if (!e.Handled)
+                SalonRun.Call(d.ActiveControl, "OnKeyDown", e);
+        }
+    }
+
     /// <summary>Free table N through the window: guests accepted (2), waiter by code 3.</summary>
     private static SalonSessionWorkspace Open(SalonForm salon, string number)
     {

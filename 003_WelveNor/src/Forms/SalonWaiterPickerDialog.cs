@@ -406,7 +406,9 @@ namespace WelveNor.Forms
         private void RenderTiles()
         {
             _staffGrid.SuspendLayout();
-            _staffGrid.Controls.Clear();
+            // Disposing a tile (or the hint label) also removes it from the grid.
+            while (_staffGrid.Controls.Count > 0)
+                _staffGrid.Controls[0].Dispose();
             _tileButtons.Clear();
 
             bool hasStaff = _staff.Count > 0;
@@ -528,11 +530,12 @@ namespace WelveNor.Forms
             }
 
             Control active = ActiveControl;
-            bool inSearch = active == _search || active == _manualName;
+            bool inSearch = active == _search || active == _manualName || active == _quickName || active == _quickPhone;
 
             // With no staff loaded, Enter opens the table under the manual name, but only when
-            // that name is not blank; otherwise the key continues to the checks below.
-            if (_staff.Count == 0 && e.KeyCode == Keys.Return)
+            // that name is not blank and the quick-add fields (a new waiter's name or phone) don't
+            // have the cursor; otherwise the key continues to the checks below.
+            if (_staff.Count == 0 && e.KeyCode == Keys.Return && active != _quickName && active != _quickPhone)
             {
                 if (!string.IsNullOrEmpty((_manualName.Text ?? string.Empty).Trim()))
                 {
@@ -561,8 +564,9 @@ namespace WelveNor.Forms
                 if (_filtered.Count > 0 && _focusIndex >= 0 && _focusIndex < _filtered.Count)
                 {
                     // In the search box Enter selects the highlighted tile only while the search
-                    // text is empty; with text typed, Enter is left to the text box.
-                    if (!inSearch || string.IsNullOrEmpty(_search.Text))
+                    // text is empty; with text typed, and in the other text boxes (manual name,
+                    // quick-add), Enter is left to the text box.
+                    if (!inSearch || (active == _search && string.IsNullOrEmpty(_search.Text)))
                     {
                         SelectMember(_filtered[_focusIndex]);
                         e.Handled = true;
@@ -572,30 +576,13 @@ namespace WelveNor.Forms
             }
 
             // Once the cursor is in a text box, digits must type into it, so everything after this
-            // point (code keys) applies only outside the search and manual-name fields.
+            // point (code keys) applies only outside the text boxes.
             if (inSearch)
                 return;
 
-            // Keys 1–9 are tested before the general digit range, so a top-row 1–9 always tries a
-            // direct code match and never reaches the filter buffer; only 0 falls through to
-            // AppendFilterDigit.
-            if (e.KeyCode >= Keys.D1 && e.KeyCode <= Keys.D9)
-            {
-                // Subtracting Keys.D0 turns the key into its digit, e.g. Keys.D4 minus Keys.D0
-                // gives 4.
-                TrySelectByCode(e.KeyCode - Keys.D0);
-                e.Handled = true;
-                return;
-            }
-            // Same split for the numeric keypad: NumPad1–NumPad9 select by code, and only NumPad0
-            // is appended to the buffer.
-            if (e.KeyCode >= Keys.NumPad1 && e.KeyCode <= Keys.NumPad9)
-            {
-                TrySelectByCode(e.KeyCode - Keys.NumPad0);
-                e.Handled = true;
-                return;
-            }
-
+            // Every digit, top row or keypad, goes to the code buffer, so codes of two or more
+            // digits can be typed; AppendFilterDigit picks a complete code at once. Subtracting
+            // Keys.D0 turns the key into its digit, e.g. Keys.D4 minus Keys.D0 gives 4.
             if (e.KeyCode >= Keys.D0 && e.KeyCode <= Keys.D9)
             {
                 AppendFilterDigit((char)('0' + (e.KeyCode - Keys.D0)));
@@ -605,6 +592,15 @@ namespace WelveNor.Forms
             if (e.KeyCode >= Keys.NumPad0 && e.KeyCode <= Keys.NumPad9)
             {
                 AppendFilterDigit((char)('0' + (e.KeyCode - Keys.NumPad0)));
+                e.Handled = true;
+                return;
+            }
+            // Backspace drops the last digit of the code, so a wrong digit can be taken back.
+            if (e.KeyCode == Keys.Back && _filterBuffer.Length > 0)
+            {
+                _filterBuffer = _filterBuffer.Substring(0, _filterBuffer.Length - 1);
+                _focusIndex = 0;
+                RebuildFiltered();
                 e.Handled = true;
             }
         }
@@ -649,6 +645,15 @@ namespace WelveNor.Forms
             if (!_staff.Any(m => m.Code.ToString().StartsWith(_filterBuffer + digit)))
                 return;
             _filterBuffer += digit;
+            // A code that no other waiter's code starts with is complete and picks its waiter at
+            // once (with fewer than ten waiters, every single digit does); otherwise the grid
+            // narrows to the codes that start with the buffer and Enter picks the highlighted one.
+            var starting = _staff.Where(m => m.Code.ToString().StartsWith(_filterBuffer)).ToList();
+            if (starting.Count == 1 && starting[0].Code.ToString() == _filterBuffer)
+            {
+                SelectMember(starting[0]);
+                return;
+            }
             // Focus goes back to the first tile because the filtered list changes under it.
             _focusIndex = 0;
             RebuildFiltered();
