@@ -38,8 +38,20 @@ public class TablesLayoutTests : IClassFixture<TaldeNexFixture>
             var terraza = Cloud().Single(a => a.Name == "Terraza");
             Assert.Equal(new[] { "23", "24", "25" }, terraza.Tables.Select(t => t.Number).OrderBy(n => n));
 
-            // A second run with the same name adds to that zone instead of making another one.
-            SalonRun.Call(setup, "OnQuickCreate", null, EventArgs.Empty);
+            // A second run with the same name adds to that zone instead of making another one;
+            // shown modal, as the main window shows it, the dialog stays open after it.
+            var stayedOpen = false;
+            SalonRun.Answer<TablesSetupForm>(d =>
+            {
+                SalonRun.Call(d, "OnQuickCreate", null, EventArgs.Empty);
+                SalonRun.Answer<TablesSetupForm>(still =>
+                {
+                    stayedOpen = true;
+                    SalonRun.Find<TelrevioButton>(still).Single(b => b.Text == "Listo").PerformClick();
+                });
+            });
+            Assert.Equal(DialogResult.OK, setup.ShowDialog());
+            Assert.True(stayedOpen);
             Assert.Equal(6, Cloud().Single(a => a.Name == "Terraza").Tables.Count);
         }
 

@@ -334,11 +334,11 @@ namespace WelveNor.Forms
         }
 
         /// <summary>
-        /// Any load failure is shown on the quick tab's status label, even when it was triggered
-        /// from the manage tab. A failure partway leaves _areas and the picker possibly out of
-        /// step.
+        /// Any load failure is shown on the status labels of both tabs and returns false, so the
+        /// manage tab's handlers don't report success over a stale list. A failure partway leaves
+        /// _areas and the picker possibly out of step.
         /// </summary>
-        private void ReloadAreas()
+        private bool ReloadAreas()
         {
             try
             {
@@ -347,11 +347,15 @@ namespace WelveNor.Forms
                 _areas = _tables.ListAreasWithTables();
                 BindAreaPicker();
                 SuggestNextStartNumber();
+                return true;
             }
             catch (Exception ex)
             {
                 _quickStatus.ForeColor = TelrevioTheme.Error;
                 _quickStatus.Text = ex.Message;
+                _manageStatus.ForeColor = TelrevioTheme.Error;
+                _manageStatus.Text = ex.Message;
+                return false;
             }
         }
 
@@ -570,7 +574,8 @@ namespace WelveNor.Forms
                 try
                 {
                     _tables.CreateArea(name);
-                    ReloadAreas();
+                    if (!ReloadAreas())
+                        return;
                     // The new zone is found again by case-insensitive name, because CreateArea's
                     // return value is not used. With two zones whose names differ only in case,
                     // the first match is picked.
@@ -616,7 +621,8 @@ namespace WelveNor.Forms
             try
             {
                 _tables.CreateTable(area.Id, number, (int)_singleCapacity.Value);
-                ReloadAreas();
+                if (!ReloadAreas())
+                    return;
                 // Reselects the zone the table was added to, in case the reload changed the
                 // selection.
                 SelectArea(area.Id);
@@ -656,7 +662,8 @@ namespace WelveNor.Forms
             try
             {
                 _tables.DeleteTable(table.Id);
-                ReloadAreas();
+                if (!ReloadAreas())
+                    return;
                 _manageStatus.ForeColor = TelrevioTheme.Success;
                 // table.Number comes from the object read before the reload, so the message still
                 // works after the row is gone.
@@ -695,7 +702,8 @@ namespace WelveNor.Forms
                 try
                 {
                     _tables.UpdateArea(area.Id, name);
-                    ReloadAreas();
+                    if (!ReloadAreas())
+                        return;
                     _manageStatus.ForeColor = TelrevioTheme.Success;
                     _manageStatus.Text = "Zona renombrada.";
                 }
@@ -730,7 +738,8 @@ namespace WelveNor.Forms
             try
             {
                 _tables.DeleteArea(area.Id);
-                ReloadAreas();
+                if (!ReloadAreas())
+                    return;
                 _manageStatus.ForeColor = TelrevioTheme.Success;
                 _manageStatus.Text = "Zona eliminada.";
             }
