@@ -128,13 +128,11 @@ namespace WelveNor.Ui {
 
         private void RefreshHints() {
             ApplyModeBadge();
-            // The old hints are disposed once removed, so each rebuild does not leave their
-            // handles behind.
-            var oldHints = new Control[_hintsFlow.Controls.Count];
-            _hintsFlow.Controls.CopyTo(oldHints, 0);
+            // The old hints are disposed (which also removes them), so each rebuild does not
+            // leave their handles behind.
+            while (_hintsFlow.Controls.Count > 0)
+                _hintsFlow.Controls[0].Dispose();
             _hintsFlow.Controls.Clear();
-            foreach (var hint in oldHints)
-                hint.Dispose();
             if (_mode == SalonOperationMode.Salon) {
                 if (!_menuSessionActive) {
                     AddHint("0-9 ↵", "Mesa");

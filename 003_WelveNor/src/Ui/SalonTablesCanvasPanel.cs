@@ -55,14 +55,10 @@ namespace WelveNor.Ui
         {
             if (area == null || area.Tables == null || area.Tables.Count == 0)
             {
-                // The dropped tiles are disposed once out of Controls.
-                var dropped = new Control[Controls.Count];
-                Controls.CopyTo(dropped, 0);
+                // The dropped tiles are disposed, which also takes them out of Controls.
+                while (Controls.Count > 0)
+                    Controls[0].Dispose();
                 Controls.Clear();
-                foreach (var tile in dropped)
-                {
-                    tile.Dispose();
-                }
 
                 _positions.Clear();
                 _tablesById.Clear();
