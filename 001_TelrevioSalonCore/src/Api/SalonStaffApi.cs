@@ -25,8 +25,8 @@ namespace Telrevio.Salon.Core.Api
         {
             Dictionary<string, object> root = JsonHelper.ParseObject(
                 _client.Get("/api/restaurants/" + _restaurantId + "/users"));
-            System.Collections.Generic.List<object> users = JsonHelper.GetList(root, "users");
-            var list = new System.Collections.Generic.List<SalonStaffMember>();
+            List<object> users = JsonHelper.GetList(root, "users");
+            var list = new List<SalonStaffMember>();
             // The position counter advances only for users that are kept, so indexes stay
             // consecutive from 1.
             int index = 1;

@@ -93,7 +93,7 @@ namespace Telrevio.Salon.Core.Config
             return parsed;
         }
 
-        public static void ExportTo(string path, System.Collections.Generic.IEnumerable<SalonWidgetBounds> widgets)
+        public static void ExportTo(string path, IEnumerable<SalonWidgetBounds> widgets)
         {
             if (string.IsNullOrEmpty(path))
             {
@@ -114,7 +114,7 @@ namespace Telrevio.Salon.Core.Config
             File.WriteAllText(path, SerializeLayout(widgets), Encoding.UTF8);
         }
 
-        public static void Save(System.Collections.Generic.IEnumerable<SalonWidgetBounds> widgets)
+        public static void Save(IEnumerable<SalonWidgetBounds> widgets)
         {
             if (widgets == null)
             {
@@ -174,7 +174,7 @@ namespace Telrevio.Salon.Core.Config
             return markers.Count > 0 ? markers : null;
         }
 
-        private static string SerializeLayout(System.Collections.Generic.IEnumerable<SalonWidgetBounds> widgets)
+        private static string SerializeLayout(IEnumerable<SalonWidgetBounds> widgets)
         {
             var rows = new List<object>();
             foreach (SalonWidgetBounds widget in widgets)
