@@ -544,11 +544,10 @@ namespace Telrevio.Salon.Core.Api
             if (!string.IsNullOrWhiteSpace(phone)) body["customerPhone"] = phone.Trim();
             if (!string.IsNullOrWhiteSpace(customerName)) body["customerName"] = customerName.Trim();
             if (!string.IsNullOrWhiteSpace(deliveryZoneId)) body["deliveryZoneId"] = deliveryZoneId.Trim();
-            var responseJson = _client.PostJson(
+            // Returns the raw response JSON, and the caller parses it.
+            return _client.PostJson(
                 "/api/restaurants/" + _restaurantId + "/floor/salon-delivery-orders",
                 JsonHelper.Serialize(body), true);
-            // Returns the raw response JSON, and the caller parses it.
-            return responseJson;
         }
 
         public string UpdateSalonDeliveryOrder(

@@ -40,13 +40,12 @@ namespace Telrevio.Salon.Core.Models
             // An empty or blank body is read as a successful close with no document attached.
             if (string.IsNullOrWhiteSpace(json)) return new CloseSessionResult { Ok = true };
             var root = JsonHelper.ParseObject(json);
-            var result = new CloseSessionResult
+            return new CloseSessionResult
             {
                 Ok = JsonHelper.GetBool(root, "ok") != false,
                 Partial = JsonHelper.GetBool(root, "partial") == true,
                 FiscalDocument = ParseFiscalDocument(JsonHelper.GetObject(root, "fiscalDocument"))
             };
-            return result;
         }
 
         private static FiscalDocumentSummary ParseFiscalDocument(System.Collections.Generic.Dictionary<string, object> doc)

@@ -766,7 +766,7 @@ namespace Telrevio.Salon.Core.Offline
             // The session counts as settled when no item is left that is unpaid and not cancelled.
             // For example, three items with two paid and one cancelled give a count of zero, so
             // the session is removed.
-            IEnumerable<TableSessionItemInfo> items = (IEnumerable<TableSessionItemInfo>)detail.Items ?? new List<TableSessionItemInfo>();
+            IEnumerable<TableSessionItemInfo> items = detail.Items ?? new List<TableSessionItemInfo>();
             return items.Count(i => i != null && !i.IsPaid
                                     && !SalonSessionKitchenStatusHelper.IsCancelled(i.KitchenStatus)) == 0;
         }
