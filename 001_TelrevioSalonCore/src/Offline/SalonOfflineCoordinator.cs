@@ -434,7 +434,7 @@ namespace Telrevio.Salon.Core.Offline
 
         private TableSessionDetail QueueOpenSession(TableInfo table, int guestCount, string waiterName)
         {
-            string offlineId = SalonOfflineHelpers.CreateOfflineId("offline-session-");
+            string offlineId = SalonOfflineHelpers.CreateOfflineId(SalonOfflineConstants.OfflineSessionPrefix);
             TableSessionDetail optimistic = SalonOfflineOptimistic.OpenSession(table, guestCount, waiterName, offlineId);
             // The table is marked occupied in the cached areas so the floor view matches the
             // optimistic session before sync.
@@ -468,7 +468,7 @@ namespace Telrevio.Salon.Core.Offline
 
             // Each offline item gets a client id so later queued kitchen sends or partial closes
             // can refer to it before the server assigns real ids.
-            string clientItemId = SalonOfflineHelpers.CreateOfflineId("offline-item-");
+            string clientItemId = SalonOfflineHelpers.CreateOfflineId(SalonOfflineConstants.OfflineItemPrefix);
             SalonOfflineAddItemPayload line = new SalonOfflineAddItemPayload
             {
                 DishId = dish.Id,
@@ -582,7 +582,7 @@ namespace Telrevio.Salon.Core.Offline
 
         private CashRegisterSessionInfo QueueOpenCash(int openingFloat, string terminalId, string openedByName, string terminalName)
         {
-            string offlineId = SalonOfflineHelpers.CreateOfflineId("offline-cash-");
+            string offlineId = SalonOfflineHelpers.CreateOfflineId(SalonOfflineConstants.OfflineCashPrefix);
             CashRegisterSessionInfo session = SalonOfflineOptimistic.OpenCashRegister(
                 offlineId, openingFloat, openedByName, terminalName);
             _snapshot.CashRegister = session;

@@ -18,12 +18,12 @@ namespace Telrevio.Salon.Core.Offline
         /// </summary>
         public static bool IsOfflineSessionId(string id)
         {
-            return !string.IsNullOrEmpty(id) && id.StartsWith("offline-session-", StringComparison.OrdinalIgnoreCase);
+            return !string.IsNullOrEmpty(id) && id.StartsWith(SalonOfflineConstants.OfflineSessionPrefix, StringComparison.OrdinalIgnoreCase);
         }
 
         public static bool IsOfflineCashSessionId(string id)
         {
-            return !string.IsNullOrEmpty(id) && id.StartsWith("offline-cash-", StringComparison.OrdinalIgnoreCase);
+            return !string.IsNullOrEmpty(id) && id.StartsWith(SalonOfflineConstants.OfflineCashPrefix, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace Telrevio.Salon.Core.Offline
         /// </summary>
         public static bool IsDeferredSyncError(string message)
         {
-            return !string.IsNullOrEmpty(message) && message.IndexOf("Esperando sincronización de apertura de mesa", StringComparison.OrdinalIgnoreCase) >= 0;
+            return !string.IsNullOrEmpty(message) && message.IndexOf(SalonOfflineConstants.DeferredSyncMessage, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         /// <summary>

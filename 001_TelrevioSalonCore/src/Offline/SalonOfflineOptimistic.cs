@@ -69,7 +69,7 @@ namespace Telrevio.Salon.Core.Offline
                 // later.
                 var id = clientItemIds != null && i < clientItemIds.Count
                     ? clientItemIds[i]
-                    : SalonOfflineHelpers.CreateOfflineId("offline-item-");
+                    : SalonOfflineHelpers.CreateOfflineId(SalonOfflineConstants.OfflineItemPrefix);
                 merged.Add(new TableSessionItemInfo
                 {
                     Id = id,

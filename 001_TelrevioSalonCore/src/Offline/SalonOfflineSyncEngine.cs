@@ -112,7 +112,7 @@ namespace Telrevio.Salon.Core.Offline
                     // The session is still offline-only, so this throws; the entry is then marked
                     // failed and retried on the next sync.
                     if (serverId == null)
-                        throw new InvalidOperationException("Esperando sincronización de apertura de mesa");
+                        throw new InvalidOperationException(SalonOfflineConstants.DeferredSyncMessage);
                     var added = _floor.AddItemsBatch(serverId, payload.Items, entry.Id);
                     // The batch's lines are the last ones of the returned account, in order, so
                     // later kitchen sends and partial closes can name them by their offline ids.
@@ -128,7 +128,7 @@ namespace Telrevio.Salon.Core.Offline
                     var payload = Deserialize<SalonOfflineSendKitchenMutation>(entry.PayloadJson);
                     var serverId = ResolveSessionId(payload.SessionId, idMap);
                     if (serverId == null)
-                        throw new InvalidOperationException("Esperando sincronización de apertura de mesa");
+                        throw new InvalidOperationException(SalonOfflineConstants.DeferredSyncMessage);
                     _floor.SendToKitchen(serverId, ResolveIds(payload.ItemIds, idMap), entry.Id);
                     refreshSessions = true;
                     break;
@@ -138,7 +138,7 @@ namespace Telrevio.Salon.Core.Offline
                     var payload = Deserialize<SalonOfflineCloseSessionMutation>(entry.PayloadJson);
                     var serverId = ResolveSessionId(payload.SessionId, idMap);
                     if (serverId == null)
-                        throw new InvalidOperationException("Esperando sincronización de apertura de mesa");
+                        throw new InvalidOperationException(SalonOfflineConstants.DeferredSyncMessage);
                     if (payload.Request != null)
                         payload.Request.ItemIds = ResolveIds(payload.Request.ItemIds, idMap);
                     _floor.CloseSession(serverId, payload.Request, entry.Id);
@@ -176,7 +176,7 @@ namespace Telrevio.Salon.Core.Offline
                     if (SalonOfflineHelpers.IsOfflineCashSessionId(payload.ClientCashSessionId) &&
                         !idMap.ContainsKey(payload.ClientCashSessionId))
                     {
-                        throw new InvalidOperationException("Esperando sincronización de apertura de mesa");
+                        throw new InvalidOperationException(SalonOfflineConstants.DeferredSyncMessage);
                     }
                     _floor.CloseCashRegister(payload.CountedCash, payload.Notes, entry.Id);
                     refreshCash = true;
