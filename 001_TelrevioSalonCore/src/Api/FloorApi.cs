@@ -28,8 +28,8 @@ namespace Telrevio.Salon.Core.Api
 
         public IList<TableInfo> ListTables()
         {
-            var json = JsonHelper.ParseObject(_client.Get("/api/tables/restaurant/" + _restaurantId));
-            var areas = JsonHelper.GetList(json, "areas");
+            var root = JsonHelper.ParseObject(_client.Get("/api/tables/restaurant/" + _restaurantId));
+            var areas = JsonHelper.GetList(root, "areas");
             var result = new List<TableInfo>();
             foreach (var areaObj in areas)
             {

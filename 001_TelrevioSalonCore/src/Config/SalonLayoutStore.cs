@@ -139,7 +139,7 @@ namespace Telrevio.Salon.Core.Config
                 return null;
             }
 
-            var markers = new List<SalonWidgetBounds>();
+            var widgets = new List<SalonWidgetBounds>();
             var list = JsonHelper.GetList(root, "widgets");
             // Entries that are not objects or lack a key are dropped; missing sizes default to
             // 200×160 and missing positions to 0,0.
@@ -157,7 +157,7 @@ namespace Telrevio.Salon.Core.Config
                     continue;
                 }
 
-                markers.Add(new SalonWidgetBounds
+                widgets.Add(new SalonWidgetBounds
                 {
                     Key = key,
                     X = JsonHelper.GetInt(dict, "x") ?? 0,
@@ -171,7 +171,7 @@ namespace Telrevio.Salon.Core.Config
                 });
             }
 
-            return markers.Count > 0 ? markers : null;
+            return widgets.Count > 0 ? widgets : null;
         }
 
         private static string SerializeLayout(IEnumerable<SalonWidgetBounds> widgets)
