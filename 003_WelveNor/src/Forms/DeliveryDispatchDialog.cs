@@ -64,12 +64,12 @@ namespace WelveNor.Forms
 
             // Quick-add: the stack places each part below the previous one.
             shell.Stack.AddField(new TelrevioHintLabel("Agregar repartidor (nombre + teléfono):"));
-            TelrevioFormField qn = new TelrevioFormField("NOMBRE", required: true);
-            _quickName = qn.Input;
-            shell.Stack.AddField(qn);
-            TelrevioFormField qp = new TelrevioFormField("TELÉFONO", required: true);
-            _quickPhone = qp.Input;
-            shell.Stack.AddField(qp);
+            TelrevioFormField nameField = new TelrevioFormField("NOMBRE", required: true);
+            _quickName = nameField.Input;
+            shell.Stack.AddField(nameField);
+            TelrevioFormField phoneField = new TelrevioFormField("TELÉFONO", required: true);
+            _quickPhone = phoneField.Input;
+            shell.Stack.AddField(phoneField);
             _quickAddBtn = new TelrevioButton("Agregar repartidor", TelrevioButtonVariant.Primary) { Width = 200, Height = 36 };
             _quickAddBtn.Click += (s, e) => QuickAddDriver();
             shell.Stack.AddField(_quickAddBtn);
