@@ -141,15 +141,15 @@ namespace WelveNor.Forms
                 Location = new Point(24, 16)
             });
 
-            Label l1 = TelrevioTheme.CreateFieldLabel("NOMBRE DE LA ZONA");
-            l1.Location = new Point(24, 64);
+            Label areaNameLabel = TelrevioTheme.CreateFieldLabel("NOMBRE DE LA ZONA");
+            areaNameLabel.Location = new Point(24, 64);
             _quickAreaName = TelrevioTheme.CreateInput(false);
             _quickAreaName.Text = "Salón principal";
             _quickAreaName.Location = new Point(24, 86);
             _quickAreaName.Width = 480;
 
-            Label l2 = TelrevioTheme.CreateFieldLabel("CANTIDAD DE MESAS");
-            l2.Location = new Point(24, 128);
+            Label countLabel = TelrevioTheme.CreateFieldLabel("CANTIDAD DE MESAS");
+            countLabel.Location = new Point(24, 128);
             _quickCount = new NumericUpDown
             {
                 Minimum = 1,
@@ -160,8 +160,8 @@ namespace WelveNor.Forms
                 Width = 80
             };
 
-            Label l3 = TelrevioTheme.CreateFieldLabel("CUBIERTOS POR MESA");
-            l3.Location = new Point(140, 128);
+            Label capacityLabel = TelrevioTheme.CreateFieldLabel("CUBIERTOS POR MESA");
+            capacityLabel.Location = new Point(140, 128);
             _quickCapacity = new NumericUpDown
             {
                 Minimum = 1,
@@ -172,8 +172,8 @@ namespace WelveNor.Forms
                 Width = 80
             };
 
-            Label l4 = TelrevioTheme.CreateFieldLabel("NUMERAR DESDE");
-            l4.Location = new Point(256, 128);
+            Label startLabel = TelrevioTheme.CreateFieldLabel("NUMERAR DESDE");
+            startLabel.Location = new Point(256, 128);
             _quickStart = new NumericUpDown
             {
                 Minimum = 1,
@@ -201,13 +201,13 @@ namespace WelveNor.Forms
             };
             btn.Click += OnQuickCreate;
 
-            page.Controls.Add(l1);
+            page.Controls.Add(areaNameLabel);
             page.Controls.Add(_quickAreaName);
-            page.Controls.Add(l2);
+            page.Controls.Add(countLabel);
             page.Controls.Add(_quickCount);
-            page.Controls.Add(l3);
+            page.Controls.Add(capacityLabel);
             page.Controls.Add(_quickCapacity);
-            page.Controls.Add(l4);
+            page.Controls.Add(startLabel);
             page.Controls.Add(_quickStart);
             page.Controls.Add(_quickStatus);
             page.Controls.Add(btn);
@@ -222,8 +222,8 @@ namespace WelveNor.Forms
                 Padding = new Padding(16)
             };
 
-            Label l1 = TelrevioTheme.CreateFieldLabel("ZONA");
-            l1.Location = new Point(16, 12);
+            Label areaLabel = TelrevioTheme.CreateFieldLabel("ZONA");
+            areaLabel.Location = new Point(16, 12);
             _areaPicker = new ComboBox
             {
                 DropDownStyle = ComboBoxStyle.DropDownList,
@@ -260,14 +260,14 @@ namespace WelveNor.Forms
             };
             btnRenameArea.Click += OnRenameArea;
 
-            Label l2 = TelrevioTheme.CreateFieldLabel("NÚMERO DE MESA");
-            l2.Location = new Point(16, 78);
+            Label numberLabel = TelrevioTheme.CreateFieldLabel("NÚMERO DE MESA");
+            numberLabel.Location = new Point(16, 78);
             _singleNumber = TelrevioTheme.CreateInput(false);
             _singleNumber.Location = new Point(16, 100);
             _singleNumber.Width = 100;
 
-            Label l3 = TelrevioTheme.CreateFieldLabel("CUBIERTOS");
-            l3.Location = new Point(140, 78);
+            Label capacityLabel = TelrevioTheme.CreateFieldLabel("CUBIERTOS");
+            capacityLabel.Location = new Point(140, 78);
             _singleCapacity = new NumericUpDown
             {
                 Minimum = 1,
@@ -317,14 +317,14 @@ namespace WelveNor.Forms
                 Anchor = AnchorStyles.Bottom | AnchorStyles.Left
             };
 
-            page.Controls.Add(l1);
+            page.Controls.Add(areaLabel);
             page.Controls.Add(_areaPicker);
             page.Controls.Add(btnNewArea);
             page.Controls.Add(btnRenameArea);
             page.Controls.Add(btnDelArea);
-            page.Controls.Add(l2);
+            page.Controls.Add(numberLabel);
             page.Controls.Add(_singleNumber);
-            page.Controls.Add(l3);
+            page.Controls.Add(capacityLabel);
             page.Controls.Add(_singleCapacity);
             page.Controls.Add(btnAdd);
             page.Controls.Add(btnDel);
