@@ -591,7 +591,7 @@ namespace WelveNor.Forms
                 return;
             }
 
-            if (!TryBuildEqualSplitTemplate(out var template, out var validationError))
+            if (!TryBuildCloseRequest(out var template, out var validationError))
             {
                 if (!string.IsNullOrEmpty(validationError))
                     MessageBox.Show(this, validationError, "Cobro", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -610,7 +610,7 @@ namespace WelveNor.Forms
         /// because the offline checks and the doc focus live only here. It returns false with a
         /// message when validation fails.
         /// </summary>
-        private bool TryBuildEqualSplitTemplate(out CloseSessionRequest? template, out string? validationError)
+        private bool TryBuildCloseRequest(out CloseSessionRequest? template, out string? validationError)
         {
             template = null;
             validationError = null;
@@ -689,7 +689,7 @@ namespace WelveNor.Forms
                 return;
             }
 
-            if (!TryBuildEqualSplitTemplate(out var template, out var validationError))
+            if (!TryBuildCloseRequest(out var template, out var validationError))
             {
                 if (!string.IsNullOrEmpty(validationError))
                     MessageBox.Show(this, validationError, "Cobro", MessageBoxButtons.OK, MessageBoxIcon.Warning);

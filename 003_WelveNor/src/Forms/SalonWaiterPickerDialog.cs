@@ -365,7 +365,7 @@ namespace WelveNor.Forms
         {
             // Only the digits of the buffer are used as the code filter; an empty buffer turns
             // code filtering off.
-            string codeFilter = StripDigits(_filterBuffer);
+            string codeFilter = DigitsOnly(_filterBuffer);
             string textFilter = (_search.Text ?? string.Empty).Trim().ToLowerInvariant();
 
             _filtered = _staff.Where(member =>
@@ -393,7 +393,7 @@ namespace WelveNor.Forms
 
         private void UpdateCodeHint()
         {
-            string digits = StripDigits(_filterBuffer);
+            string digits = DigitsOnly(_filterBuffer);
             if (string.IsNullOrEmpty(digits))
             {
                 _codeHint.Visible = false;
@@ -659,7 +659,7 @@ namespace WelveNor.Forms
             RebuildFiltered();
         }
 
-        private static string StripDigits(string value)
+        private static string DigitsOnly(string value)
         {
             if (string.IsNullOrEmpty(value))
                 return string.Empty;
