@@ -175,7 +175,7 @@ namespace WelveNor.Forms
 
             _stepLabel.Text = string.Format("Pago {0} de {1}", _step, _parts);
             _heroAmount.AmountText = preview != null
-                ? Telrevio.Salon.Core.Models.MoneyFormat.Pesos(preview.Total)
+                ? MoneyFormat.Pesos(preview.Total)
                 : "—";
             _confirmButton.Enabled = preview != null;
             _confirmButton.Text = last ? "Cerrar mesa" : "Registrar pago";

@@ -472,7 +472,7 @@ namespace WelveNor.Forms
                 if (sessionExpired)
                 {
                     Show();
-                    _status.ForeColor = Ui.TelrevioTheme.Error;
+                    _status.ForeColor = TelrevioTheme.Error;
                     _status.Text = "Sesión expirada — volvé a iniciar sesión.";
                     _passwordField.Input.Focus();
                 }
@@ -497,14 +497,14 @@ namespace WelveNor.Forms
             // An empty message leaves the previous status text in place.
             if (!string.IsNullOrEmpty(message))
             {
-                _status.ForeColor = Ui.TelrevioTheme.Error;
+                _status.ForeColor = TelrevioTheme.Error;
                 _status.Text = message;
             }
         }
 
         private void ShowLoginError(Exception ex)
         {
-            _status.ForeColor = Ui.TelrevioTheme.Error;
+            _status.ForeColor = TelrevioTheme.Error;
             var msg = ex is ApiException api ? api.ToUserMessage() : ex.Message;
             // Secure-channel failures are replaced with a restart hint because the raw text is not
             // actionable for staff.

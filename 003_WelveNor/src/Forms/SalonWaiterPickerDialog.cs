@@ -684,7 +684,7 @@ namespace WelveNor.Forms
 
         public PromptDialog(string title, string message, string defaultValue)
         {
-            ConfigureAsDialog(title, new System.Drawing.Size(420, 248));
+            ConfigureAsDialog(title, new Size(420, 248));
             var shell = TelrevioDialogShell.Create(null, null, null, "Cancelar", "Aceptar");
             shell.Stack.Controls.Add(new TelrevioHintLabel(message)
             {
