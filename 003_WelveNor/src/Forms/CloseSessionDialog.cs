@@ -343,9 +343,8 @@ namespace WelveNor.Forms
             if (_ivaCondition == null)
                 return;
 
-            var mostrar = SelectedBillingType() == "FACTURA_A" || IsCuitDocType();
             // The whole labelled field is toggled, so the label hides along with the combo.
-            _ivaField.Visible = mostrar;
+            _ivaField.Visible = SelectedBillingType() == "FACTURA_A" || IsCuitDocType();
         }
 
         private bool IsCuitDocType()
@@ -658,7 +657,7 @@ namespace WelveNor.Forms
                 CustomerName = (_customerName.Text ?? string.Empty).Trim(),
                 CustomerDocType = _docType.SelectedItem != null ? _docType.SelectedItem.ToString()! : "DNI",
                 CustomerDocNumber = (_docNumber.Text ?? string.Empty).Trim(),
-                CustomerIvaCondition = billingType == "INTERNAL_TICKET" ? (int?)null : SelectedIvaConditionId()
+                CustomerIvaCondition = billingType == "INTERNAL_TICKET" ? null : SelectedIvaConditionId()
             };
             return true;
         }

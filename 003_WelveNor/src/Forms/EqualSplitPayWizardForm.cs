@@ -297,7 +297,7 @@ namespace WelveNor.Forms
             else
             {
                 request.CustomerDocType = "DNI";
-                request.CustomerIvaCondition = 5;
+                request.CustomerIvaCondition = SalonQuickCloseHelper.ConsumidorFinalIva;
             }
 
             return request;
