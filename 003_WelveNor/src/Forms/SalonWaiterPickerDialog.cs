@@ -445,9 +445,7 @@ namespace WelveNor.Forms
             for (int i = 0; i < _filtered.Count; i++)
             {
                 var member = _filtered[i];
-                // The loop index is copied into its own variable before use in the tile setup.
-                var index = i;
-                var tile = CreateStaffTile(member, index == _focusIndex);
+                var tile = CreateStaffTile(member, i == _focusIndex);
                 // Each click handler captures its own member, so a tile always selects the waiter
                 // it shows.
                 tile.Click += (_, __) => SelectMember(member);

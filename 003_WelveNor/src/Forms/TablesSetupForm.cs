@@ -442,10 +442,9 @@ namespace WelveNor.Forms
             List<TableInfo> all = _areas
                 .SelectMany(a => a.Tables ?? new List<TableInfo>())
                 .ToList();
-            int next = SuggestNextNumericStart(all);
             // Value must stay within 1..999 or NumericUpDown throws. A max number of 999 or more
             // therefore lands in ReloadAreas' catch and shows as a status error.
-            _quickStart.Value = next;
+            _quickStart.Value = SuggestNextNumericStart(all);
         }
 
         /// <summary>
