@@ -51,7 +51,7 @@ namespace WelveNor.Ui {
                 CornerRadius = TelrevioTheme.CornerRadiusMedium,
                 Padding = new Padding(0), };
             _head = new SalonPanelHead(title, subtitle) {
-                Cursor = System.Windows.Forms.Cursors.SizeAll, };
+                Cursor = Cursors.SizeAll, };
             Body = new Panel {
                 BackColor = TelrevioTheme.CardBg,
                 Padding = new Padding(4), };
@@ -64,8 +64,8 @@ namespace WelveNor.Ui {
                 Padding = new Padding(5, 2, 5, 2),
                 Anchor = AnchorStyles.Top | AnchorStyles.Right, };
             _resizeGrip = new Panel {
-                Size = new System.Drawing.Size(22, 22),
-                Cursor = System.Windows.Forms.Cursors.SizeNWSE,
+                Size = new Size(22, 22),
+                Cursor = Cursors.SizeNWSE,
                 BackColor = Color.FromArgb(180, 255, 251, 235),
                 Anchor = AnchorStyles.Bottom | AnchorStyles.Right, };
             _resizeGrip.Paint += PaintResizeGrip;
@@ -208,24 +208,24 @@ namespace WelveNor.Ui {
             handle.BringToFront();
         }
 
-        private static System.Windows.Forms.Cursor CursorForEdge(WidgetResizeEdge edge) {
+        private static Cursor CursorForEdge(WidgetResizeEdge edge) {
             bool left = (edge & WidgetResizeEdge.Left) != 0;
             bool right = (edge & WidgetResizeEdge.Right) != 0;
             bool top = (edge & WidgetResizeEdge.Top) != 0;
             bool bottom = (edge & WidgetResizeEdge.Bottom) != 0;
             if (top && left)
-                return System.Windows.Forms.Cursors.SizeNWSE;
+                return Cursors.SizeNWSE;
             if (top && right)
-                return System.Windows.Forms.Cursors.SizeNESW;
+                return Cursors.SizeNESW;
             if (bottom && left)
-                return System.Windows.Forms.Cursors.SizeNESW;
+                return Cursors.SizeNESW;
             if (bottom && right)
-                return System.Windows.Forms.Cursors.SizeNWSE;
+                return Cursors.SizeNWSE;
             if (left || right)
-                return System.Windows.Forms.Cursors.SizeWE;
+                return Cursors.SizeWE;
             if (top || bottom)
-                return System.Windows.Forms.Cursors.SizeNS;
-            return System.Windows.Forms.Cursors.Default;
+                return Cursors.SizeNS;
+            return Cursors.Default;
         }
 
         private void WireHead(SalonPanelHead head) {

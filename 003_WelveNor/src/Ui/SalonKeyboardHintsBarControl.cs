@@ -46,7 +46,7 @@ namespace WelveNor.Ui {
 
             var leadFlow = new FlowLayoutPanel {
                 AutoSize = true,
-                AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink,
+                AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 WrapContents = false,
                 BackColor = BackColor,
                 Margin = new Padding(0), };
@@ -60,8 +60,8 @@ namespace WelveNor.Ui {
                 RowCount = 1,
                 BackColor = BackColor,
                 Margin = new Padding(0), };
-            layout.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
-            layout.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.Percent, 100f));
+            layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             layout.Controls.Add(leadFlow, 0, 0);
             layout.Controls.Add(_hintsFlow, 1, 0);
 

@@ -13,7 +13,7 @@ namespace WelveNor.Ui
         {
             if (order == null)
                 return false;
-            return Telrevio.Salon.Core.Models.SalonQueueConstants.QueueStatuses.Contains(order.Status ?? string.Empty);
+            return SalonQueueConstants.QueueStatuses.Contains(order.Status ?? string.Empty);
         }
 
         public static bool IsSalonOrder(SalonOrderInfo order)
@@ -321,7 +321,7 @@ namespace WelveNor.Ui
             return (raw ?? string.Empty).Trim().ToUpperInvariant().Replace("-", "_");
         }
 
-        private static IList<SalonOrderItemInfo> MapItems(System.Collections.Generic.IList<TableSessionItemInfo> items)
+        private static IList<SalonOrderItemInfo> MapItems(IList<TableSessionItemInfo> items)
         {
             if (items == null)
                 return new List<SalonOrderItemInfo>();

@@ -82,7 +82,7 @@ namespace WelveNor.Ui
             _offline = offline;
             _serverBaseUrl = session.ServerBaseUrl;
             _menuHost = menuHost;
-            var client = new Telrevio.Salon.Core.Api.TelrevioApiClient(session.ServerBaseUrl);
+            var client = new TelrevioApiClient(session.ServerBaseUrl);
             client.SetAccessToken(session.Token);
             _floor = new FloorApi(client, session.RestaurantId);
             _menu = new MenuApi(client, session.RestaurantId);
@@ -232,7 +232,7 @@ namespace WelveNor.Ui
 
             var items = _detail.Items ?? new List<TableSessionItemInfo>();
             var pending = items.Count(i => !i.IsPaid && i.IsPendingKitchen && !SalonSessionKitchenStatus.IsCancelled(i.KitchenStatus));
-            var parts = new System.Text.StringBuilder();
+            var parts = new StringBuilder();
             parts.Append("Mesa ").Append(_detail.TableNumber ?? "?");
             if (items.Count > 0)
                 parts.Append(" · ").Append(items.Count).Append(" ítems");
