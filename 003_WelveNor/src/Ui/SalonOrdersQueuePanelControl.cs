@@ -291,7 +291,7 @@ namespace WelveNor.Ui
 
             private static void DrawHeaderCell(Graphics g, string text, int x, int width, TextFormatFlags align)
             {
-                int pad = 5;
+                int pad = SalonQueueColumnLayout.CellPadH;
                 Rectangle r = new Rectangle(x + pad, 0, Math.Max(0, width - pad * 2), HeaderHeight);
                 TextRenderer.DrawText(g, text, TelrevioTheme.UiFont(7.5f, FontStyle.Bold), r,
                     Color.FromArgb(170, 69, 26, 3),
@@ -634,7 +634,7 @@ namespace WelveNor.Ui
                         numberText = "▸ " + numberText;
                     }
 
-                    int cellPad = 5;
+                    int cellPad = SalonQueueColumnLayout.CellPadH;
                     DrawCell(g, numberText, layout.NumberX + cellPad, layout.NumberW - cellPad * 2, rowRect.Y,
                         TelrevioTheme.UiFont(8.5f, FontStyle.Bold), TelrevioTheme.TextPrimary, TextFormatFlags.Default);
 
@@ -695,7 +695,7 @@ namespace WelveNor.Ui
 
             private void PaintCustomerCell(Graphics g, SalonOrderInfo order, int colX, int colW, int rowY)
             {
-                int cellPad = 5;
+                int cellPad = SalonQueueColumnLayout.CellPadH;
                 int textX = colX + cellPad;
                 int textRight = colX + colW - cellPad;
 

@@ -121,7 +121,7 @@ namespace WelveNor.Ui
 
             return new SalonOrderInfo
             {
-                Id = "session:" + session.Id,
+                Id = SalonQueueConstants.SessionPrefix + session.Id,
                 OrderNumber = !string.IsNullOrEmpty(session.TableNumber)
                     ? session.TableNumber
                     : tableNum,

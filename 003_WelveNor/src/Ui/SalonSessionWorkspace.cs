@@ -751,7 +751,7 @@ namespace WelveNor.Ui
 
         public bool TryQuickInternalCharge(string customerName)
         {
-            return TryQuickClose(customerName, "INTERNAL_TICKET", false);
+            return TryQuickClose(customerName, SalonQuickCloseHelper.InternalTicket, false);
         }
 
         public bool TryQuickFiscalCharge(string customerName)
@@ -814,7 +814,7 @@ namespace WelveNor.Ui
                 CustomerName = customerName,
             };
             if (fiscal)
-                request.CustomerIvaCondition = 5;
+                request.CustomerIvaCondition = SalonQuickCloseHelper.ConsumidorFinalIva;
 
             ExecuteClose(request, itemIds);
             return true;
