@@ -45,8 +45,7 @@ namespace WelveNor.Ui
             {
                 _statusText = "Caja abierta · click o F9 cerrar";
                 _statusColor = TelrevioTheme.AccentMoney;
-                // ExpectedCash is cast to decimal before formatting as pesos.
-                _amountText = MoneyFormat.Pesos((decimal)session.ExpectedCash);
+                _amountText = MoneyFormat.Pesos(session.ExpectedCash);
             }
             else
             {

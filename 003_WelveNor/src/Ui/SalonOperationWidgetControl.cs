@@ -355,10 +355,9 @@ namespace WelveNor.Ui
                     key.RefreshAppearance();
                 }
 
-                string captured = label;
                 key.Click += (_, __) =>
                 {
-                    if (captured == "\u21B5")
+                    if (label == "\u21B5")
                     {
                         if (EnterRequested != null)
                         {
@@ -367,7 +366,7 @@ namespace WelveNor.Ui
                         return;
                     }
 
-                    if (captured == "\u232B")
+                    if (label == "\u232B")
                     {
                         // An empty buffer turns this key into Esc and raises ClearRequested.
                         // Otherwise it raises BackspaceRequested. The choice reads _buffer at
@@ -391,7 +390,7 @@ namespace WelveNor.Ui
                         // The widget never appends digits itself. The host owns the value and has
                         // to write it back through Buffer, which refreshes the display and the
                         // backspace label.
-                        DigitPressed(captured);
+                        DigitPressed(label);
                     }
                 };
                 grid.Controls.Add(key, col, row);
