@@ -65,12 +65,12 @@ namespace WelveNor.Ui
                 : Color.FromArgb(255, 254, 252, 232);
             g.Clear(bg);
 
-            int dotY = Height / 2;
+            int centerY = Height / 2;
             // The status text keeps 120 pixels free on the right for the amount pill; a wider pill
             // can overlap text drawn close to that edge.
-            var dotRect = new Rectangle(Padding.Left, 0, Width - Padding.Horizontal - 120, Height);
+            var statusRect = new Rectangle(Padding.Left, 0, Width - Padding.Horizontal - 120, Height);
             TextRenderer.DrawText(g, _statusText, TelrevioTheme.UiFont(7.5f, FontStyle.Bold),
-                dotRect, _statusColor, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+                statusRect, _statusColor, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
 
             if (!string.IsNullOrEmpty(_amountText))
             {
@@ -84,7 +84,7 @@ namespace WelveNor.Ui
                 int pillW = size.Width + padX * 2;
                 var pillRect = new Rectangle(
                     Width - Padding.Right - pillW,
-                    dotY - pillH / 2,
+                    centerY - pillH / 2,
                     pillW,
                     pillH);
                 using (var path = TelrevioTheme.RoundedRect(pillRect, 5))

@@ -59,10 +59,10 @@ namespace WelveNor.Ui
         public static Dictionary<string, TableCanvasPosition> ComputeAutoLayout(IList<TableInfo> tables)
         {
             tables = WithId(tables);
-            var ordered = new Dictionary<string, TableCanvasPosition>();
+            var positions = new Dictionary<string, TableCanvasPosition>();
             if (tables == null || tables.Count == 0)
             {
-                return ordered;
+                return positions;
             }
 
             var sorted = new List<TableInfo>(tables);
@@ -82,14 +82,14 @@ namespace WelveNor.Ui
             {
                 var col = i % columns;
                 var row = i / columns;
-                ordered[sorted[i].Id] = new TableCanvasPosition
+                positions[sorted[i].Id] = new TableCanvasPosition
                 {
                     X = ClampPercent(stepX * (col + 1)),
                     Y = ClampPercent(stepY * (row + 1))
                 };
             }
 
-            return ordered;
+            return positions;
         }
 
         public static Dictionary<string, TableCanvasPosition> ResolveCanvasPositions(IList<TableInfo> tables)

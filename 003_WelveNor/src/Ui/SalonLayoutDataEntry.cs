@@ -810,34 +810,34 @@ namespace WelveNor.Ui
             int x = DisplayRectangle.X;
             int y = DisplayRectangle.Y;
             SuspendLayout();
-            foreach (Control raw in Controls)
+            foreach (Control child in Controls)
             {
-                int prefH = MeasureControlHeight(raw, innerW);
-                // raw is Panel matches any panel-derived child, so AddInlineRow rows and other
+                int prefH = MeasureControlHeight(child, innerW);
+                // child is Panel matches any panel-derived child, so AddInlineRow rows and other
                 // custom panels are stretched too.
                 bool wantsFullWidth =
-                    raw is TelrevioBodyLabel
-                    || raw is TelrevioSectionLabel
-                    || raw is Panel
-                    || raw is TelrevioHeroAmount
-                    || raw is TelrevioFormField
-                    || raw is TelrevioComboField
-                    || raw is TelrevioStyledInput
-                    || raw is TelrevioStyledCombo
-                    || raw is TelrevioMoneyField
-                    || raw is TelrevioNumberStepper;
+                    child is TelrevioBodyLabel
+                    || child is TelrevioSectionLabel
+                    || child is Panel
+                    || child is TelrevioHeroAmount
+                    || child is TelrevioFormField
+                    || child is TelrevioComboField
+                    || child is TelrevioStyledInput
+                    || child is TelrevioStyledCombo
+                    || child is TelrevioMoneyField
+                    || child is TelrevioNumberStepper;
                 if (wantsFullWidth)
                 {
-                    raw.SetBounds(x, y, innerW, prefH);
+                    child.SetBounds(x, y, innerW, prefH);
                 }
                 else
                 {
-                    raw.Location = new Point(x, y);
+                    child.Location = new Point(x, y);
                     // AutoSize labels keep their own width; other controls get the full inner
                     // width but keep their own height.
-                    if (!(raw is Label) || !raw.AutoSize) { raw.Width = innerW; }
+                    if (!(child is Label) || !child.AutoSize) { child.Width = innerW; }
                 }
-                int gap = raw is TelrevioMetaLine ? 4 : FieldGap;
+                int gap = child is TelrevioMetaLine ? 4 : FieldGap;
                 y += prefH + gap;
             }
             ResumeLayout(true);

@@ -671,12 +671,12 @@ namespace WelveNor.Ui
             {
                 using (Pen pen = new Pen(Color.FromArgb(80, TelrevioTheme.BorderInner)))
                 {
-                    int pad = rowRect.Y + 2;
+                    int top = rowRect.Y + 2;
                     int h = rowRect.Height - 5;
-                    g.DrawLine(pen, layout.DividerAfterNumber, pad, layout.DividerAfterNumber, pad + h);
-                    g.DrawLine(pen, layout.DividerAfterCustomer, pad, layout.DividerAfterCustomer, pad + h);
-                    g.DrawLine(pen, layout.DividerAfterMoney, pad, layout.DividerAfterMoney, pad + h);
-                    g.DrawLine(pen, layout.DividerAfterElapsed, pad, layout.DividerAfterElapsed, pad + h);
+                    g.DrawLine(pen, layout.DividerAfterNumber, top, layout.DividerAfterNumber, top + h);
+                    g.DrawLine(pen, layout.DividerAfterCustomer, top, layout.DividerAfterCustomer, top + h);
+                    g.DrawLine(pen, layout.DividerAfterMoney, top, layout.DividerAfterMoney, top + h);
+                    g.DrawLine(pen, layout.DividerAfterElapsed, top, layout.DividerAfterElapsed, top + h);
                 }
             }
 
@@ -794,34 +794,34 @@ namespace WelveNor.Ui
                 {
                     return string.Empty;
                 }
-                string customer = order.CustomerName ?? "—";
+                string tooltip = order.CustomerName ?? "—";
                 if (_isDelivery && !string.IsNullOrEmpty(order.DeliveryAddress))
                 {
-                    customer = customer + Environment.NewLine + order.DeliveryAddress;
+                    tooltip = tooltip + Environment.NewLine + order.DeliveryAddress;
                 }
                 if (!string.IsNullOrEmpty(order.CustomerPhone))
                 {
-                    customer = customer + Environment.NewLine + order.CustomerPhone;
+                    tooltip = tooltip + Environment.NewLine + order.CustomerPhone;
                 }
                 if (_isDelivery && order.DeliveryFee > 0)
                 {
-                    customer = customer + Environment.NewLine + "Envío " + MoneyFormat.Pesos(order.DeliveryFee);
+                    tooltip = tooltip + Environment.NewLine + "Envío " + MoneyFormat.Pesos(order.DeliveryFee);
                 }
                 if (_isDelivery && SalonQueueHelper.IsOrderPaid(order))
                 {
-                    customer = customer + Environment.NewLine + "Pagado";
+                    tooltip = tooltip + Environment.NewLine + "Pagado";
                 }
                 if (_isDelivery)
                 {
                     string channelBadge = SalonQueueHelper.GetDeliveryChannelBadge(order);
                     if (channelBadge != null)
                     {
-                        customer = customer + Environment.NewLine + channelBadge;
+                        tooltip = tooltip + Environment.NewLine + channelBadge;
                     }
                 }
-                customer = customer + Environment.NewLine + MoneyFormat.Pesos(order.Total);
-                customer = customer + Environment.NewLine + SalonQueueHelper.GetStatusLabel(order, _isDelivery);
-                return customer;
+                tooltip = tooltip + Environment.NewLine + MoneyFormat.Pesos(order.Total);
+                tooltip = tooltip + Environment.NewLine + SalonQueueHelper.GetStatusLabel(order, _isDelivery);
+                return tooltip;
             }
 
             private int HitTestRow(int y)

@@ -157,8 +157,7 @@ namespace WelveNor.Ui
             if (active.Count == 0)
                 return "READY";
 
-            // True when at least one item is READY, despite the name.
-            var allReady = active.Any(i => string.Equals(i.KitchenStatus, "READY", StringComparison.OrdinalIgnoreCase));
+            var anyReady = active.Any(i => string.Equals(i.KitchenStatus, "READY", StringComparison.OrdinalIgnoreCase));
             var anyCooking = active.Any(i =>
                 string.Equals(i.KitchenStatus, "SENT", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(i.KitchenStatus, "PREPARING", StringComparison.OrdinalIgnoreCase));
@@ -166,11 +165,11 @@ namespace WelveNor.Ui
 
             // Cooking wins over ready, so a table with one ready and one sent item shows
             // PREPARING; an item not yet sent keeps a ready table at CONFIRMED.
-            if (allReady && !anyPending && !anyCooking)
+            if (anyReady && !anyPending && !anyCooking)
                 return "READY";
             if (anyCooking)
                 return "PREPARING";
-            if (allReady && !anyPending)
+            if (anyReady && !anyPending)
                 return "READY";
             return "CONFIRMED";
         }

@@ -57,13 +57,13 @@ namespace WelveNor.Ui
             _itemsFingerprint = fp;
 
             _rows.Clear();
-            var pending = items ?? new List<TableSessionItemInfo>();
+            var allItems = items ?? new List<TableSessionItemInfo>();
 
             // The three filters split the list with no overlap: a cancelled item goes only to the
             // paid/closed group, even when it is not paid.
-            var sinEnviar = pending.Where(i => !i.IsPaid && i.IsPendingKitchen && !SalonSessionKitchenStatus.IsCancelled(i.KitchenStatus)).ToList();
-            var enCocina = pending.Where(i => !i.IsPaid && !SalonSessionKitchenStatus.IsCancelled(i.KitchenStatus) && !i.IsPendingKitchen).ToList();
-            var pagados = pending.Where(i => i.IsPaid || SalonSessionKitchenStatus.IsCancelled(i.KitchenStatus)).ToList();
+            var sinEnviar = allItems.Where(i => !i.IsPaid && i.IsPendingKitchen && !SalonSessionKitchenStatus.IsCancelled(i.KitchenStatus)).ToList();
+            var enCocina = allItems.Where(i => !i.IsPaid && !SalonSessionKitchenStatus.IsCancelled(i.KitchenStatus) && !i.IsPendingKitchen).ToList();
+            var pagados = allItems.Where(i => i.IsPaid || SalonSessionKitchenStatus.IsCancelled(i.KitchenStatus)).ToList();
 
             AddGroup("Sin enviar", sinEnviar, Color.FromArgb(146, 64, 14));
             AddGroup("En cocina", enCocina, Color.FromArgb(12, 74, 110));
@@ -71,7 +71,7 @@ namespace WelveNor.Ui
 
             // Runs after the groups are rebuilt; SyncChecks reads the incoming list, not _rows, so
             // both see the same items.
-            SyncChecks(pending);
+            SyncChecks(allItems);
             UpdateScrollSize();
             Invalidate();
         }
