@@ -54,7 +54,7 @@ namespace WelveNor.Ui
         }
     }
 
-    /// <summary>均勻格狀排版、可捲動。</summary>
+    /// <summary>Grilla de celdas uniformes, con scroll.</summary>
     public sealed class SalonTablesGridPanel : Panel
     {
         private const int CellGap = 4;

@@ -4,8 +4,8 @@ using System.Windows.Forms;
 namespace WelveNor.Ui
 {
     /// <summary>
-    /// 경량 메타 칩 — <see cref="Label"/> 대신 명시 폭을 지닌 <see cref="Control"/>.
-    /// 자체 글리프 없는 텍스트 + 상태 틴트 전경. 불투명한 부모 배경을 복제해 그림.
+    /// Chip liviano de metadatos: un <see cref="Control"/> de ancho explícito en lugar de un <see cref="Label"/>.
+    /// Texto sin glifo propio, con el color de estado de primer plano; pinta copiando el fondo opaco del padre.
     /// </summary>
     public sealed class TelrevioMetaChip : Control
     {
@@ -21,7 +21,7 @@ namespace WelveNor.Ui
             AutoSize = true;
         }
 
-        /// <summary>텍스트·색을 한 번에 지정하되 Width를 측정 폭으로 확정한다.</summary>
+        /// <summary>Fija texto y color de una vez; Width queda en el ancho medido.</summary>
         public TelrevioMetaChip(string text, Color color) : this()
         {
             Text = text;
@@ -38,7 +38,7 @@ namespace WelveNor.Ui
             set
             {
                 base.Text = value ?? string.Empty;
-                // 현재 Font로 측정해 폭을 확정
+                // Measured with the current Font to set the width
                 var measured = TextRenderer.MeasureText(base.Text, Font);
                 // The 8-pixel pad leaves room beyond the measured glyphs; a text measuring 40
                 // pixels gives a chip 48 wide.
