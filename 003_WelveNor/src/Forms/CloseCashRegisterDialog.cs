@@ -31,7 +31,7 @@ public sealed class CloseCashRegisterDialog : TelrevioMetroForm
             secondaryText: "Cancelar",
             primaryText: "Cerrar caja",
             primaryVariant: TelrevioButtonVariant.Warn,
-            destructiveGlyph: true);
+            cashAccent: true);
 
         shell.Stack.AddHeroAmount(MoneyFormat.Pesos(_expectedCash));
         shell.Stack.AddField(new TelrevioHintLabel("Esperado según movimientos registrados en esta sesión")

@@ -24,7 +24,7 @@ public sealed class OpenCashRegisterDialog : TelrevioMetroForm
             secondaryText: "Cancelar",
             primaryText: "Abrir caja",
             primaryVariant: TelrevioButtonVariant.Warn,
-            destructiveGlyph: true);
+            cashAccent: true);
 
         shell.Stack.AddBodyText("Contá billetes y monedas en la caja antes de empezar el turno.");
 

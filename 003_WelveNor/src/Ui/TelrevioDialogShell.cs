@@ -34,7 +34,7 @@ public sealed class TelrevioDialogShell
         string? secondaryText,
         string? primaryText,
         TelrevioButtonVariant primaryVariant,
-        bool destructiveGlyph)
+        bool cashAccent)
     {
         var shell = new TelrevioDialogShell();
         var hasHero = !string.IsNullOrEmpty(heroTitle);
@@ -86,7 +86,7 @@ public sealed class TelrevioDialogShell
 
         if (hasHero)
         {
-            shell.Hero = new TelrevioDialogHero(heroTitle!, heroSubtitle ?? string.Empty, destructiveGlyph);
+            shell.Hero = new TelrevioDialogHero(heroTitle!, heroSubtitle ?? string.Empty, cashAccent);
             shell.Card.Controls.Add(shell.Hero);
         }
 
