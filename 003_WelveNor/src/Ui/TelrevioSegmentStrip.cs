@@ -135,7 +135,7 @@ namespace WelveNor.Ui
             {
                 var seg = new Rectangle(full.X + i * segW, full.Y, segW, full.Height);
                 bool compactStrip = full.Height <= 24;
-                int inset = compactStrip ? 1 : 1;
+                int inset = 1;
                 var inner = new Rectangle(seg.X + inset, seg.Y + inset, seg.Width - inset * 2, seg.Height - inset * 2);
                 int radius = compactStrip ? 5 : TelrevioTheme.CornerRadiusSmall;
                 // The end segments lose a pixel on the side that faces their neighbour. Middle
@@ -161,14 +161,11 @@ namespace WelveNor.Ui
                     fillBottom = ControlPaint.Dark(accent, 0.08f);
                     fore = Color.White;
                     TelrevioTheme.FillRoundedGradient(g, inner, radius, fillTop, fillBottom);
-                    if (selected)
-                    {
-                        // The amber bar is 2 px high, sits 3 px above the inner bottom and is
-                        // inset 4 px on each side.
-                        var bar = new Rectangle(inner.X + 4, inner.Bottom - 3, inner.Width - 8, 2);
-                        using (var barBrush = new SolidBrush(TelrevioTheme.BrandAmber))
-                            g.FillRectangle(barBrush, bar);
-                    }
+                    // The amber bar is 2 px high, sits 3 px above the inner bottom and is
+                    // inset 4 px on each side.
+                    var bar = new Rectangle(inner.X + 4, inner.Bottom - 3, inner.Width - 8, 2);
+                    using (var barBrush = new SolidBrush(TelrevioTheme.BrandAmber))
+                        g.FillRectangle(barBrush, bar);
                 }
                 else if (hover)
                 {
