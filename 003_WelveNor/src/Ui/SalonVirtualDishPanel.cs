@@ -153,14 +153,13 @@ namespace WelveNor.Ui
                 return;
             }
             _syncScheduled = true;
-            var self = this;
             // Runs later on the UI thread; the panel may be disposed by then, hence the check.
             BeginInvoke(new Action(() =>
             {
-                self._syncScheduled = false;
-                if (self.IsDisposed) return;
-                self.UpdateLayoutMetrics();
-                self.SyncVisibleTiles();
+                _syncScheduled = false;
+                if (IsDisposed) return;
+                UpdateLayoutMetrics();
+                SyncVisibleTiles();
             }));
         }
 
@@ -235,7 +234,6 @@ namespace WelveNor.Ui
 
         private TelrevioDishTile CreateTile(int index)
         {
-            var dish = _dishes[index];
             var tile = new TelrevioDishTile
             {
                 Size = new Size(_tileWidth, _tileHeight),

@@ -49,7 +49,7 @@ namespace WelveNor.Ui
 
         public static Size OperationWidgetSize()
         {
-            int h = ChromeWorkflowStrip + WelveNor.Ui.SalonOperationWidgetControl.PreferredContentHeight;
+            int h = ChromeWorkflowStrip + SalonOperationWidgetControl.PreferredContentHeight;
             return new Size(196, h);
         }
     }
@@ -346,7 +346,7 @@ namespace WelveNor.Ui
 
         public static int ResolvedHeight(Control context)
         {
-            return TelrevioDpi.Scale(context, TelrevioTitleBar.DefaultHeight);
+            return TelrevioDpi.Scale(context, DefaultHeight);
         }
 
         private readonly Form _form;
