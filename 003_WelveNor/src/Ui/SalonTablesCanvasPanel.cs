@@ -79,13 +79,13 @@ namespace WelveNor.Ui
             // area are dropped and disposed, together with their cached position and table.
             for (var c = Controls.Count - 1; c >= 0; c--)
             {
-                var removed = Controls[c];
-                var tile = removed as TableTileControl;
+                var control = Controls[c];
+                var tile = control as TableTileControl;
                 var tag = tile != null ? tile.Tag as TableInfo : null;
                 if (tag == null || !activeTableIds.Contains(tag.Id))
                 {
                     Controls.RemoveAt(c);
-                    removed.Dispose();
+                    control.Dispose();
                     if (tag != null)
                     {
                         _positions.Remove(tag.Id);

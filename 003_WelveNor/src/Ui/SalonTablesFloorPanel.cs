@@ -337,7 +337,7 @@ namespace WelveNor.Ui
 
         private TableAreaInfo GetCurrentArea()
         {
-            return _areaPicker.SelectedItem as TableAreaInfo ?? null;
+            return _areaPicker.SelectedItem as TableAreaInfo;
         }
 
         private string GetSelectedAreaId()
@@ -399,14 +399,14 @@ namespace WelveNor.Ui
                 // the tooltip and disposed.
                 for (int i = _grid.Controls.Count - 1; i >= 0; i--)
                 {
-                    var removed = _grid.Controls[i];
-                    var tile = removed as TableTileControl;
-                    var id = tile != null ? tile.Tag as TableInfo : null;
-                    if (id == null || !ids.Contains(id.Id))
+                    var control = _grid.Controls[i];
+                    var tile = control as TableTileControl;
+                    var tag = tile != null ? tile.Tag as TableInfo : null;
+                    if (tag == null || !ids.Contains(tag.Id))
                     {
                         _grid.Controls.RemoveAt(i);
-                        _tableToolTip.SetToolTip(removed, null);
-                        removed.Dispose();
+                        _tableToolTip.SetToolTip(control, null);
+                        control.Dispose();
                     }
                 }
 
