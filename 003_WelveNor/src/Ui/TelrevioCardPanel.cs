@@ -113,14 +113,14 @@ public sealed class SalonPanelHead : Panel
     {
         var g = e.Graphics;
         TelrevioTheme.PaintPanelHead(g, ClientRectangle);
-        bool two = !string.IsNullOrEmpty(_subtitle);
+        bool hasSubtitle = !string.IsNullOrEmpty(_subtitle);
         using (var accent = new SolidBrush(TelrevioTheme.BrandTeal))
-            g.FillRectangle(accent, 8, two ? 9 : (Height - 12) / 2, 3, 12);
+            g.FillRectangle(accent, 8, hasSubtitle ? 9 : (Height - 12) / 2, 3, 12);
         var flags = TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding;
         int w = Math.Max(0, Width - 24);
-        var titleRect = two ? new Rectangle(16, 5, w, 20) : new Rectangle(16, 0, w, Height);
+        var titleRect = hasSubtitle ? new Rectangle(16, 5, w, 20) : new Rectangle(16, 0, w, Height);
         TextRenderer.DrawText(g, _title, TelrevioTheme.UiFont(9f, FontStyle.Bold), titleRect, TelrevioTheme.TextPrimary, flags);
-        if (two)
+        if (hasSubtitle)
             TextRenderer.DrawText(g, _subtitle, TelrevioTheme.UiFont(7.5f), new Rectangle(16, 22, w, 14), TelrevioTheme.TextSecondary, flags);
     }
 }
