@@ -168,7 +168,7 @@ namespace WelveNor.Ui
             _kioskItem.Text = active ? "Salir pantalla completa" : "Pantalla completa";
             _kioskItem.Subtitle = active ? "Esc · modo terminal" : "Modo terminal";
             _kioskItem.AccentColor = active
-                ? Color.FromArgb(251, 191, 36)
+                ? TelrevioTheme.NavAccentBar
                 : TelrevioTheme.BrandAmber;
             _kioskItem.Active = active;
             _kioskItem.Invalidate();

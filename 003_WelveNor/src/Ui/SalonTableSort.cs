@@ -137,12 +137,12 @@ namespace WelveNor.Ui
                 // same margin. Keep the two formulas in step when changing spacing.
                 c.Location = new Point(
                     origin.X + col * (cellW + CellGap) + c.Margin.Left,
-                    origin.Y + row * (GridRowHeight + 4 + c.Margin.Vertical) + c.Margin.Top);
+                    origin.Y + row * (GridRowHeight + CellGap + c.Margin.Vertical) + c.Margin.Top);
             }
 
             // Ceiling division: 15 tiles in 7 columns gives 3 rows.
             int rows = (list.Count + cols - 1) / cols;
-            AutoScrollMinSize = new Size(0, Padding.Vertical + rows * (GridRowHeight + 4 + list.Max(c => c.Margin.Vertical)));
+            AutoScrollMinSize = new Size(0, Padding.Vertical + rows * (GridRowHeight + CellGap + list.Max(c => c.Margin.Vertical)));
         }
     }
 }

@@ -8,7 +8,7 @@ using System.Windows.Forms;
 public sealed class TableTileControl : Control
 {
     /// <summary>
-    /// This constant is unused. The bar widths are passed directly as 3 (grid) and 4 (plan).
+    /// Width of a plan tile's accent bar; a grid tile's bar is 3 wide.
     /// </summary>
     private const int AccentBarWidth = 4;
     private bool _hover;
@@ -232,7 +232,7 @@ public sealed class TableTileControl : Control
 
         // Free tiles always use the heavy 2px border so they stand out as available.
         PaintTileFill(g, rect, radius, bg, border, strongBorder: _hover || Kind == TableTileKind.Free);
-        PaintKindAccentBar(g, rect, width: 4);
+        PaintKindAccentBar(g, rect, width: AccentBarWidth);
         PaintSelectionRing(g, rect, radius);
 
         var label = string.IsNullOrEmpty(TableNumber) ? "—" : TableNumber!;

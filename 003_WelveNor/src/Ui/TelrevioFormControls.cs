@@ -295,7 +295,7 @@ public sealed class TelrevioNumberStepper : Control
         if (!enabled)
         {
             fill = Color.FromArgb(245, 245, 244);
-            border = Color.FromArgb(231, 229, 228);
+            border = TelrevioTheme.BorderInner;
             fg = TelrevioTheme.TextMuted;
         }
         else if (pressed)
