@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace WelveNor.Ui
 {
-    /// <summary>Logowanie — lekka karta z gradientem.</summary>
+    /// <summary>Login: tarjeta liviana con degradado.</summary>
     public sealed class LoginCardPanel : Panel
     {
         public LoginCardPanel()

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace WelveNor.Ui
 {
-    /// <summary>左欄導覽按鈕（暗色）。</summary>
+    /// <summary>Botón de navegación de la barra lateral (oscura).</summary>
     internal sealed class SalonNavItem : Control
     {
         private const int IconSize = 22;
@@ -49,7 +49,7 @@ namespace WelveNor.Ui
 
         public Color AccentColor { get; set; }
 
-        /// <summary>第二行助手文字（例：站務櫃台 · KDS）。</summary>
+        /// <summary>Texto auxiliar de la segunda línea (p. ej.: mostrador · KDS).</summary>
         public string Subtitle
         {
             get { return _subtitle; }

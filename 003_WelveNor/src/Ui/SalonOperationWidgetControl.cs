@@ -7,7 +7,7 @@ using System.Windows.Forms;
 namespace WelveNor.Ui
 {
     /// <summary>
-    /// Widget operativo: 3 modalità, display, numpad. Non apre popup.
+    /// Widget operativo: 3 modos, display, teclado numérico. No abre popups.
     /// </summary>
     public sealed class SalonOperationWidgetControl : UserControl
     {
@@ -28,7 +28,7 @@ namespace WelveNor.Ui
         private const int Pad = 4;
         private const int SectionGap = 3;
 
-        /// <summary>Altezza contenuto senza wrapper (24px chiave).</summary>
+        /// <summary>Alto del contenido sin el contenedor (teclas de 24 px).</summary>
         public static int PreferredContentHeight =>
             Pad + Pad + DisplayH + SectionGap + ModesH + SectionGap + NumpadHeight(MinKeyH);
 
@@ -131,7 +131,7 @@ namespace WelveNor.Ui
             set => SetModeInternal(value, raiseEvent: true);
         }
 
-        /// <summary>Allineamento da host; non emette ModeChanged.</summary>
+        /// <summary>Alineación desde el host; no dispara ModeChanged.</summary>
         public void SetModeFromHost(SalonOperationMode mode) => SetModeInternal(mode, raiseEvent: false);
 
         public string Buffer
