@@ -6,7 +6,7 @@ namespace Telrevio.Salon.Print
     /// <summary>ESC/POS commands for thermal printers (58 mm / 80 mm).</summary>
     public sealed class EscPosBuilder
     {
-        private readonly List<byte> _chunks = new List<byte>();
+        private readonly List<byte> _bytes = new List<byte>();
         private readonly int _lineWidth;
 
         public EscPosBuilder(int paperWidth)
@@ -23,25 +23,25 @@ namespace Telrevio.Salon.Print
         {
             // ESC @ resets the printer, clearing bold, size and alignment left over from a
             // previous job; call it first.
-            _chunks.Add(0x1B); _chunks.Add(0x40);
+            _bytes.Add(0x1B); _bytes.Add(0x40);
             return this;
         }
 
         public EscPosBuilder AlignLeft()
         {
-            _chunks.Add(0x1B); _chunks.Add(0x61); _chunks.Add(0x00);
+            _bytes.Add(0x1B); _bytes.Add(0x61); _bytes.Add(0x00);
             return this;
         }
 
         public EscPosBuilder AlignCenter()
         {
-            _chunks.Add(0x1B); _chunks.Add(0x61); _chunks.Add(0x01);
+            _bytes.Add(0x1B); _bytes.Add(0x61); _bytes.Add(0x01);
             return this;
         }
 
         public EscPosBuilder Bold(bool on)
         {
-            _chunks.Add(0x1B); _chunks.Add(0x45); _chunks.Add(on ? (byte)0x01 : (byte)0x00);
+            _bytes.Add(0x1B); _bytes.Add(0x45); _bytes.Add(on ? (byte)0x01 : (byte)0x00);
             return this;
         }
 
@@ -49,21 +49,21 @@ namespace Telrevio.Salon.Print
         {
             // GS ! 0x11 sets both width and height multipliers to 2, so text under this is also
             // double width and fits about half the usual characters per line.
-            _chunks.Add(0x1D); _chunks.Add(0x21); _chunks.Add(on ? (byte)0x11 : (byte)0x00);
+            _bytes.Add(0x1D); _bytes.Add(0x21); _bytes.Add(on ? (byte)0x11 : (byte)0x00);
             return this;
         }
 
         public EscPosBuilder Feed(int lines)
         {
             // Zero or negative counts add nothing.
-            for (var i = 0; i < lines; i++) _chunks.Add(0x0A);
+            for (var i = 0; i < lines; i++) _bytes.Add(0x0A);
             return this;
         }
 
         public EscPosBuilder Line(string text)
         {
             AppendLatin1(text ?? string.Empty);
-            _chunks.Add(0x0A);
+            _bytes.Add(0x0A);
             return this;
         }
 
@@ -89,13 +89,13 @@ namespace Telrevio.Salon.Print
 
         public EscPosBuilder Cut()
         {
-            _chunks.Add(0x1D); _chunks.Add(0x56); _chunks.Add(0x00);
+            _bytes.Add(0x1D); _bytes.Add(0x56); _bytes.Add(0x00);
             return this;
         }
 
         public byte[] Build()
         {
-            return _chunks.ToArray();
+            return _bytes.ToArray();
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace Telrevio.Salon.Print
             foreach (var c in text)
             {
                 var code = (int)c;
-                _chunks.Add(code <= 255 ? (byte)code : (byte)63);
+                _bytes.Add(code <= 255 ? (byte)code : (byte)63);
             }
         }
     }

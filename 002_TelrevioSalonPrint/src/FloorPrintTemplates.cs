@@ -33,7 +33,7 @@ namespace Telrevio.Salon.Print
 
             b.AlignCenter().Bold(true).DoubleHeight(true).Line("COMANDA").DoubleHeight(false).Bold(false);
             b.Bold(true).DoubleHeight(true).Line(channelLabel).DoubleHeight(false).Bold(false);
-            // The '·' is above 255 in UTF-16 is not, it is 0xB7, so it passes through as one byte;
+            // The '·' is 0xB7, not above 255, so it passes through as one byte;
             // the time is taken from the local clock at print time.
             b.Line((data.RestaurantName ?? "Telrevio") + " · " + DateTime.Now.ToString("HH:mm")).Feed(1).AlignLeft();
             b.Columns("Pedido", data.OrderNumber ?? "-");
