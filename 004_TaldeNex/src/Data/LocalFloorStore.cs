@@ -322,7 +322,7 @@ namespace TaldeNex.Data
                 && error.IndexOf("La cuenta no está abierta", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        private static bool OutboxReferencesSession(System.Collections.Generic.Dictionary<string, object> payload,
+        private static bool OutboxReferencesSession(Dictionary<string, object> payload,
             HashSet<string> matchIds)
         {
             // An empty match set matches nothing instead of everything.
@@ -350,9 +350,9 @@ namespace TaldeNex.Data
         /// Both the cloud and the local form of session ids are collected from every active entry,
         /// whatever its entity type.
         /// </summary>
-        public System.Collections.Generic.HashSet<string> CollectSessionIdsReferencedByPendingOutbox()
+        public HashSet<string> CollectSessionIdsReferencedByPendingOutbox()
         {
-            var ids = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var entry in ListPendingOutbox())
             {
                 var payload = JsonHelper.ParseObject(entry.PayloadJson);
@@ -364,10 +364,10 @@ namespace TaldeNex.Data
             return ids;
         }
 
-        public System.Collections.Generic.IList<System.Collections.Generic.Dictionary<string, object>> ListAreasWithTables(
+        public IList<Dictionary<string, object>> ListAreasWithTables(
             string restaurantId)
         {
-            var areas = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
+            var areas = new List<Dictionary<string, object>>();
             using (var cmd = _db.Connection.CreateCommand())
             {
                 cmd.CommandText = "SELECT id, name FROM table_areas WHERE restaurant_id = @r ORDER BY sort_order, name";
@@ -377,7 +377,7 @@ namespace TaldeNex.Data
                     while (r.Read())
                     {
                         var areaId = r.GetString(0);
-                        areas.Add(new System.Collections.Generic.Dictionary<string, object>
+                        areas.Add(new Dictionary<string, object>
                         {
                             { "id", areaId },
                             { "name", r.GetString(1) },
@@ -389,9 +389,9 @@ namespace TaldeNex.Data
             return areas;
         }
 
-        private System.Collections.Generic.IList<object> ListTablesForArea(string restaurantId, string areaId)
+        private IList<object> ListTablesForArea(string restaurantId, string areaId)
         {
-            var tables = new System.Collections.Generic.List<object>();
+            var tables = new List<object>();
             using (var cmd = _db.Connection.CreateCommand())
             {
                 cmd.CommandText = @"SELECT id, number, capacity, status, pos_x, pos_y FROM tables
@@ -402,13 +402,13 @@ namespace TaldeNex.Data
                 {
                     while (r.Read())
                     {
-                        tables.Add(new System.Collections.Generic.Dictionary<string, object>
+                        tables.Add(new Dictionary<string, object>
                         {
                             { "id", r.GetString(0) },
                             { "number", r.GetString(1) },
                             { "capacity", r.GetInt32(2) },
                             { "status", r.GetString(3) },
-                            { "position", new System.Collections.Generic.Dictionary<string, object>
+                            { "position", new Dictionary<string, object>
                                 {
                                     { "x", (int)Math.Round(r.GetDouble(4)) },
                                     { "y", (int)Math.Round(r.GetDouble(5)) }
@@ -422,14 +422,14 @@ namespace TaldeNex.Data
         }
 
         public void UpdateTablePositions(string restaurantId,
-            System.Collections.Generic.IList<object> positions)
+            IList<object> positions)
         {
             // A null or empty list writes nothing.
             if (positions == null || positions.Count == 0) return;
 
             foreach (var entry in positions)
             {
-                var item = entry as System.Collections.Generic.Dictionary<string, object>;
+                var item = entry as Dictionary<string, object>;
                 if (item == null) continue;
                 var tableId = JsonHelper.GetString(item, "tableId");
                 var pos = JsonHelper.GetObject(item, "position");
@@ -447,22 +447,22 @@ namespace TaldeNex.Data
             }
         }
 
-        public System.Collections.Generic.IList<System.Collections.Generic.Dictionary<string, object>> ListActiveSessions(
+        public IList<Dictionary<string, object>> ListActiveSessions(
             string restaurantId)
         {
             return ListActiveSessionsInternal(restaurantId, includeItems: false);
         }
 
-        public System.Collections.Generic.IList<System.Collections.Generic.Dictionary<string, object>>
+        public IList<Dictionary<string, object>>
             ListActiveSessionsForBootstrap(string restaurantId)
         {
             return ListActiveSessionsInternal(restaurantId, includeItems: true);
         }
 
-        private System.Collections.Generic.IList<System.Collections.Generic.Dictionary<string, object>>
+        private IList<Dictionary<string, object>>
             ListActiveSessionsInternal(string restaurantId, bool includeItems)
         {
-            var list = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
+            var list = new List<Dictionary<string, object>>();
             using (var cmd = _db.Connection.CreateCommand())
             {
                 cmd.CommandText = @"SELECT s.id, s.table_id, s.status, s.guest_count, s.subtotal, s.discount, s.total,
@@ -477,7 +477,7 @@ namespace TaldeNex.Data
                     while (r.Read())
                     {
                         var sessionId = r.GetString(0);
-                        var item = new System.Collections.Generic.Dictionary<string, object>
+                        var item = new Dictionary<string, object>
                         {
                             { "id", sessionId },
                             { "tableId", r.GetString(1) },
@@ -487,7 +487,7 @@ namespace TaldeNex.Data
                             { "total", r.GetDecimal(6) },
                             { "waiterName", r.IsDBNull(7) ? (string)null : r.GetString(7) },
                             { "comandaRound", r.GetInt32(8) },
-                            { "table", new System.Collections.Generic.Dictionary<string, object>
+                            { "table", new Dictionary<string, object>
                                 {
                                     { "number", r.IsDBNull(9) ? (string)null : r.GetString(9) }
                                 }
@@ -504,15 +504,15 @@ namespace TaldeNex.Data
         }
 
         public void ReplaceOpenSessionsFromCloud(string restaurantId,
-            System.Collections.Generic.IList<System.Collections.Generic.Dictionary<string, object>> sessions)
+            IList<Dictionary<string, object>> sessions)
         {
             // Session ids named by any queued change are collected first so that sessions with
             // unsent offline work are never dropped or overwritten by the cloud snapshot below.
             var pending = CollectSessionIdsReferencedByPendingOutbox();
-            var cloudList = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
-            var cloudOpenIds = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var cloudList = new List<Dictionary<string, object>>();
+            var cloudOpenIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            foreach (var session in sessions ?? new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>())
+            foreach (var session in sessions ?? new List<Dictionary<string, object>>())
             {
                 if (session == null) continue;
                 if (!string.Equals(JsonHelper.GetString(session, "status"), "OPEN", StringComparison.OrdinalIgnoreCase))
@@ -591,9 +591,9 @@ namespace TaldeNex.Data
                 Param("@id", sessionId)) as string;
         }
 
-        private System.Collections.Generic.IList<string> ListOpenSessionIds(string restaurantId)
+        private IList<string> ListOpenSessionIds(string restaurantId)
         {
-            var list = new System.Collections.Generic.List<string>();
+            var list = new List<string>();
             using (var cmd = _db.Connection.CreateCommand())
             {
                 cmd.CommandText = "SELECT id FROM table_sessions WHERE restaurant_id = @r AND status = 'OPEN'";
@@ -606,8 +606,8 @@ namespace TaldeNex.Data
             return list;
         }
 
-        private static System.Collections.Generic.Dictionary<string, object> FindCloudSession(
-            System.Collections.Generic.IList<System.Collections.Generic.Dictionary<string, object>> sessions,
+        private static Dictionary<string, object> FindCloudSession(
+            IList<Dictionary<string, object>> sessions,
             string cloudId)
         {
             foreach (var s in sessions)
@@ -634,7 +634,7 @@ namespace TaldeNex.Data
         }
 
         private void UpdateSessionMetadataFromCloud(string restaurantId, string sessionId,
-            System.Collections.Generic.Dictionary<string, object> cloudSession)
+            Dictionary<string, object> cloudSession)
         {
             // Closed sessions are never overwritten from the cloud.
             if (string.Equals(GetSessionStatus(sessionId), "CLOSED", StringComparison.OrdinalIgnoreCase))
@@ -684,14 +684,14 @@ namespace TaldeNex.Data
         /// transaction, so a read or close on another thread never finds the account empty.
         /// </summary>
         private void ReplaceSessionItemsFromCloud(string sessionId,
-            System.Collections.Generic.Dictionary<string, object> cloudSession)
+            Dictionary<string, object> cloudSession)
         {
             using (var transaction = _db.Connection.BeginTransaction())
             {
                 _db.Execute("DELETE FROM session_items WHERE session_id = @id", Param("@id", sessionId));
                 foreach (var raw in JsonHelper.GetList(cloudSession, "items"))
                 {
-                    var item = raw as System.Collections.Generic.Dictionary<string, object>;
+                    var item = raw as Dictionary<string, object>;
                     if (item == null) continue;
                     var modifiers = JsonHelper.GetList(item, "modifiers");
                     item["modifiersJson"] = modifiers.Count > 0 ? JsonHelper.Serialize(modifiers) : null;
@@ -702,7 +702,7 @@ namespace TaldeNex.Data
         }
 
         private void InsertSessionHeaderFromCloud(string restaurantId,
-            System.Collections.Generic.Dictionary<string, object> session)
+            Dictionary<string, object> session)
         {
             var table = JsonHelper.GetObject(session, "table");
             var tableId = JsonHelper.GetString(session, "tableId");
@@ -730,7 +730,7 @@ namespace TaldeNex.Data
                 Param("@o", opened.ToString("o")));
         }
 
-        public System.Collections.Generic.Dictionary<string, object> GetSessionDetail(string restaurantId, string sessionId)
+        public Dictionary<string, object> GetSessionDetail(string restaurantId, string sessionId)
         {
             using (var cmd = _db.Connection.CreateCommand())
             {
@@ -748,7 +748,7 @@ namespace TaldeNex.Data
             }
         }
 
-        public System.Collections.Generic.Dictionary<string, object> GetSessionDetailById(string sessionId)
+        public Dictionary<string, object> GetSessionDetailById(string sessionId)
         {
             using (var cmd = _db.Connection.CreateCommand())
             {
@@ -765,10 +765,10 @@ namespace TaldeNex.Data
             }
         }
 
-        private System.Collections.Generic.Dictionary<string, object> BuildSessionDict(
-            SQLiteDataReader reader, System.Collections.Generic.IList<object> items)
+        private Dictionary<string, object> BuildSessionDict(
+            SQLiteDataReader reader, IList<object> items)
         {
-            return new System.Collections.Generic.Dictionary<string, object>
+            return new Dictionary<string, object>
                 {
                     { "id", reader.GetString(0) },
                     { "tableId", reader.GetString(1) },
@@ -780,7 +780,7 @@ namespace TaldeNex.Data
                     { "waiterName", reader.IsDBNull(7) ? (string)null : reader.GetString(7) },
                     { "sessionNumber", reader.IsDBNull(8) ? (string)null : reader.GetString(8) },
                     { "comandaRound", reader.GetInt32(9) },
-                    { "table", new System.Collections.Generic.Dictionary<string, object>
+                    { "table", new Dictionary<string, object>
                         {
                             { "number", reader.IsDBNull(10) ? (string)null : reader.GetString(10) }
                         }
@@ -789,9 +789,9 @@ namespace TaldeNex.Data
                 };
         }
 
-        private System.Collections.Generic.IList<object> ListSessionItems(string sessionId)
+        private IList<object> ListSessionItems(string sessionId)
         {
-            var items = new System.Collections.Generic.List<object>();
+            var items = new List<object>();
             using (var cmd = _db.Connection.CreateCommand())
             {
                 cmd.CommandText = @"SELECT id, dish_id, name, quantity, unit_price, subtotal, kitchen_status, notes, paid_in_order_id, modifiers_json
@@ -801,7 +801,7 @@ namespace TaldeNex.Data
                 {
                     while (r.Read())
                     {
-                        var item = new System.Collections.Generic.Dictionary<string, object>
+                        var item = new Dictionary<string, object>
                         {
                             { "id", r.GetString(0) },
                             { "dishId", r.IsDBNull(1) ? (string)null : r.GetString(1) },
@@ -845,7 +845,7 @@ namespace TaldeNex.Data
                 new SQLiteParameter("@t", tableId))) > 0;
         }
 
-        public System.Collections.Generic.Dictionary<string, object> GetTable(string restaurantId, string tableId)
+        public Dictionary<string, object> GetTable(string restaurantId, string tableId)
         {
             using (var cmd = _db.Connection.CreateCommand())
             {
@@ -855,7 +855,7 @@ namespace TaldeNex.Data
                 using (var r = cmd.ExecuteReader())
                 {
                     if (!r.Read()) return null;
-                    return new System.Collections.Generic.Dictionary<string, object>
+                    return new Dictionary<string, object>
                     {
                         { "id", r.GetString(0) },
                         { "number", r.GetString(1) },
@@ -866,7 +866,7 @@ namespace TaldeNex.Data
             }
         }
 
-        public System.Collections.Generic.Dictionary<string, object> GetDish(string restaurantId, string dishId)
+        public Dictionary<string, object> GetDish(string restaurantId, string dishId)
         {
             using (var cmd = _db.Connection.CreateCommand())
             {
@@ -879,7 +879,7 @@ namespace TaldeNex.Data
                     // The dining-room price, when present, replaces the base price under the
                     // single "price" key.
                     decimal? salon = r.IsDBNull(3) ? (decimal?)null : r.GetDecimal(3);
-                    return new System.Collections.Generic.Dictionary<string, object>
+                    return new Dictionary<string, object>
                     {
                         { "id", r.GetString(0) },
                         { "name", r.GetString(1) },
@@ -889,7 +889,7 @@ namespace TaldeNex.Data
             }
         }
 
-        public void InsertSession(string restaurantId, System.Collections.Generic.Dictionary<string, object> session)
+        public void InsertSession(string restaurantId, Dictionary<string, object> session)
         {
             _db.Execute(
                 @"INSERT INTO table_sessions
@@ -918,7 +918,7 @@ namespace TaldeNex.Data
                 Param("@id", sessionId));
         }
 
-        public void InsertSessionItem(string sessionId, System.Collections.Generic.Dictionary<string, object> item)
+        public void InsertSessionItem(string sessionId, Dictionary<string, object> item)
         {
             _db.Execute(
                 @"INSERT INTO session_items
@@ -940,7 +940,7 @@ namespace TaldeNex.Data
                 Param("@k", kitchenStatus), Param("@id", itemId));
         }
 
-        public void MarkItemsPaid(string sessionId, System.Collections.Generic.IList<string> itemIds, string paidTag)
+        public void MarkItemsPaid(string sessionId, IList<string> itemIds, string paidTag)
         {
             if (itemIds == null || itemIds.Count == 0)
             {
@@ -970,7 +970,7 @@ namespace TaldeNex.Data
                 Param("@s", sessionId)) ?? 0);
         }
 
-        public System.Collections.Generic.Dictionary<string, object> GetOpenCashRegister(string restaurantId)
+        public Dictionary<string, object> GetOpenCashRegister(string restaurantId)
         {
             using (var cmd = _db.Connection.CreateCommand())
             {
@@ -981,7 +981,7 @@ namespace TaldeNex.Data
                 using (var r = cmd.ExecuteReader())
                 {
                     if (!r.Read()) return null;
-                    return new System.Collections.Generic.Dictionary<string, object>
+                    return new Dictionary<string, object>
                     {
                         { "id", r.GetString(0) },
                         { "status", r.GetString(1) },
@@ -992,14 +992,14 @@ namespace TaldeNex.Data
                         { "difference", r.IsDBNull(6) ? (int?)null : r.GetInt32(6) },
                         { "openedAt", r.GetString(7) },
                         { "notes", r.IsDBNull(8) ? (string)null : r.GetString(8) },
-                        { "terminal", r.IsDBNull(9) ? null : new System.Collections.Generic.Dictionary<string, object>
+                        { "terminal", r.IsDBNull(9) ? null : new Dictionary<string, object>
                             { { "name", r.GetString(9) } } }
                     };
                 }
             }
         }
 
-        public void InsertCashRegister(string restaurantId, System.Collections.Generic.Dictionary<string, object> session)
+        public void InsertCashRegister(string restaurantId, Dictionary<string, object> session)
         {
             _db.Execute(
                 @"INSERT INTO cash_register_sessions
@@ -1030,9 +1030,9 @@ namespace TaldeNex.Data
                 Param("@a", amount), Param("@id", cashSessionId));
         }
 
-        public System.Collections.Generic.IList<System.Collections.Generic.Dictionary<string, object>> ListTerminals(string restaurantId)
+        public IList<Dictionary<string, object>> ListTerminals(string restaurantId)
         {
-            var list = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
+            var list = new List<Dictionary<string, object>>();
             using (var cmd = _db.Connection.CreateCommand())
             {
                 cmd.CommandText = "SELECT id, name, is_active FROM restaurant_terminals WHERE restaurant_id = @r ORDER BY name";
@@ -1040,7 +1040,7 @@ namespace TaldeNex.Data
                 using (var r = cmd.ExecuteReader())
                 {
                     while (r.Read())
-                        list.Add(new System.Collections.Generic.Dictionary<string, object>
+                        list.Add(new Dictionary<string, object>
                         {
                             { "id", r.GetString(0) }, { "name", r.GetString(1) }, { "isActive", r.GetInt32(2) == 1 }
                         });
@@ -1075,7 +1075,7 @@ namespace TaldeNex.Data
         }
 
         public void MergeTerminalsFromCloud(string restaurantId,
-            System.Collections.Generic.IList<RestaurantTerminalInfo> terminals)
+            IList<RestaurantTerminalInfo> terminals)
         {
             if (string.IsNullOrEmpty(restaurantId) || terminals == null) return;
 
@@ -1110,9 +1110,9 @@ namespace TaldeNex.Data
                 Param("@id", terminalId));
         }
 
-        public System.Collections.Generic.IList<System.Collections.Generic.Dictionary<string, object>> ListMenuCategories(string restaurantId)
+        public IList<Dictionary<string, object>> ListMenuCategories(string restaurantId)
         {
-            var categories = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>();
+            var categories = new List<Dictionary<string, object>>();
             using (var cmd = _db.Connection.CreateCommand())
             {
                 cmd.CommandText = "SELECT id, name FROM menu_categories WHERE restaurant_id = @r ORDER BY sort_order, name";
@@ -1122,7 +1122,7 @@ namespace TaldeNex.Data
                     while (r.Read())
                     {
                         var catId = r.GetString(0);
-                        categories.Add(new System.Collections.Generic.Dictionary<string, object>
+                        categories.Add(new Dictionary<string, object>
                         {
                             { "id", catId },
                             { "name", r.GetString(1) },
@@ -1134,9 +1134,9 @@ namespace TaldeNex.Data
             return categories;
         }
 
-        private System.Collections.Generic.IList<object> ListDishesForCategory(string restaurantId, string categoryId)
+        private IList<object> ListDishesForCategory(string restaurantId, string categoryId)
         {
-            var dishes = new System.Collections.Generic.List<object>();
+            var dishes = new List<object>();
             using (var cmd = _db.Connection.CreateCommand())
             {
                 cmd.CommandText = @"SELECT id, name, price, salon_price, is_available_in_salon, image FROM menu_dishes
@@ -1151,7 +1151,7 @@ namespace TaldeNex.Data
                         // menu.
                         if (r.GetInt32(4) == 0) continue;
                         decimal? salon = r.IsDBNull(3) ? (decimal?)null : r.GetDecimal(3);
-                        dishes.Add(new System.Collections.Generic.Dictionary<string, object>
+                        dishes.Add(new Dictionary<string, object>
                         {
                             { "id", r.GetString(0) },
                             { "name", r.GetString(1) },
@@ -1167,7 +1167,7 @@ namespace TaldeNex.Data
         }
 
         public void ReplaceTablesFromCloud(string restaurantId,
-            System.Collections.Generic.IList<System.Collections.Generic.Dictionary<string, object>> areas)
+            IList<Dictionary<string, object>> areas)
         {
             // Tables are deleted before their areas, and each area is inserted before its tables.
             // The table rows reference area ids. One transaction, so a read on another thread
@@ -1175,7 +1175,7 @@ namespace TaldeNex.Data
             using var transaction = _db.Connection.BeginTransaction();
             // A table whose account still has queued changes keeps its local status: the cloud
             // has not seen the open, close or void yet.
-            var localStatus = new System.Collections.Generic.Dictionary<string, object>();
+            var localStatus = new Dictionary<string, object>();
             foreach (var sessionId in CollectSessionIdsReferencedByPendingOutbox())
                 if (_db.Scalar("SELECT table_id FROM table_sessions WHERE id = @s", Param("@s", sessionId)) is string tableId)
                     localStatus[tableId] = _db.Scalar("SELECT status FROM tables WHERE id = @t", Param("@t", tableId));
@@ -1195,11 +1195,11 @@ namespace TaldeNex.Data
                     Param("@o", sortOrder++));
 
                 // The cast expects the helper to return a List<object> for "tables".
-                var tables = (System.Collections.Generic.List<object>)JsonHelper.GetList(area, "tables");
+                var tables = (List<object>)JsonHelper.GetList(area, "tables");
                 // Entries that are not JSON objects are skipped.
                 foreach (var tEntry in tables)
                 {
-                    var t = tEntry as System.Collections.Generic.Dictionary<string, object>;
+                    var t = tEntry as Dictionary<string, object>;
                     if (t == null) continue;
                     var pos = JsonHelper.GetObject(t, "position");
                     // The position is read from a nested "position" object when one is present,
@@ -1222,7 +1222,7 @@ namespace TaldeNex.Data
         }
 
         public void ReplaceMenuFromCloud(string restaurantId,
-            System.Collections.Generic.IList<System.Collections.Generic.Dictionary<string, object>> categories)
+            IList<Dictionary<string, object>> categories)
         {
             // Dishes are deleted before categories, and each category is inserted before its
             // dishes, mirroring the table refresh, in one transaction as well.
@@ -1239,11 +1239,11 @@ namespace TaldeNex.Data
                     Param("@id", catId), Param("@r", restaurantId),
                     Param("@n", JsonHelper.GetString(cat, "name") ?? "Menú"), Param("@o", sort++));
 
-                var dishes = (System.Collections.Generic.List<object>)JsonHelper.GetList(cat, "dishes");
+                var dishes = (List<object>)JsonHelper.GetList(cat, "dishes");
 
                 foreach (var dEntry in dishes)
                 {
-                    var d = dEntry as System.Collections.Generic.Dictionary<string, object>;
+                    var d = dEntry as Dictionary<string, object>;
                     if (d == null) continue;
                     // A missing flag counts as available. Unavailable dishes are never stored,
                     // which is why every stored row is written with the flag set to 1.
