@@ -485,11 +485,11 @@ namespace TaldeNex.Data
                             { "guestCount", r.GetInt32(3) },
                             { "subtotal", r.GetDecimal(4) },
                             { "total", r.GetDecimal(6) },
-                            { "waiterName", r.IsDBNull(7) ? (string)null : r.GetString(7) },
+                            { "waiterName", r.IsDBNull(7) ? null : r.GetString(7) },
                             { "comandaRound", r.GetInt32(8) },
                             { "table", new Dictionary<string, object>
                                 {
-                                    { "number", r.IsDBNull(9) ? (string)null : r.GetString(9) }
+                                    { "number", r.IsDBNull(9) ? null : r.GetString(9) }
                                 }
                             }
                         };
@@ -777,12 +777,12 @@ namespace TaldeNex.Data
                     { "subtotal", reader.GetDecimal(4) },
                     { "discount", reader.GetDecimal(5) },
                     { "total", reader.GetDecimal(6) },
-                    { "waiterName", reader.IsDBNull(7) ? (string)null : reader.GetString(7) },
-                    { "sessionNumber", reader.IsDBNull(8) ? (string)null : reader.GetString(8) },
+                    { "waiterName", reader.IsDBNull(7) ? null : reader.GetString(7) },
+                    { "sessionNumber", reader.IsDBNull(8) ? null : reader.GetString(8) },
                     { "comandaRound", reader.GetInt32(9) },
                     { "table", new Dictionary<string, object>
                         {
-                            { "number", reader.IsDBNull(10) ? (string)null : reader.GetString(10) }
+                            { "number", reader.IsDBNull(10) ? null : reader.GetString(10) }
                         }
                     },
                     { "items", items }
@@ -804,14 +804,14 @@ namespace TaldeNex.Data
                         var item = new Dictionary<string, object>
                         {
                             { "id", r.GetString(0) },
-                            { "dishId", r.IsDBNull(1) ? (string)null : r.GetString(1) },
+                            { "dishId", r.IsDBNull(1) ? null : r.GetString(1) },
                             { "name", r.GetString(2) },
                             { "quantity", r.GetInt32(3) },
                             { "unitPrice", r.GetDecimal(4) },
                             { "subtotal", r.GetDecimal(5) },
                             { "kitchenStatus", r.GetString(6) },
-                            { "notes", r.IsDBNull(7) ? (string)null : r.GetString(7) },
-                            { "paidInOrderId", r.IsDBNull(8) ? (string)null : r.GetString(8) }
+                            { "notes", r.IsDBNull(7) ? null : r.GetString(7) },
+                            { "paidInOrderId", r.IsDBNull(8) ? null : r.GetString(8) }
                         };
                         // A modifiers key is added only for a non-empty JSON value. Otherwise the
                         // item has no "modifiers" key at all.
@@ -985,13 +985,13 @@ namespace TaldeNex.Data
                     {
                         { "id", r.GetString(0) },
                         { "status", r.GetString(1) },
-                        { "openedByName", r.IsDBNull(2) ? (string)null : r.GetString(2) },
+                        { "openedByName", r.IsDBNull(2) ? null : r.GetString(2) },
                         { "openingFloat", r.GetInt32(3) },
                         { "expectedCash", r.GetInt32(4) },
                         { "countedCash", r.IsDBNull(5) ? (int?)null : r.GetInt32(5) },
                         { "difference", r.IsDBNull(6) ? (int?)null : r.GetInt32(6) },
                         { "openedAt", r.GetString(7) },
-                        { "notes", r.IsDBNull(8) ? (string)null : r.GetString(8) },
+                        { "notes", r.IsDBNull(8) ? null : r.GetString(8) },
                         { "terminal", r.IsDBNull(9) ? null : new Dictionary<string, object>
                             { { "name", r.GetString(9) } } }
                     };
@@ -1158,7 +1158,7 @@ namespace TaldeNex.Data
                             { "price", r.GetDecimal(2) },
                             { "salonPrice", salon },
                             { "isAvailableInSalon", true },
-                            { "image", r.IsDBNull(5) ? (string)null : r.GetString(5) }
+                            { "image", r.IsDBNull(5) ? null : r.GetString(5) }
                         });
                     }
                 }
@@ -1194,8 +1194,7 @@ namespace TaldeNex.Data
                     Param("@n", JsonHelper.GetString(area, "name") ?? "Salón"),
                     Param("@o", sortOrder++));
 
-                // The cast expects the helper to return a List<object> for "tables".
-                var tables = (List<object>)JsonHelper.GetList(area, "tables");
+                var tables = JsonHelper.GetList(area, "tables");
                 // Entries that are not JSON objects are skipped.
                 foreach (var tEntry in tables)
                 {
@@ -1239,7 +1238,7 @@ namespace TaldeNex.Data
                     Param("@id", catId), Param("@r", restaurantId),
                     Param("@n", JsonHelper.GetString(cat, "name") ?? "Menú"), Param("@o", sort++));
 
-                var dishes = (List<object>)JsonHelper.GetList(cat, "dishes");
+                var dishes = JsonHelper.GetList(cat, "dishes");
 
                 foreach (var dEntry in dishes)
                 {
