@@ -94,11 +94,10 @@ namespace TaldeNex.Data
             _db.Execute("UPDATE sync_outbox SET status='pending' WHERE status='syncing'");
         }
 
-        public void MarkOutboxPending(string id)
+        public void MarkOutboxSyncing(string id)
         {
-            // This moves the entry to 'syncing' and clears the last error, whatever the method
-            // name suggests. ResetStaleSyncingOutbox returns such entries to 'pending' after a
-            // crash.
+            // This moves the entry to 'syncing' and clears the last error.
+            // ResetStaleSyncingOutbox returns such entries to 'pending' after a crash.
             _db.Execute("UPDATE sync_outbox SET status='syncing', error=NULL WHERE id=@id",
                 Param("@id", id));
         }

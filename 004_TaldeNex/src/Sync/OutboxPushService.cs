@@ -41,7 +41,7 @@ namespace TaldeNex.Sync
                 if (!_store.IsOutboxEntryActive(entry.Id))
                     continue;
 
-                _store.MarkOutboxPending(entry.Id);
+                _store.MarkOutboxSyncing(entry.Id);
                 var payload = JsonHelper.ParseObject(entry.PayloadJson);
                 string payloadSessionId = GetPayloadSessionId(payload);
                 try
@@ -143,7 +143,7 @@ namespace TaldeNex.Sync
                 if (!_store.IsOutboxEntryActive(entry.Id))
                     continue;
 
-                _store.MarkOutboxPending(entry.Id);
+                _store.MarkOutboxSyncing(entry.Id);
                 var payload = JsonHelper.ParseObject(entry.PayloadJson);
                 string payloadSessionId = GetPayloadSessionId(payload);
                 try
