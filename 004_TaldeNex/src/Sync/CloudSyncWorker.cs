@@ -237,7 +237,7 @@ namespace TaldeNex.Sync
             var restaurantId = _config.RestaurantId;
             try
             {
-                var floor = new Telrevio.Salon.Core.Api.FloorApi(client, restaurantId);
+                var floor = new FloorApi(client, restaurantId);
                 var terminals = floor.ListTerminals();
                 // Terminals are merged, not replaced, so local-only terminals survive.
                 if (terminals != null && terminals.Count > 0)
