@@ -204,7 +204,7 @@ namespace TaldeNex.Http
             {
                 deferred = 0;
                 if (!string.IsNullOrEmpty(lastError) &&
-                    lastError.IndexOf("Esperando sincronización de apertura de mesa", StringComparison.OrdinalIgnoreCase) >= 0)
+                    lastError.IndexOf(OutboxPushService.DeferredMessage, StringComparison.OrdinalIgnoreCase) >= 0)
                     lastError = null;
             }
 
