@@ -214,7 +214,7 @@ namespace TaldeNex.Http
                 {
                     "lastPush",
                     last == null
-                        ? (object)null
+                        ? null
                         : new Dictionary<string, object>
                         {
                             { "processed", last.Processed },

@@ -578,7 +578,7 @@ namespace TaldeNex.Services
             {
                 try
                 {
-                    businessRules = JsonHelper.ParseObject(rulesJson) as Dictionary<string, object>;
+                    businessRules = JsonHelper.ParseObject(rulesJson);
                 }
                 catch
                 {
