@@ -909,11 +909,10 @@ namespace TaldeNex.Http
 
         private static CloseSessionRequest BuildCloseRequestFromBody(Dictionary<string, object> body)
         {
-            var itemIds = ParseBodyItemIds(body);
             return new CloseSessionRequest
             {
                 PaymentMethod = JsonHelper.GetString(body, "paymentMethod") ?? "cash",
-                ItemIds = itemIds,
+                ItemIds = ParseBodyItemIds(body),
                 FiscalDocumentType = JsonHelper.GetString(body, "fiscalDocumentType") ?? "INTERNAL_TICKET",
                 CustomerName = JsonHelper.GetString(body, "customerName"),
                 CustomerDocType = JsonHelper.GetString(body, "customerDocType"),

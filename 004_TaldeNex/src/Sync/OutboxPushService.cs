@@ -251,8 +251,7 @@ namespace TaldeNex.Sync
                     if (addSessionId == null)
                         throw new DeferredSyncException();
 
-                    var addBody = GetBody(payload);
-                    PushAddItems(floor, addSessionId, addBody);
+                    PushAddItems(floor, addSessionId, GetBody(payload));
                     break;
 
                 case "SEND_KITCHEN":
@@ -620,11 +619,10 @@ namespace TaldeNex.Sync
 
         private static CloseSessionRequest BuildCloseRequest(Dictionary<string, object> body)
         {
-            IList<string> itemIds = ParseItemIdList(body);
             return new CloseSessionRequest
             {
                 PaymentMethod = JsonHelper.GetString(body, "paymentMethod") ?? "cash",
-                ItemIds = itemIds,
+                ItemIds = ParseItemIdList(body),
                 FiscalDocumentType = JsonHelper.GetString(body, "fiscalDocumentType") ?? "INTERNAL_TICKET",
                 CustomerName = JsonHelper.GetString(body, "customerName"),
                 CustomerDocType = JsonHelper.GetString(body, "customerDocType"),
