@@ -242,8 +242,8 @@ namespace TaldeNex.Http
         {
             try
             {
-                var authHeader = HttpResponseWriter.GetBearerToken(request);
-                var json = _auth.ProxyGet(pathWithQuery, authHeader);
+                var bearerToken = HttpResponseWriter.GetBearerToken(request);
+                var json = _auth.ProxyGet(pathWithQuery, bearerToken);
                 HttpResponseWriter.WriteJson(response, 200, json);
             }
             catch (ApiException ex)
@@ -279,8 +279,8 @@ namespace TaldeNex.Http
         {
             try
             {
-                var authHeader = HttpResponseWriter.GetBearerToken(request);
-                var download = _auth.ProxyGetBytes(pathWithQuery, authHeader);
+                var bearerToken = HttpResponseWriter.GetBearerToken(request);
+                var download = _auth.ProxyGetBytes(pathWithQuery, bearerToken);
                 HttpResponseWriter.WriteBytes(
                     response,
                     200,
@@ -300,9 +300,9 @@ namespace TaldeNex.Http
         {
             try
             {
-                var authHeader = HttpResponseWriter.GetBearerToken(request);
+                var bearerToken = HttpResponseWriter.GetBearerToken(request);
                 var body = HttpResponseWriter.ReadBody(request);
-                var json = _auth.ProxyPost(pathWithQuery, authHeader, body);
+                var json = _auth.ProxyPost(pathWithQuery, bearerToken, body);
                 HttpResponseWriter.WriteJson(response, 200, json);
             }
             catch (ApiException ex)
@@ -315,9 +315,9 @@ namespace TaldeNex.Http
         {
             try
             {
-                var authHeader = HttpResponseWriter.GetBearerToken(request);
+                var bearerToken = HttpResponseWriter.GetBearerToken(request);
                 var body = HttpResponseWriter.ReadBody(request);
-                var json = _auth.ProxyPatch(pathWithQuery, authHeader, body);
+                var json = _auth.ProxyPatch(pathWithQuery, bearerToken, body);
                 HttpResponseWriter.WriteJson(response, 200, json);
             }
             catch (ApiException ex)
@@ -330,8 +330,8 @@ namespace TaldeNex.Http
         {
             try
             {
-                var authHeader = HttpResponseWriter.GetBearerToken(request);
-                _auth.ProxyDelete(pathWithQuery, authHeader);
+                var bearerToken = HttpResponseWriter.GetBearerToken(request);
+                _auth.ProxyDelete(pathWithQuery, bearerToken);
                 HttpResponseWriter.WriteJson(response, 200, "{}");
             }
             catch (ApiException ex)
@@ -384,14 +384,14 @@ namespace TaldeNex.Http
         {
             try
             {
-                var authHeader = HttpResponseWriter.GetBearerToken(request);
+                var bearerToken = HttpResponseWriter.GetBearerToken(request);
                 var body = HttpResponseWriter.ReadBody(request);
                 string json;
                 if (method == "GET")
-                    json = _auth.ProxyGet(path, authHeader);
+                    json = _auth.ProxyGet(path, bearerToken);
                 else if (method == "POST")
                 {
-                    json = _auth.ProxyPost(path, authHeader, body);
+                    json = _auth.ProxyPost(path, bearerToken, body);
                     if (_sync != null)
                         _sync.TrySync();
                 }
@@ -625,20 +625,20 @@ namespace TaldeNex.Http
 
             var proxyPath = path + (request.Url.Query ?? string.Empty);
             var body = HttpResponseWriter.ReadBody(request);
-            var authHeader = HttpResponseWriter.GetBearerToken(request);
+            var bearerToken = HttpResponseWriter.GetBearerToken(request);
 
             try
             {
                 if (method == "GET")
                 {
-                    var json = _auth.ProxyGet(proxyPath, authHeader);
+                    var json = _auth.ProxyGet(proxyPath, bearerToken);
                     HttpResponseWriter.WriteJson(response, 200, json);
                     return true;
                 }
 
                 if (method == "POST")
                 {
-                    var json = _auth.ProxyPost(proxyPath, authHeader, body);
+                    var json = _auth.ProxyPost(proxyPath, bearerToken, body);
                     if (_sync != null)
                         _sync.PullTablesNow();
                     HttpResponseWriter.WriteJson(response, 200, json);
@@ -647,7 +647,7 @@ namespace TaldeNex.Http
 
                 if (method == "PATCH")
                 {
-                    var json = _auth.ProxyPatch(proxyPath, authHeader, body);
+                    var json = _auth.ProxyPatch(proxyPath, bearerToken, body);
                     if (path.EndsWith("/positions", StringComparison.OrdinalIgnoreCase))
                     {
                         var parsed = JsonHelper.ParseObject(body);
@@ -661,7 +661,7 @@ namespace TaldeNex.Http
 
                 if (method == "DELETE")
                 {
-                    _auth.ProxyDelete(proxyPath, authHeader);
+                    _auth.ProxyDelete(proxyPath, bearerToken);
                     if (_sync != null)
                         _sync.PullTablesNow();
                     HttpResponseWriter.WriteJson(response, 200, "{}");
@@ -771,10 +771,10 @@ namespace TaldeNex.Http
                 return;
             try
             {
-                var authHeader = HttpResponseWriter.GetBearerToken(request);
-                if (string.IsNullOrEmpty(authHeader))
+                var bearerToken = HttpResponseWriter.GetBearerToken(request);
+                if (string.IsNullOrEmpty(bearerToken))
                     return;
-                _sync.PullActiveSessionsNow(authHeader);
+                _sync.PullActiveSessionsNow(bearerToken);
             }
             catch
             {
@@ -788,10 +788,10 @@ namespace TaldeNex.Http
                 return false;
             try
             {
-                var authHeader = HttpResponseWriter.GetBearerToken(request);
-                if (string.IsNullOrEmpty(authHeader))
+                var bearerToken = HttpResponseWriter.GetBearerToken(request);
+                if (string.IsNullOrEmpty(bearerToken))
                     return false;
-                var json = _auth.ProxyGet(pathWithQuery, authHeader);
+                var json = _auth.ProxyGet(pathWithQuery, bearerToken);
                 HttpResponseWriter.WriteJson(response, 200, json);
                 return true;
             }
