@@ -355,11 +355,11 @@ namespace TaldeNex.Services
                 if (session == null)
                     throw new InvalidOperationException("Cuenta no encontrada");
 
-                var table = JsonHelper.GetString(session, "tableId");
+                var tableId = JsonHelper.GetString(session, "tableId");
                 var markCleaning = JsonHelper.GetBool(body, "markTableCleaning") ?? true;
                 _store.CloseSessionRow(sessionId);
-                if (!String.IsNullOrEmpty(table))
-                    _store.SetTableStatus(restaurantId, table, markCleaning ? "CLEANING" : "AVAILABLE");
+                if (!String.IsNullOrEmpty(tableId))
+                    _store.SetTableStatus(restaurantId, tableId, markCleaning ? "CLEANING" : "AVAILABLE");
 
                 _store.EnqueueSync("VOID_SESSION", JsonHelper.Serialize(new Dictionary<string, object>
                 {
