@@ -43,12 +43,12 @@ namespace TaldeNex.Config
             }
 
             // Read after the JSON file, so its keys override JSON values.
-            var shared = Path.Combine(LocalServerPaths.ProgramDataSalon, "local.config.ini");
-            if (File.Exists(shared))
+            var iniFile = Path.Combine(LocalServerPaths.ProgramDataSalon, "local.config.ini");
+            if (File.Exists(iniFile))
             {
                 try
                 {
-                    ApplyFromKeyValueLines(cfg, File.ReadAllText(shared, Encoding.UTF8));
+                    ApplyFromKeyValueLines(cfg, File.ReadAllText(iniFile, Encoding.UTF8));
                 }
                 catch { }
             }
