@@ -219,9 +219,8 @@ namespace TaldeNex.Sync
         private void ApplyEntry(TelrevioApiClient client, string restaurantId, OutboxEntry entry, Dictionary<string, object> payload)
         {
             var floor = new FloorApi(client, restaurantId);
-            string type = entry.EntityType;
 
-            switch (type)
+            switch (entry.EntityType)
             {
                 case "OPEN_SESSION":
                     var body = GetBody(payload);
