@@ -765,7 +765,7 @@ namespace TaldeNex.Http
             return !string.IsNullOrEmpty(_config.CloudApiUrl);
         }
 
-        private void AfterCloudSessionsPulled(HttpListenerRequest request, string restaurantId)
+        private void PullCloudSessions(HttpListenerRequest request, string restaurantId)
         {
             if (_sync == null || string.IsNullOrEmpty(restaurantId))
                 return;
