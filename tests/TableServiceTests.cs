@@ -24,7 +24,7 @@ public class TableServiceTests : IClassFixture<TaldeNexFixture>
     }
 
     [Fact]
-    public void A_typed_free_table_opens_with_guests_and_waiter_and_a_cancelled_dialog_opens_nothing()
+    public void A_typed_free_table_opens_with_guests_waiter_and_an_empty_account_and_a_cancelled_dialog_opens_nothing()
     {
         SalonRun.With(_f.BaseUrl, salon =>
         {
@@ -37,6 +37,12 @@ public class TableServiceTests : IClassFixture<TaldeNexFixture>
             Assert.Equal(2, detail.GuestCount);
             Assert.Equal("Lucía Gómez", detail.WaiterName);
             Assert.Contains(new FloorApi(_f.Client(), TaldeNexFixture.Rid).ListActiveSessions(), s => s.Id == detail.Id);
+
+            // Table 4 (seeded with items) loaded, then free table 3 opened: none of 4's rows stay.
+            SalonRun.Call(salon, "OpenOrSelectTableByNumber", "4");
+            Assert.NotEmpty(SalonRun.Workspace(salon).CurrentDetail.Items);
+            var items = SalonRun.Field<SalonSessionItemsPanel>(Open(salon, "3"), "_itemsPanel");
+            Assert.Empty(SalonRun.Field<System.Collections.IList>(items, "_rows"));
         });
     }
 

@@ -166,14 +166,15 @@ namespace WelveNor.Ui
         }
 
         /// <summary>
-        /// Clearing the fingerprint makes the next SetItems rebuild and, because _knownUnpaidIds is
-        /// now empty, re-tick every unpaid item (unless there are none).
+        /// Clearing the fingerprint to null, which no list gives (an empty one gives string.Empty),
+        /// makes the next SetItems rebuild and, because _knownUnpaidIds is now empty, re-tick every
+        /// unpaid item (unless there are none).
         /// </summary>
         public void ResetChecks()
         {
             _checked.Clear();
             _knownUnpaidIds.Clear();
-            _itemsFingerprint = string.Empty;
+            _itemsFingerprint = null;
         }
 
         private void AddGroup(string title, IList<TableSessionItemInfo> items, Color tone)
