@@ -132,7 +132,6 @@ namespace WelveNor.Ui {
             // leave their handles behind.
             while (_hintsFlow.Controls.Count > 0)
                 _hintsFlow.Controls[0].Dispose();
-            _hintsFlow.Controls.Clear();
             if (_mode == SalonOperationMode.Salon) {
                 if (!_menuSessionActive) {
                     AddHint("0-9 ↵", "Mesa");

@@ -58,8 +58,6 @@ namespace WelveNor.Ui
                 // The dropped tiles are disposed, which also takes them out of Controls.
                 while (Controls.Count > 0)
                     Controls[0].Dispose();
-                Controls.Clear();
-
                 _positions.Clear();
                 _tablesById.Clear();
                 return;
