@@ -1204,14 +1204,15 @@ namespace TaldeNex.Data
                     // otherwise from flat positionX/positionY. Missing values become 0.
                     var px = pos != null ? JsonHelper.GetInt(pos, "x") ?? 0 : JsonHelper.GetInt(t, "positionX") ?? 0;
                     var py = pos != null ? JsonHelper.GetInt(pos, "y") ?? 0 : JsonHelper.GetInt(t, "positionY") ?? 0;
+                    var tableId = JsonHelper.GetString(t, "id") ?? Guid.NewGuid().ToString();
                     _db.Execute(
                         @"INSERT INTO tables (id, restaurant_id, area_id, number, capacity, status, pos_x, pos_y)
                       VALUES (@id,@r,@a,@n,@c,@s,@x,@y)",
-                        Param("@id", JsonHelper.GetString(t, "id") ?? Guid.NewGuid().ToString()),
+                        Param("@id", tableId),
                         Param("@r", restaurantId), Param("@a", areaId),
                         Param("@n", JsonHelper.GetString(t, "number") ?? "?"),
                         Param("@c", JsonHelper.GetInt(t, "capacity") ?? 4),
-                        Param("@s", (localStatus.TryGetValue(JsonHelper.GetString(t, "id") ?? "", out var kept) ? kept : null)
+                        Param("@s", (localStatus.TryGetValue(tableId, out var kept) ? kept : null)
                             ?? JsonHelper.GetString(t, "status") ?? "AVAILABLE"),
                         Param("@x", (double)px), Param("@y", (double)py));
                 }
